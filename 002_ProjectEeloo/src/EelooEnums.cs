@@ -1,0 +1,40 @@
+namespace ProjectEeloo
+{
+    /// <summary>
+    /// Members take the integer values 0 to 4 in listed order, so reordering them changes those
+    /// values.
+    /// </summary>
+    public enum EelooReactorState
+    {
+        Cold,
+        Warming,
+        Running,
+        Scrammed,
+        Breached
+    }
+
+    public enum EelooTakeoffPhase
+    {
+        Idle,
+        ClearRail,
+        Climb,
+        Cruise,
+        Ended
+    }
+
+    public enum EelooRunPhase
+    {
+        Idle,
+        Dive,
+        Follow,
+        Done,
+        Aborted
+    }
+
+    public enum EelooTargetChange
+    {
+        Same,
+        Changed,
+        Lost
+    }
+}
