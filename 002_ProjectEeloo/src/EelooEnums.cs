@@ -13,24 +13,6 @@ namespace ProjectEeloo
         Breached
     }
 
-    public enum EelooTakeoffPhase
-    {
-        Idle,
-        ClearRail,
-        Climb,
-        Cruise,
-        Ended
-    }
-
-    public enum EelooRunPhase
-    {
-        Idle,
-        Dive,
-        Follow,
-        Done,
-        Aborted
-    }
-
     public enum EelooTargetChange
     {
         Same,

@@ -492,6 +492,28 @@ namespace ProjectEeloo
                 new Vector3(range * 2.6f, range * 2.6f, range * 2.6f));
         }
 
+        // The crest point on the side facing the eye, in the effect's frame, from the last Draw:
+        // swollen is the width of the band the crest swells over, strength the front's opacity
+        // scaled to 1. False while the front is not out.
+        internal bool TryGetCrest(Vector3 eye, out Vector3 point, out float swollen, out float strength)
+        {
+            point = Vector3.zero;
+            swollen = 0f;
+            strength = Mathf.Clamp01(lastElapsed * 2f) * (1f - Mathf.SmoothStep(0.3f, 1f, lastProgress));
+            if (lastElapsed <= 0f || lastElapsed >= Duration || lastFront <= 0f || strength <= 0f)
+                return false;
+            float emerge = Mathf.Sqrt(lastProgress);
+            swollen = Mathf.Min(lastFront * 0.78f, range * Mathf.Lerp(0.02f, 0.2f, emerge));
+            // Toward the eye across the surface; straight along x when the eye is overhead.
+            float across = Mathf.Sqrt(eye.x * eye.x + eye.z * eye.z);
+            float dx = across > 1e-3f ? eye.x / across : 1f;
+            float dz = across > 1e-3f ? eye.z / across : 0f;
+            EelooShockLook.OnCurve(lastFront, surfaceRadius, out double radius, out double height);
+            float rise = range * Mathf.Lerp(0.0007f, 0.018f, emerge);
+            point = new Vector3(dx * (float)radius, (float)height + rise, dz * (float)radius);
+            return true;
+        }
+
         // Tests a sphere around the front against the camera: its radius covers the
         // front's reach, and its centre is lowered by half of the surface's drop under
         // that reach.

@@ -18,8 +18,8 @@ namespace ProjectEeloo
 
         public void Start()
         {
-            // Start only acts from Off.
-            if (State == EelooReactorState.Off) State = EelooReactorState.Warming;
+            // Start only acts from Cold.
+            if (State == EelooReactorState.Cold) State = EelooReactorState.Warming;
         }
 
         public void Scram()

@@ -291,9 +291,9 @@ namespace ProjectEeloo
         /// 56 × 11 vertices per layer; every array and the triangle indices depend on this layout.
         /// </summary>
         private readonly Vector3[] vertices = new Vector3[
-            Segments * Rows * EelooVapourField.Layers];
+            Segments * Rows * EelooShockLook.Layers];
         private readonly Color32[] colors = new Color32[
-            Segments * Rows * EelooVapourField.Layers];
+            Segments * Rows * EelooShockLook.Layers];
         private readonly Vector2[] uvs;
         private readonly EelooVapourField field = new EelooVapourField(
             Segments, Rows);
@@ -429,10 +429,10 @@ namespace ProjectEeloo
         private static int[] Triangles()
         {
             // Two triangles (6 indices) per quad; per layer that is 56 × 10 × 6 = 3360 indices.
-            var triangles = new int[Segments * (Rows - 1) * EelooVapourField.Layers * 6];
+            var triangles = new int[Segments * (Rows - 1) * EelooShockLook.Layers * 6];
             var i = 0;
 
-            for (var layer = 0; layer < EelooVapourField.Layers; layer++)
+            for (var layer = 0; layer < EelooShockLook.Layers; layer++)
             {
                 for (var row = 0; row < Rows - 1; row++)
                 {

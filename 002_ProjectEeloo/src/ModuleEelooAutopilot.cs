@@ -88,7 +88,7 @@ namespace ProjectEeloo
         {
             return "Take-off autopilot (on by default): flies off the launcher, climbs to the cruise height and cruises there until you move the controls.\n" +
                    "Bombing-run autopilot. Manual control until you choose Commence bombing run; then it dives to " +
-                   $"{EelooRunController.RunHeightM:0} m, follows the terrain at Mach {EelooRunController.RunMach:0} toward the " +
+                   $"{EelooConstants.RunHeightM:0} m, follows the terrain at Mach {EelooConstants.RunMach:0} toward the " +
                    $"selected target and releases the warheads. Any control input aborts the run.";
         }
 

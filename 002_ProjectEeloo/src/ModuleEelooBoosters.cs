@@ -159,11 +159,11 @@ namespace ProjectEeloo
 			if (manager != null) bdaChosenTeam = EelooBdaLink.Remember(bdaChosenTeam, EelooBda.TeamOf(manager));
 
 			if (!EelooBdaLink.ShouldAttach(
-				BdaInstalled: true,
-				RocketBurning: BoostEngineIgnited,
-				Jettisoned: boostersJettisoned,
-				ManagerSeen: manager != null,
-				AlreadyTried: weaponManagerTried))
+				bdaInstalled: true,
+				boostersLit: BoostEngineIgnited,
+				boostersGone: boostersJettisoned,
+				vesselHasManager: manager != null,
+				alreadyTried: weaponManagerTried))
 			{
 				return;
 			}
