@@ -1,0 +1,214 @@
+// Stand-in for Unity's MonoBehaviour, Coroutine and yield instructions (UnityEngine): messages by reflection and coroutines.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Reflection;
+
+namespace UnityEngine
+{
+    public partial class MonoBehaviour : Behaviour
+    {
+        internal bool m_Awoken;
+        // True between OnEnable and OnDisable.
+        internal bool m_On;
+        internal bool m_Started;
+        internal List<Coroutine> m_Coroutines = new List<Coroutine>();
+
+        public bool useGUILayout = true;
+
+        internal override void ResetCopy()
+        {
+            m_Awoken = false;
+            m_On = false;
+            m_Started = false;
+            m_Coroutines = new List<Coroutine>();
+        }
+
+        // Brings the messages up to date with the behaviour's state: Awake once its object is
+        // active, then OnEnable or OnDisable as it comes on or goes off.
+        internal void Refresh()
+        {
+            if (m_Destroyed) return;
+            if (!m_GameObject.activeInHierarchy)
+            {
+                StopAllCoroutines();
+                if (m_On)
+                {
+                    m_On = false;
+                    StandInLoop.Send(this, "OnDisable");
+                }
+                return;
+            }
+            if (!m_Awoken)
+            {
+                m_Awoken = true;
+                StandInLoop.Send(this, "Awake");
+                if (m_Destroyed || !m_GameObject.activeInHierarchy) return;
+            }
+            if (enabled && !m_On)
+            {
+                m_On = true;
+                StandInLoop.Send(this, "OnEnable");
+            }
+            else if (!enabled && m_On)
+            {
+                m_On = false;
+                StandInLoop.Send(this, "OnDisable");
+            }
+        }
+
+        public Coroutine StartCoroutine(IEnumerator routine)
+        {
+            if (routine == null) throw new NullReferenceException("routine is null");
+            if (!m_GameObject.activeInHierarchy)
+            {
+                Debug.LogError("Coroutine couldn't be started because the game object '" + name + "' is inactive!");
+                return null;
+            }
+            var co = new Coroutine(this, routine);
+            m_Coroutines.Add(co);
+            StandInLoop.coroutines.Add(co);
+            co.Step();
+            return co;
+        }
+
+        public void StopCoroutine(Coroutine routine)
+        {
+            if (routine != null) routine.Finish();
+        }
+
+        public void StopCoroutine(IEnumerator routine)
+        {
+            foreach (Coroutine co in m_Coroutines.ToArray())
+                if (co.Runs(routine)) co.Finish();
+        }
+
+        public void StopAllCoroutines()
+        {
+            foreach (Coroutine co in m_Coroutines.ToArray()) co.Finish();
+        }
+    }
+
+    public partial class YieldInstruction { }
+
+    public sealed partial class WaitForSeconds : YieldInstruction
+    {
+        internal readonly float m_Seconds;
+
+        public WaitForSeconds(float seconds) { m_Seconds = seconds; }
+    }
+
+    public sealed partial class WaitForFixedUpdate : YieldInstruction { }
+
+    public sealed partial class WaitForEndOfFrame : YieldInstruction { }
+
+    public sealed partial class Coroutine : YieldInstruction
+    {
+        internal enum Wait { Frame, Seconds, Fixed, EndOfFrame, Other, Done }
+
+        readonly MonoBehaviour owner;
+        readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
+        internal Wait waiting;
+        internal float resumeAt;
+        internal Coroutine waitingFor;
+        // The frame and the step of the loop in which the routine last ran.
+        internal int steppedFrame;
+        internal long steppedStamp;
+
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine)
+        {
+            this.owner = owner;
+            stack.Push(routine);
+        }
+
+        internal bool Done => waiting == Wait.Done;
+
+        internal bool Runs(IEnumerator routine) => stack.Contains(routine);
+
+        // Runs the routine up to its next yield and notes what it waits for.
+        internal void Step()
+        {
+            steppedFrame = Time.frameCount;
+            steppedStamp = ++StandInLoop.stamp;
+            while (stack.Count > 0)
+            {
+                IEnumerator top = stack.Peek();
+                bool more;
+                try
+                {
+                    more = top.MoveNext();
+                }
+                catch (Exception e)
+                {
+                    StandInLoop.Report(e, owner, "coroutine");
+                    Finish();
+                    return;
+                }
+                // The routine may have stopped itself.
+                if (Done) return;
+                if (!more)
+                {
+                    stack.Pop();
+                    continue;
+                }
+                object current = top.Current;
+                if (current is WaitForSeconds w)
+                {
+                    waiting = Wait.Seconds;
+                    resumeAt = Time.time + w.m_Seconds;
+                }
+                else if (current is WaitForFixedUpdate) waiting = Wait.Fixed;
+                else if (current is WaitForEndOfFrame) waiting = Wait.EndOfFrame;
+                else if (current is Coroutine c)
+                {
+                    if (c.Done) continue;
+                    waiting = Wait.Other;
+                    waitingFor = c;
+                }
+                else if (current is IEnumerator nested)
+                {
+                    stack.Push(nested);
+                    continue;
+                }
+                else waiting = Wait.Frame;
+                return;
+            }
+            Finish();
+        }
+
+        internal void Finish()
+        {
+            if (Done) return;
+            waiting = Wait.Done;
+            stack.Clear();
+            owner.m_Coroutines.Remove(this);
+            StandInLoop.coroutines.Remove(this);
+            foreach (Coroutine co in StandInLoop.coroutines.ToArray())
+                if (co.waiting == Wait.Other && co.waitingFor == this) co.Step();
+        }
+    }
+
+    // The messages Unity sends, looked up once per type: any visibility, no parameters, base classes too.
+    internal static class Messages
+    {
+        static readonly Dictionary<Type, Dictionary<string, MethodInfo>> cache = new Dictionary<Type, Dictionary<string, MethodInfo>>();
+
+        internal static MethodInfo Find(Type type, string message)
+        {
+            if (!cache.TryGetValue(type, out var methods)) cache[type] = methods = new Dictionary<string, MethodInfo>();
+            if (methods.TryGetValue(message, out MethodInfo found)) return found;
+            for (Type t = type; t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+            {
+                foreach (MethodInfo m in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (m.Name == message && m.GetParameters().Length == 0 && !m.ContainsGenericParameters)
+                    {
+                        found = m;
+                        break;
+                    }
+                if (found != null) break;
+            }
+            methods[message] = found;
+            return found;
+        }
+    }
+}
