@@ -59,11 +59,6 @@ public class BaseField
         return FieldInfo.GetValue(target);
     }
 
-    public T GetValue<T>(object target)
-    {
-        return (T)FieldInfo.GetValue(target);
-    }
-
     public void SetValue(object value, object target)
     {
         FieldInfo.SetValue(target, value);
@@ -142,7 +137,6 @@ public class BaseAction
 {
     public readonly string name;
     public string guiName;
-    public bool active = true;
     private readonly Action<KSPActionParam> invoke;
 
     public BaseAction(KSPAction attribute, MethodInfo method, object host)

@@ -36,7 +36,6 @@ public class CelestialBody : MonoBehaviour, ITargetable
         }
     }
 
-    public string GetName() => bodyName;
     public Transform GetTransform() => transform;
     public Vessel GetVessel() => null;
 

@@ -31,9 +31,6 @@ public class ConfigNode
         this.name = name;
     }
 
-    public int CountValues => values.Count;
-    public int CountNodes => nodes.Count;
-
     public ConfigNode AddNode(string nodeName)
     {
         ConfigNode node = new ConfigNode(nodeName);
@@ -74,11 +71,6 @@ public class ConfigNode
         return values.FindAll(v => v.name == valueName).ConvertAll(v => v.value).ToArray();
     }
 
-    public string[] GetValues()
-    {
-        return values.ConvertAll(v => v.value).ToArray();
-    }
-
     public ConfigNode GetNode(string nodeName)
     {
         return nodes.Find(n => n.name == nodeName);
@@ -108,30 +100,7 @@ public class ConfigNode
         return true;
     }
 
-    public bool RemoveValue(string valueName)
-    {
-        return values.RemoveAll(v => v.name == valueName) > 0;
-    }
-
-    public bool RemoveNodes(string nodeName)
-    {
-        return nodes.RemoveAll(n => n.name == nodeName) > 0;
-    }
-
-    public bool TryGetValue(string valueName, ref string value)
-    {
-        string s = GetValue(valueName);
-        if (s == null) return false;
-        value = s;
-        return true;
-    }
-
     public bool TryGetValue(string valueName, ref bool value)
-    {
-        return TryRead(valueName, ref value);
-    }
-
-    public bool TryGetValue(string valueName, ref int value)
     {
         return TryRead(valueName, ref value);
     }
@@ -157,14 +126,6 @@ public class ConfigNode
         if (!Read(GetValue(valueName), typeof(T), out parsed)) return false;
         value = (T)parsed;
         return true;
-    }
-
-    public ConfigNode CreateCopy()
-    {
-        ConfigNode copy = new ConfigNode(name);
-        foreach (Value v in values) copy.values.Add(new Value(v.name, v.value));
-        foreach (ConfigNode n in nodes) copy.nodes.Add(n.CreateCopy());
-        return copy;
     }
 
     // ---- Reading and writing cfg text.

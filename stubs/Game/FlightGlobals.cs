@@ -15,8 +15,8 @@ public static class FlightGlobals
     public static CelestialBody currentMainBody => ActiveVessel != null && ActiveVessel.mainBody != null ? ActiveVessel.mainBody : home;
 
     // Makes the Sun (index 0) and Kerbin (index 1) once, and returns Kerbin. Kerbin's point at latitude 0,
-    // longitude 0 and sea level is the world origin, with world +y its local up; the Sun stands 45° above
-    // that point's horizon.
+    // longitude 0 and sea level is the world origin, where world +y is up, +z north and +x east; the Sun
+    // stands 45° above that point's eastern horizon.
     public static CelestialBody CreateBodies()
     {
         if (home != null) return home;
@@ -25,8 +25,8 @@ public static class FlightGlobals
         CelestialBody kerbin = NewBody("Kerbin", 600000d, 3.5316e12, true);
         kerbin.atmosphereDepth = 70000d;
         kerbin.ocean = true;
-        // Turns the body's local +x (latitude 0, longitude 0) to world up.
-        kerbin.transform.rotation = Quaternion.Euler(0f, 0f, 90f);
+        // Turns the body's local axes x (latitude 0, longitude 0), y (north pole), z (longitude 90) to world y, z, x.
+        kerbin.transform.rotation = new Quaternion(0.5f, 0.5f, 0.5f, 0.5f);
         kerbin.position = new Vector3d(0d, -kerbin.Radius, 0d);
         sun.position = kerbin.position + new Vector3d(1d, 1d, 0d).normalized * 13599840256d;
         new Sun(sun);

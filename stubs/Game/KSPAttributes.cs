@@ -54,7 +54,6 @@ public enum UI_Scene
 public abstract class UI_Control : Attribute
 {
     public UI_Scene scene = UI_Scene.All;
-    public bool controlEnabled = true;
     public Callback<BaseField, object> onFieldChanged;
 }
 

@@ -41,6 +41,8 @@ public class GameParameters
     public DifficultyParams Difficulty = new DifficultyParams();
 
     readonly Dictionary<Type, CustomParameterNode> custom = new Dictionary<Type, CustomParameterNode>();
+    // Pages read from a save before the game first used them, by type name.
+    readonly Dictionary<string, ConfigNode> saved = new Dictionary<string, ConfigNode>();
 
     public T CustomParams<T>() where T : CustomParameterNode
     {
@@ -55,6 +57,8 @@ public class GameParameters
         {
             node = (CustomParameterNode)Activator.CreateInstance(type);
             custom[type] = node;
+            ConfigNode page;
+            if (saved.TryGetValue(type.FullName, out page)) node.Load(page);
         }
         return node;
     }
@@ -71,9 +75,10 @@ public class GameParameters
     {
         foreach (ConfigNode difficulty in node.GetNodes("Difficulty"))
             difficulty.TryGetValue("MissingCrewsRespawn", ref Difficulty.MissingCrewsRespawn);
-        foreach (Type type in new List<Type>(custom.Keys))
-            foreach (ConfigNode page in node.GetNodes(type.FullName))
-                custom[type].Load(page);
+        foreach (ConfigNode page in node.GetNodes())
+            if (page.name != "Difficulty") saved[page.name] = page;
+        foreach (KeyValuePair<Type, CustomParameterNode> page in custom)
+            if (saved.ContainsKey(page.Key.FullName)) page.Value.Load(saved[page.Key.FullName]);
     }
 
     // A settings page shown in the game's settings window; its fields with a

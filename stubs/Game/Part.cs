@@ -1,7 +1,6 @@
 // Stand-in for the game's Part: modules, resources, model, mass, heat, crew, tree of parts, decoupling and explosion.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Reflection;
 using KSP.UI.Screens;
 using UnityEngine;
@@ -77,9 +76,7 @@ public class Part : MonoBehaviour
     public float mass;
     public float prefabMass;
     public double temperature = 288.15;
-    public double maxTemp = 2000;
     public float explosionPotential = 0.5f;
-    public float crashTolerance = 9f;
     public bool PermanentGroundContact;
     public Rigidbody rb;
     public List<ProtoCrewMember> protoModuleCrew = new List<ProtoCrewMember>();
@@ -106,8 +103,6 @@ public class Part : MonoBehaviour
         Part part = new GameObject(partName).AddComponent<Part>();
         part.partInfo = new AvailablePart { name = partName, title = partNode.GetValue("title") ?? partName, partConfig = partNode };
         partNode.TryGetValue("mass", ref part.prefabMass);
-        partNode.TryGetValue("maxTemp", ref part.maxTemp);
-        partNode.TryGetValue("crashTolerance", ref part.crashTolerance);
         partNode.TryGetValue("explosionPotential", ref part.explosionPotential);
 
         Transform model = new GameObject("model").transform;
@@ -305,7 +300,7 @@ public class Part : MonoBehaviour
         foreach (Part p in FlowParts())
         {
             PartResource r = p.Resources[resourceName];
-            if (r == null || !r.flowState) continue;
+            if (r == null) continue;
             double moved = left > 0 ? Math.Min(left, r.amount) : Math.Max(left, r.amount - r.maxAmount);
             r.amount -= moved;
             left -= moved;

@@ -8,7 +8,6 @@ public class PartResource
     public string resourceName;
     public double amount;
     public double maxAmount;
-    public bool flowState = true;
 
     // Tonnes per unit of the stock resources the parts carry; a resource not listed weighs nothing.
     private static readonly Dictionary<string, double> Densities = new Dictionary<string, double>

@@ -35,8 +35,6 @@ public struct Vector3d
     public static Vector3d Cross(Vector3d a, Vector3d b) =>
         new Vector3d(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
 
-    public static double Distance(Vector3d a, Vector3d b) => (a - b).magnitude;
-
     public static Vector3d Project(Vector3d vector, Vector3d onNormal)
     {
         double sq = onNormal.sqrMagnitude;
@@ -51,8 +49,6 @@ public struct Vector3d
     public static Vector3d operator -(Vector3d a) => new Vector3d(-a.x, -a.y, -a.z);
     public static Vector3d operator *(Vector3d a, double d) => new Vector3d(a.x * d, a.y * d, a.z * d);
     public static Vector3d operator *(Vector3d a, float d) => a * (double)d;
-    public static Vector3d operator *(double d, Vector3d a) => a * d;
-    public static Vector3d operator /(Vector3d a, double d) => new Vector3d(a.x / d, a.y / d, a.z / d);
 
     public static implicit operator Vector3(Vector3d v) => new Vector3((float)v.x, (float)v.y, (float)v.z);
     public static implicit operator Vector3d(Vector3 v) => new Vector3d(v.x, v.y, v.z);

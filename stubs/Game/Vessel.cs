@@ -10,7 +10,6 @@ public interface ITargetable
 {
     Transform GetTransform();
     Vessel GetVessel();
-    string GetName();
 }
 
 // A vessel's GameObject sits at its root part's pose and holds every part's transform as a child, so moving
@@ -144,7 +143,6 @@ public class Vessel : MonoBehaviour, ITargetable
     }
 
     public string GetDisplayName() => vesselName;
-    public string GetName() => vesselName;
     public Transform GetTransform() => transform;
     public Vessel GetVessel() => this;
 
@@ -307,8 +305,6 @@ namespace KSP.UI.Screens
     // The staging list: stages the active vessel.
     public static class StageManager
     {
-        public static int CurrentStage => FlightGlobals.ActiveVessel != null ? FlightGlobals.ActiveVessel.currentStage : 0;
-
         public static void ActivateNextStage()
         {
             if (FlightGlobals.ActiveVessel != null) FlightGlobals.ActiveVessel.ActivateNextStage();
