@@ -125,12 +125,12 @@ public class FloatCurve
 
     readonly List<Key> keys = new List<Key>();
 
-    public void Add(float time, float value)
+    void Add(float time, float value)
     {
         Insert(new Key { Time = time, Value = value });
     }
 
-    public void Add(float time, float value, float inTangent, float outTangent)
+    void Add(float time, float value, float inTangent, float outTangent)
     {
         Insert(new Key { Time = time, Value = value, InTangent = inTangent, OutTangent = outTangent, Tangents = true });
     }
