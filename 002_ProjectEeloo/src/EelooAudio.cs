@@ -133,7 +133,7 @@ namespace ProjectEeloo
             if (debris == null) debris = Stock("Squad/Sounds/sound_explosion_debris1");
             if (blastLarge == null) blastLarge = Stock("Squad/Sounds/sound_explosion_large");
             // If this clip is not found, the large blast stands in for the rumble.
-            if (blastLow == null) blastLow = Stock("sound_explosion_low") ?? blastLarge;
+            if (blastLow == null) blastLow = Stock("Squad/Sounds/sound_explosion_low") ?? blastLarge;
             if (alarm == null) alarm = MakeAlarm();
             if (click == null) click = MakeClick();
             if (sonic == null) sonic = MakeSonicBoom();
