@@ -22,6 +22,10 @@ namespace ProjectEeloo.Tests
             // The mod asks once per game start whether the weapons mod is installed; each host is a new start.
             typeof(EelooBlast).Assembly.GetType("ProjectEeloo.EelooBda")
                 .GetField("installed", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            // And once whether a usable cloud painter is there.
+            typeof(ProjectEelooClouds.EelooTrueVolumetrics).GetField("checkedOnce", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            // And once for the plume mod's distortion shader.
+            typeof(EelooBlast).Assembly.GetType("ProjectEeloo.EelooShockWave").GetField("lookedForDistortion", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
             Host = new EelooHost(mods);
         }
 

@@ -30,12 +30,12 @@ namespace ProjectEeloo
 
         [KSPField(isPersistant = true, guiActive = true, guiName = "Run height", guiUnits = " m",
             groupName = "plutoAutopilot", groupDisplayName = "Autopilot"),
-         UI_FloatRange(minValue = 100f, maxValue = 500f, stepIncrement = 10f, scene = UI_Scene.Editor)]
+         UI_FloatRange(minValue = 100f, maxValue = 500f, stepIncrement = 10f, scene = UI_Scene.All)]
         public float runHeight = 150f;
 
         [KSPField(isPersistant = true, guiActive = true, guiName = "Cruise and run speed (Mach)", guiFormat = "F1",
             groupName = "plutoAutopilot", groupDisplayName = "Autopilot"),
-         UI_FloatRange(minValue = 2f, maxValue = 4f, stepIncrement = 0.1f, scene = UI_Scene.Editor)]
+         UI_FloatRange(minValue = 2f, maxValue = 4f, stepIncrement = 0.1f, scene = UI_Scene.All)]
         public float runMach = 3f;
 
         [KSPField(guiActive = true, guiName = "Autopilot", groupName = "plutoAutopilot", groupDisplayName = "Autopilot")]

@@ -267,6 +267,7 @@ namespace ProjectEeloo
             if (Model.State == EelooReactorState.Cold && boosters != null && boosters.BoostEngineIgnited)
             {
                 Model.Start();
+                RefreshControls();
             }
 
             double dt = TimeWarp.fixedDeltaTime;

@@ -8,10 +8,10 @@ namespace ProjectEeloo
     // missile and detonates on impact.
     public sealed class ModuleEelooWarheads : PartModule, IPartMassModifier
     {
-        [KSPField(isPersistant = true, guiActive = true, guiName = "Auto-release", groupName = "plutoWarheads", groupDisplayName = "Warheads"), UI_Toggle(disabledText = "Off", enabledText = "On", scene = UI_Scene.Editor)]
+        [KSPField(isPersistant = true, guiActive = true, guiName = "Auto-release", groupName = "plutoWarheads", groupDisplayName = "Warheads"), UI_Toggle(disabledText = "Off", enabledText = "On", scene = UI_Scene.All)]
         public bool autoRelease = false;
 
-        [KSPField(isPersistant = true, guiActive = true, guiName = "Release on target (bombing run)", groupName = "plutoWarheads", groupDisplayName = "Warheads"), UI_Toggle(disabledText = "Off", enabledText = "On", scene = UI_Scene.Editor)]
+        [KSPField(isPersistant = true, guiActive = true, guiName = "Release on target (bombing run)", groupName = "plutoWarheads", groupDisplayName = "Warheads"), UI_Toggle(disabledText = "Off", enabledText = "On", scene = UI_Scene.All)]
         public bool releaseOnTarget = false;
 
         private const double SafetyRetrySeconds = 1.0;
@@ -19,7 +19,7 @@ namespace ProjectEeloo
         [KSPField]
         public string hatchTransform = "warheadHatch";
 
-        [KSPField(isPersistant = true, guiActive = true, guiName = "Release interval", guiUnits = " s", groupName = "plutoWarheads", groupDisplayName = "Warheads"), UI_FloatRange(minValue = 2f, maxValue = 120f, stepIncrement = 1f, scene = UI_Scene.Editor)]
+        [KSPField(isPersistant = true, guiActive = true, guiName = "Release interval", guiUnits = " s", groupName = "plutoWarheads", groupDisplayName = "Warheads"), UI_FloatRange(minValue = 2f, maxValue = 120f, stepIncrement = 1f, scene = UI_Scene.All)]
         public float autoReleaseSeconds = 60f;
 
         [KSPField(isPersistant = true, guiActive = true, guiActiveEditor = true, guiName = "Warheads left", groupName = "plutoWarheads", groupDisplayName = "Warheads")]

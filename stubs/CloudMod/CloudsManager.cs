@@ -30,10 +30,11 @@ namespace Atmosphere
         static List<ConfigNode> waiting;
         static readonly List<CloudsObject> layers = new List<CloudsObject>();
 
-        // Every layer whose body exists; a layer is built the first time its body is there.
+        // Every layer whose body exists; a layer is built the first time its body is there, and
+        // again once every built layer has gone with its body (a new game).
         public static List<CloudsObject> GetObjectList()
         {
-            if (waiting == null)
+            if (waiting == null || layers.Count > 0 && layers.TrueForAll(layer => layer == null))
             {
                 waiting = new List<ConfigNode>();
                 foreach (ConfigNode root in GameDatabase.Instance.GetConfigNodes("CLOUD_LAYERS"))

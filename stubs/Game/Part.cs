@@ -80,7 +80,7 @@ public class Part : MonoBehaviour
     public bool PermanentGroundContact;
     public Rigidbody rb;
     public List<ProtoCrewMember> protoModuleCrew = new List<ProtoCrewMember>();
-    public double crewRespawnTime = -1;
+    public double crewRespawnTime;
 
     // The level last given to each named effect.
     public readonly Dictionary<string, float> effectLevels = new Dictionary<string, float>();

@@ -31,7 +31,7 @@ namespace Host
         {
             { "help", C("help", w => { foreach (Command c in commands.Values) Out("  " + c.Usage); }) },
             { "scene", C("scene editor|flight|spacecenter", Scene) },
-            { "add", C("add <part> [under <partRef>]   (editor; the first part is the root)", Add) },
+            { "add", C("add <part> [under <partRef>]   (editor; the first part is the root; a part with a surface node goes on the belly)", Add) },
             { "drop", C("drop <partRef>   (editor: the part is dropped)", w => { EditorEvent(ConstructionEventType.PartDropped, Arg(w, 1)); Out("[host] dropped " + w[1]); }) },
             { "hold", C("hold on|off   (editor: the left mouse button held)", w => { Input.SetMouse(0, Bool(Arg(w, 1)), MouseAt); Out("[host] mouse " + (Bool(w[1]) ? "held" : "released")); }) },
             { "launch", C("launch [landed | flying <altitude m> <speed m/s>]   (default: on the launch site, PRELAUNCH)", LaunchCommand) },
@@ -41,18 +41,19 @@ namespace Host
             { "field", C("field <partRef> <field> <value>   (change a field through its control)", ChangeField) },
             { "set", C("set <key>=<value> ...   keys: altitude speed heading pitch lat lon landed packed throttle stickpitch stickroll stickyaw sas", Set) },
             { "spawn", C("spawn <name> crew=<Kerbal1,Kerbal2> [eva] [landed|altitude=<m>] [distance=<m>] [bearing=<deg>] [unloaded] [packed]", SpawnCommand) },
+            { "switch", C("switch <vessel name>   (make it the active vessel)", w => { SetActive(FlightGlobals.Vessels.FirstOrDefault(v => v != null && v.loaded && v.vesselName.Equals(Rest(w, 1), StringComparison.OrdinalIgnoreCase)) ?? throw new HostError("no loaded vessel named " + Rest(w, 1))); Out("[host] active vessel " + FlightGlobals.ActiveVessel.vesselName); }) },
             { "target", C("target <vessel name>|none", Target) },
-            { "waypoint", C("waypoint <lat> <lon> [<height m>] | waypoint off", Waypoint) },
+            { "waypoint", C("waypoint <lat> <lon> [<height m>] [<body>] | waypoint off", Waypoint) },
             { "kill", C("kill <partRef>   (the part explodes)", w => { Part p = FindPart(Arg(w, 1)); Out("[host] " + Ref(p) + " explodes"); p.explode(); }) },
             { "pause", C("pause on|off", Pause) },
-            { "camera", C("camera flight|iva|map", CameraMode) },
+            { "camera", C("camera flight|iva|map | camera distance <m>   (zoom the flight camera)", CameraMode) },
             { "save", C("save [name]   (quick-save the flight)", w => Save(w.Length > 1 ? w[1] : "quicksave")) },
             { "load", C("load [name]   (load a quick-save)", w => Load(w.Length > 1 ? w[1] : "quicksave")) },
             { "setting", C("setting <name> <value>   (a settings page field, MissingCrewsRespawn, NoCrashDamage, terrain, SHIP_VOLUME)", Setting) },
             { "terrain", C("terrain <height m>", w => Setting(new[] { "setting", "terrain", Arg(w, 1) })) },
             { "rightclick", C("rightclick <partRef> <seconds> [<dragPixels>]", RightClick) },
             { "run", C("run <seconds>", w => RunSeconds(Number(Arg(w, 1)))) },
-            { "show", C("show parts|windows|vessel|vessels|objects|sounds|info|settings|modlist", Show) },
+            { "show", C("show parts|pose|windows|vessel|vessels|objects|sounds|info|settings|modlist", Show) },
         });
 
         static Command C(string usage, Action<string[]> run) => new Command { Usage = usage, Run = run };
@@ -184,9 +185,12 @@ namespace Host
             if (parent == null) p.transform.position = EditorSpawn;
             else
             {
-                // The new part's top node meets the parent's bottom node.
+                // The new part's top node meets the parent's bottom node; a part with a surface node sits
+                // on the parent's belly (its forward side), halfway along it.
                 p.transform.SetParent(parent.transform, false);
-                p.transform.localPosition = NodePosition(parent, "node_stack_bottom") - NodePosition(p, "node_stack_top");
+                p.transform.localPosition = p.partInfo.partConfig.HasValue("node_attach")
+                    ? Vector3.forward * Belly(parent) - NodePosition(p, "node_attach")
+                    : NodePosition(parent, "node_stack_bottom") - NodePosition(p, "node_stack_top");
                 p.parent = parent;
                 parent.children.Add(p);
             }
@@ -195,6 +199,10 @@ namespace Host
             EditorEvent(ConstructionEventType.PartAttached, Ref(p));
             GameEvents.onEditorShipModified.Fire(EditorLogic.fetch.ship);
         }
+
+        // How far the part's own model reaches along its forward, from its colliders.
+        static float Belly(Part p) => p.transform.Find("model").GetComponentsInChildren<Collider>(false)
+            .Select(c => p.transform.InverseTransformPoint(c.bounds.center).z + c.bounds.extents.z).DefaultIfEmpty(0f).Max();
 
         void EditorEvent(ConstructionEventType type, string reference)
         {
@@ -332,6 +340,9 @@ namespace Host
             {
                 Vector3d to = Direction(heading, pitch, Up(v.CoMD));
                 v.SetRotation(Quaternion.FromToRotation(v.ReferenceTransform.up, to) * v.transform.rotation);
+                // Wings level: the belly (the reference transform's forward) turned to face the ground.
+                Vector3d belly = -Vector3d.Exclude(to, Up(v.CoMD));
+                if (belly.sqrMagnitude > 1e-9) v.SetRotation(Quaternion.LookRotation(belly, to) * Quaternion.Inverse(v.ReferenceTransform.rotation) * v.transform.rotation);
                 dir = to;
             }
             v.srf_velocity = dir * speed;
@@ -388,13 +399,13 @@ namespace Host
                 Out("[host] waypoint off");
                 return;
             }
-            wp.Body = Kerbin;
+            wp.Body = w.Length > 4 ? FlightGlobals.Bodies.FirstOrDefault(b => b.bodyName.Equals(w[4], StringComparison.OrdinalIgnoreCase)) ?? throw new HostError("no body " + w[4]) : Kerbin;
             wp.Latitude = Number(w[1]);
             wp.Longitude = Number(Arg(w, 2));
-            wp.Altitude = Kerbin.TerrainAltitude(wp.Latitude, wp.Longitude);
+            wp.Altitude = wp.Body.TerrainAltitude(wp.Latitude, wp.Longitude);
             wp.Height = w.Length > 3 ? Number(w[3]) : 0d;
             wp.IsActive = true;
-            Out(Invariant($"[host] waypoint at {wp.Latitude:0.####}, {wp.Longitude:0.####}, {wp.Height:0} m above the ground"));
+            Out(Invariant($"[host] waypoint at {wp.Latitude:0.####}, {wp.Longitude:0.####}, {wp.Height:0} m above the ground of {wp.Body.bodyName}"));
         }
 
         // ---- Pause, camera, settings, mouse.
@@ -417,9 +428,10 @@ namespace Host
                 case "flight": CameraManager.Instance.SetCameraMode(CameraManager.CameraMode.Flight); break;
                 case "iva": CameraManager.Instance.SetCameraMode(CameraManager.CameraMode.IVA); break;
                 case "map": CameraManager.Instance.SetCameraMode(CameraManager.CameraMode.Map); break;
-                default: throw new HostError("camera flight|iva|map");
+                case "distance": FlightCamera.fetch.Distance = (float)Number(Arg(w, 2)); break;
+                default: throw new HostError("camera flight|iva|map | camera distance <m>");
             }
-            Out("[host] camera " + CameraManager.Instance.currentCameraMode);
+            Out("[host] camera " + CameraManager.Instance.currentCameraMode + Invariant($", {FlightCamera.fetch.Distance:0} m from its target"));
         }
 
         void Setting(string[] w)
@@ -471,6 +483,11 @@ namespace Host
                     foreach (Part p in SceneParts())
                     {
                         Out(Ref(p) + (p.vessel != null ? " on " + p.vessel.vesselName : ""));
+                        // The part's mass, heat, resources, drag cube weights and the emissive colour of each glowing renderer.
+                        Out(Invariant($"  mass {p.mass:0.###} t, temperature {p.temperature:0.0} K") + string.Concat(p.Resources.Select(r => Invariant($", {r.resourceName} {r.amount:0.##}/{r.maxAmount:0.##}")))
+                            + string.Concat(p.DragCubes.Cubes.Select(c => Invariant($", drag cube {c.Name} {c.Weight:0.##}")))
+                            + string.Concat(p.GetComponentsInChildren<Renderer>(false).Where(r => r.sharedMaterial != null && r.sharedMaterial.GetColor("_EmissiveColor").a > 0f)
+                            .Select(r => { Color c = r.sharedMaterial.GetColor("_EmissiveColor"); return Invariant($", {r.name} glow {c.r:0.000} {c.g:0.000} {c.b:0.000}"); })));
                         foreach (PartModule m in p.Modules.Where(m => m.isEnabled))
                         {
                             var lines = m.Fields.Where(f => editor ? f.guiActiveEditor : f.guiActive)
@@ -481,6 +498,22 @@ namespace Host
                             Out("  " + m.moduleName);
                             lines.ForEach(Out);
                         }
+                    }
+                    break;
+                case "pose":
+                    // Heights above the editor floor (y = 0) or the ground; the elevation of each part's axis.
+                    foreach (Part p in SceneParts())
+                    {
+                        Vector3 up = editor ? Vector3.up : (Vector3)Up(p.transform.position);
+                        // Ground contact, a joint to the world, and the push the last physics step gave.
+                        Joint joint = p.GetComponent<Joint>();
+                        Vector3 push = p.rb != null ? p.rb.Acceleration(TimeWarp.fixedDeltaTime) : Vector3.zero;
+                        Out(Ref(p) + Invariant($": height {Height(p.transform.position):0.00} m, axis elevation {Elevation(p.transform.up, up):0.0}°")
+                            + (p.PermanentGroundContact ? ", ground contact" : "") + (joint != null && joint.connectedBody == null ? ", pinned to the world" : "")
+                            + (push != Vector3.zero ? Invariant($", pushed {push.magnitude:0.00} m/s² at {Elevation(push, up):0.0}°") : "")
+                            + (!p.stackIcon.iconColor.Equals(Color.white) ? ", stage icon greyed" : ""));
+                        foreach (Transform t in p.transform.Find("model").GetComponentsInChildren<Transform>(false).Skip(1))
+                            Out(Invariant($"  {t.name}: height {Height(t.position):0.00} m, scale {t.localScale.x:0.##} x {t.localScale.y:0.##} x {t.localScale.z:0.##}"));
                     }
                     break;
                 case "windows":
@@ -504,6 +537,9 @@ namespace Host
                     foreach (GameObject go in StandInLoop.LiveObjects().Where(g => g.transform.parent == null))
                         Out(go.name + (go.activeSelf ? "" : " (inactive)") + " [" + string.Join(", ", go.GetComponents<Component>().Where(c => !(c is Transform)).Select(c => c.GetType().Name)) + "]"
                             + (go.transform.childCount > 0 ? " +" + go.transform.childCount + " children" : ""));
+                    // Each line drawn, from its first point (0) to its last (1): how many points, its width and colour.
+                    foreach (LineRenderer l in StandInLoop.LiveObjects().SelectMany(g => g.GetComponents<LineRenderer>()).Where(l => l.enabled && l.positionCount > 0))
+                        Out(Invariant($"line {l.name}: {l.positionCount} points, width {l.widthCurve.Evaluate(0f) * l.widthMultiplier:0.0} to {l.widthCurve.Evaluate(1f) * l.widthMultiplier:0.0} m, colour {l.colorGradient.Evaluate(0f)} to {l.colorGradient.Evaluate(1f)}"));
                     break;
                 case "sounds":
                     foreach (AudioSource.Played s in AudioSource.played)
@@ -537,9 +573,14 @@ namespace Host
                     foreach (string tag in ModList) Out("[modlist] " + tag);
                     if (ModList.Count == 0) Out("[modlist] none");
                     break;
-                default: throw new HostError("show parts|windows|vessel|vessels|objects|sounds|info|settings|modlist");
+                default: throw new HostError("show parts|pose|windows|vessel|vessels|objects|sounds|info|settings|modlist");
             }
         }
+
+        static double Elevation(Vector3 v, Vector3 up) => Math.Asin(Mathf.Clamp(Vector3.Dot(v.normalized, up), -1f, 1f)) * 180d / Math.PI;
+
+        double Height(Vector3 at) => HighLogic.LoadedSceneIsEditor ? at.y
+            : Kerbin.GetAltitude(at) - Kerbin.TerrainAltitude(Kerbin.GetLatitude(at), Kerbin.GetLongitude(at));
 
         static string Group(BasePAWGroup g) => g != null && !string.IsNullOrEmpty(g.displayName) ? "   {" + g.displayName + "}" : "";
 
@@ -548,7 +589,7 @@ namespace Host
             HeadingPitch(Heading(v), Up(v.CoMD), out double heading, out double pitch);
             FlightCtrlState c = v.ctrlState;
             Out(Invariant($"vessel {v.vesselName}: {v.situation}{(v.Landed ? " landed" : "")}{(v.packed ? " packed" : "")}, altitude {v.altitude:0.0} m, speed {v.srfSpeed:0.0} m/s, mach {v.mach:0.00}, heading {heading:0.0}, pitch {pitch:0.0}, lat {v.latitude:0.0000}, lon {v.longitude:0.0000}"));
-            Out(Invariant($"controls: throttle {c.mainThrottle:0.00}, pitch {c.pitch:0.00}, roll {c.roll:0.00}, yaw {c.yaw:0.00}, SAS {(v.ActionGroups[KSPActionGroup.SAS] ? "on" : "off")}; stage {v.currentStage}, {v.parts.Count} parts, target {(v.targetObject != null ? v.targetObject.GetVessel().vesselName : "none")}, UT {Planetarium.GetUniversalTime():0.00}"));
+            Out(Invariant($"controls: throttle {c.mainThrottle:0.00}, pitch {c.pitch:0.00}, roll {c.roll:0.00}, yaw {c.yaw:0.00}, SAS {(v.ActionGroups[KSPActionGroup.SAS] ? "on" : "off")}; stage {v.currentStage}, {v.parts.Count} parts, target {(v.targetObject != null ? v.targetObject.GetVessel().vesselName : "none")}, UT {Planetarium.GetUniversalTime():0.00}, camera {CameraManager.Instance?.currentCameraMode}"));
         }
     }
 }

@@ -127,6 +127,8 @@ PART
             foreach (string tag in ModList) Out("[modlist] " + tag);
             if (ModList.Count == 0) Out("[modlist] none");
 
+            // The editor marks the ship changed (unsaved) when told it was modified.
+            GameEvents.onEditorShipModified.Add(ShipModified);
             HighLogic.CurrentGame = new Game();
             foreach (Type page in SettingsPages()) HighLogic.CurrentGame.Parameters.CustomParams(page);
             SwitchScene(GameScenes.SPACECENTER);
@@ -142,6 +144,8 @@ PART
         }
 
         static void Out(string line) { Console.Out.WriteLine(line); }
+
+        static void ShipModified(ShipConstruct ship) => Out("[host] ship changed: " + ship.parts.Count + " parts");
 
         static IEnumerable<Type> LoadedTypes()
         {
@@ -400,7 +404,8 @@ PART
             bool flying = situation == Vessel.Situations.FLYING;
             Vector3d up = Kerbin.GetSurfaceNVector(0d, 0d);
             Vector3d dir = flying ? Direction(90d, 0d, up) : up;
-            Quaternion turn = Quaternion.FromToRotation(Vector3.up, dir);
+            // In the air the craft flies wings level: its belly (forward) toward the ground.
+            Quaternion turn = flying ? Quaternion.LookRotation(-up, dir) : Quaternion.FromToRotation(Vector3.up, dir);
             Vector3 centre = Kerbin.GetWorldSurfacePosition(0d, 0d, flying ? altitude : Kerbin.TerrainAltitude(0d, 0d));
             Vector3 pivot = flying ? rootAt : new Vector3(rootAt.x, lowest, rootAt.z);
             List<Part> parts = LoadParts(nodes, pos => centre + turn * (pos - pivot), turn);

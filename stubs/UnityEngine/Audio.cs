@@ -78,6 +78,8 @@ namespace UnityEngine
 
         bool playing;
         bool paused;
+        // The record of the clip started with Play: Unity mixes it at the levels set in the frame it starts.
+        Played started;
 
         public bool isPlaying => playing && !paused;
 
@@ -86,7 +88,7 @@ namespace UnityEngine
             time = 0f;
             paused = false;
             playing = clip != null;
-            if (playing) Remember(clip, volume, false);
+            if (playing) started = Remember(clip, volume, false);
         }
 
         public void Stop()
@@ -104,7 +106,7 @@ namespace UnityEngine
             if (clip != null) Remember(clip, volume * volumeScale, true);
         }
 
-        void Remember(AudioClip what, float level, bool oneShot)
+        Played Remember(AudioClip what, float level, bool oneShot)
         {
             AudioLowPassFilter filter = GetComponent<AudioLowPassFilter>();
             played.Add(new Played
@@ -120,6 +122,7 @@ namespace UnityEngine
                 cutoff = filter != null && filter.enabled ? filter.cutoffFrequency : (float?)null,
                 time = Time.time
             });
+            return played[played.Count - 1];
         }
 
         // Moves every unpaused clip on by dt of real time at its pitch; a clip that is not looped ends after its length.
@@ -129,6 +132,13 @@ namespace UnityEngine
                 foreach (Component c in go.m_Components)
                 {
                     if (!(c is AudioSource s) || !s.isPlaying) continue;
+                    if (s.time == 0f && s.started != null)
+                    {
+                        AudioLowPassFilter filter = s.GetComponent<AudioLowPassFilter>();
+                        s.started.volume = s.volume;
+                        s.started.panStereo = s.panStereo;
+                        s.started.cutoff = filter != null && filter.enabled ? filter.cutoffFrequency : (float?)null;
+                    }
                     s.time += dt * Math.Abs(s.pitch);
                     float length = s.clip.length;
                     if (length <= 0f) continue;
