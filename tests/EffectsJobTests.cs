@@ -94,7 +94,7 @@ namespace ProjectEeloo.Tests
         }
 
         [Fact]
-        public void Sound_PauseDropsCues_SixBoomsAtOnce_SilentInVacuum()
+        public void Sound_PauseDropsCues_SixBoomsAtOnce_SilentInVacuum_MissingClipLogsAndStaysSilent()
         {
             using (var run = new HostRun())
             {
@@ -116,6 +116,17 @@ namespace ProjectEeloo.Tests
                 run.Do("launch flying 150000 0", "event missile Release warhead", "run 125");
                 Assert.Contains(Objects(run), l => l.StartsWith("Project Eeloo detonation"));
                 Assert.DoesNotContain(run.Do("show sounds"), l => l.Contains("explosion_large"));
+            }
+            using (var run = new HostRun())
+            {
+                GameDatabase.Instance.AddAudioClip("Squad/Sounds/sound_explosion_debris1", null);
+                typeof(EelooAudio).GetField("debris", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+                run.Do(HostRun.Craft);
+                run.Do("launch flying 3000 300", "set speed=1600", "run 0.5");
+                Assert.Contains(run.All, l => l.Contains("Sound 'Squad/Sounds/sound_explosion_debris1' not found; it will be silent."));
+                string[] unstart = run.Do("show sounds");
+                Assert.DoesNotContain(unstart, l => l.Contains("debris"));
+                Assert.Contains(unstart, l => l.StartsWith("sound sound_explosion_low from Eeloo sound"));
             }
         }
 
@@ -158,6 +169,12 @@ namespace ProjectEeloo.Tests
                 PartModule plume = missile.Modules["ModuleWaterfallFX"];
                 Assert.Equal(level, ((float[])plume.GetType().GetMethod("GetControllerValues").Invoke(plume, new object[] { "throttle" }))[0]);
                 Assert.DoesNotContain(run.All, l => l.Contains("Waterfall plume"));
+            }
+            using (var run = new HostRun())
+            {
+                run.Do(HostRun.Craft);
+                run.Do("launch flying 3000 300", "set throttle=1", "event missile Jettison boosters", "run 3");
+                Assert.True(Missile().effectLevels["ramjetRunning"] > 0f);
             }
             using (var run = new HostRun("Waterfall"))
             {
