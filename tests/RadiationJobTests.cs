@@ -36,7 +36,7 @@ namespace ProjectEeloo.Tests
                 Assert.Contains(lines, l => l.StartsWith("[log] Explosion of kerbalEVA"));
                 Assert.Contains(lines, l => l.EndsWith(", camera Flight"));
                 Assert.Contains(lines, l => l.StartsWith("Near (active):") && l.EndsWith("crew "));
-                Assert.Contains("kerbal Jeb: Missing, back at UT 6", lines);
+                Assert.Contains("kerbal Jeb: Missing, back at UT 7206", lines);
                 Assert.Contains("kerbal Tim: Assigned", lines);
                 Assert.DoesNotContain("Walker", string.Join("\n", lines.Where(l => l.Contains(" away,"))));
 

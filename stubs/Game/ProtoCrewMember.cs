@@ -27,10 +27,13 @@ public class ProtoCrewMember
         rosterStatus = RosterStatus.Dead;
     }
 
-    // The dead kerbal counts as missing and returns after the period.
+    // The game's own respawn period, taken when none is given: two hours.
+    public const double GameRespawnSeconds = 7200d;
+
+    // The dead kerbal counts as missing and returns after the period (a negative one: the game's own).
     public void StartRespawnPeriod(double respawnTime = -1)
     {
         rosterStatus = RosterStatus.Missing;
-        UTaR = Planetarium.GetUniversalTime() + Math.Max(0d, respawnTime);
+        UTaR = Planetarium.GetUniversalTime() + (respawnTime < 0d ? GameRespawnSeconds : respawnTime);
     }
 }
