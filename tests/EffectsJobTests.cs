@@ -143,6 +143,8 @@ namespace ProjectEeloo.Tests
 
                 // The team changed on the manager is remembered on the next check and saved.
                 PartModule manager = Missile().Modules["MissileFire"];
+                // The serialised list the manager's config leaves null was filled when it was added.
+                Assert.NotNull(manager.GetType().GetField("allies").GetValue(manager));
                 Assembly bda = manager.GetType().Assembly;
                 manager.GetType().GetMethod("SetTeam").Invoke(manager, new[] { bda.GetType("BDArmory.BDTeam").GetMethod("Get").Invoke(null, new object[] { "C" }) });
                 run.Do("run 1.1", "save", "load");

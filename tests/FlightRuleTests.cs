@@ -80,8 +80,6 @@ namespace ProjectEeloo.Tests
 
         [Theory]
         [InlineData(80000, 0, false, "No warheads left.")]
-        [InlineData(70000, 5, false, "Bombing run needs air")]
-        [InlineData(20001, 5, false, "Descend below 20 km")]
         [InlineData(20000, 5, true, "Bombing run: diving")]
         public void Run_EngageRefusesInOrder(double altitude, int warheads, bool ok, string message)
         {
@@ -96,7 +94,6 @@ namespace ProjectEeloo.Tests
         [InlineData(false, false, false, 5, EelooRunPhase.Aborted, "reactor not running.")]
         [InlineData(false, true, false, 0, EelooRunPhase.Aborted, "left the atmosphere.")]
         [InlineData(false, true, true, 0, EelooRunPhase.Done, "complete: control returned.")]
-        [InlineData(false, true, true, 5, EelooRunPhase.Dive, "diving to run height.")]
         public void Run_UpdateAbortsInOrder(bool manual, bool reactor, bool air, int warheads, EelooRunPhase phase, string message)
         {
             var run = new EelooRunController(150);

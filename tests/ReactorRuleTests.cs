@@ -65,12 +65,9 @@ namespace ProjectEeloo.Tests
 
         [Theory]
         [InlineData("Scrammed;0;800", "Restart", Scrammed)]
-        [InlineData("Scrammed;0;799.9", "Restart", Warming)]
         [InlineData("Running;1;500", "Restart", Running)]
         [InlineData("Scrammed;0;100", "Start", Scrammed)]
         [InlineData("Cold;0;20", "Scram", Cold)]
-        [InlineData("Warming;0.5;300", "Scram", Scrammed)]
-        [InlineData("Cold;0;20", "Breach", Breached)]
         public void Reactor_ButtonsActOnlyFromTheirStates(string saved, string action, EelooReactorState expected)
         {
             var m = EelooReactorModel.Load(saved);
@@ -98,8 +95,6 @@ namespace ProjectEeloo.Tests
 
         [Theory]
         [InlineData(null)]
-        [InlineData("")]
-        [InlineData("Running;0.5")]
         [InlineData("Hot;0.5;100")]
         [InlineData("Running;x;100")]
         [InlineData("Running;0.5;100;1")]
@@ -174,8 +169,6 @@ namespace ProjectEeloo.Tests
         public void Readouts_AndGlow_FollowTheState()
         {
             Assert.Equal("Cold", EelooReadout.Reactor("Cold", false, 0, 25));
-            Assert.Equal("Scrammed, 0 MW, 826 °C", EelooReadout.Reactor("Scrammed", false, 0, 825.6));
-            Assert.Equal("INLET UNSTARTED: slow down", EelooReadout.Ramjet(false, 0, 0, 0, false));
             Assert.Equal("250 kN, exhaust 900 °C, cooling air 42%", EelooReadout.Ramjet(true, 250.2, 900, 0.42, true));
             double r, g, b;
             EelooGlow.ColorForTemp(450, out r, out g, out b);

@@ -20,17 +20,15 @@ namespace BDArmory
         }
     }
 
-    // The weapon manager: it carries the vessel's team and sorts the other
-    // loaded vessels with a manager into allies and enemies.
+    // The weapon manager: it carries the vessel's team.
     public class MissileFire : PartModule
     {
         [KSPField(isPersistant = true, guiActive = true, guiName = "Team")]
         public string teamString = "A";
 
         // Serialised by Unity in the mod's own part: a manager added at run time
-        // has them null until they are filled.
+        // has it null until it is filled.
         public List<Vessel> allies;
-        public List<Vessel> enemies;
 
         public BDTeam Team { get; private set; }
 
@@ -38,31 +36,12 @@ namespace BDArmory
         {
             base.OnStart(state);
             Team = BDTeam.Get(teamString);
-            SortVessels();
         }
 
         public void SetTeam(BDTeam team)
         {
             Team = team;
             teamString = team.Name;
-            SortVessels();
-        }
-
-        void SortVessels()
-        {
-            allies.Clear();
-            enemies.Clear();
-            foreach (Vessel other in FlightGlobals.VesselsLoaded)
-            {
-                if (other == null || other == vessel) continue;
-                foreach (Part p in other.parts)
-                {
-                    MissileFire manager = p.FindModuleImplementing<MissileFire>();
-                    if (manager == null || manager.Team == null) continue;
-                    (manager.Team == Team ? allies : enemies).Add(other);
-                    break;
-                }
-            }
         }
     }
 }

@@ -49,7 +49,6 @@ namespace Atmosphere
             bool types = editingMode == EditingMode.cloudType;
             RenderTexture map = types ? cloudType : cloudCoverage;
             if (map == null || layer == null || sphereRadius <= 0d) return;
-            if (paintCursor != null) paintCursor.MoveTo(point);
 
             Vector3 centre = layer.LayerRaymarchedVolume.CloudRotationMatrix.MultiplyPoint((Vector3)point).normalized;
             Stroke(map, centre, brushSize / sphereRadius, types ? selectedCloudTypeValue : coverageValue);
@@ -94,17 +93,12 @@ namespace Atmosphere
         }
     }
 
-    // The marker showing where the brush is.
+    // The brush's marker object in the scene.
     public class PaintCursor
     {
         GameObject marker;
 
         public PaintCursor(string name) { marker = new GameObject(name); }
-
-        public void MoveTo(Vector3d point)
-        {
-            if (marker != null) marker.transform.position = point;
-        }
 
         public void Cleanup()
         {

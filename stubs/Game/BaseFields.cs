@@ -9,13 +9,12 @@ public class BasePAWGroup
 {
     public string name;
     public string displayName;
-    public bool startCollapsed;
 
+    // Every group shows open here, so whether it starts collapsed is not kept.
     public BasePAWGroup(string name, string displayName, bool startCollapsed)
     {
         this.name = name;
         this.displayName = displayName;
-        this.startCollapsed = startCollapsed;
     }
 }
 
@@ -24,7 +23,6 @@ public class BaseField
 {
     public readonly string name;
     public readonly FieldInfo FieldInfo;
-    public readonly object host;
     public string guiName;
     public string guiUnits;
     public string guiFormat;
@@ -35,11 +33,10 @@ public class BaseField
     public UI_Control uiControlEditor;
     public UI_Control uiControlFlight;
 
-    public BaseField(KSPField attribute, FieldInfo field, object host)
+    public BaseField(KSPField attribute, FieldInfo field)
     {
         name = field.Name;
         FieldInfo = field;
-        this.host = host;
         guiName = string.IsNullOrEmpty(attribute.guiName) ? field.Name : attribute.guiName;
         guiUnits = attribute.guiUnits;
         guiFormat = attribute.guiFormat;
@@ -47,7 +44,7 @@ public class BaseField
         guiActiveEditor = attribute.guiActiveEditor;
         isPersistant = attribute.isPersistant;
         if (!string.IsNullOrEmpty(attribute.groupName))
-            group = new BasePAWGroup(attribute.groupName, attribute.groupDisplayName, attribute.groupStartCollapsed);
+            group = new BasePAWGroup(attribute.groupName, attribute.groupDisplayName, false);
         // The control for each scene: the field's UI_* control where its scene includes it, else a label.
         UI_Control control = (UI_Control)field.GetCustomAttribute(typeof(UI_Control), true);
         uiControlEditor = control != null && (control.scene & UI_Scene.Editor) != 0 ? control : new UI_Label();
@@ -89,7 +86,7 @@ public class BaseEvent
 {
     public readonly string name;
     public string guiName;
-    public bool active;
+    public bool active = true;
     public bool guiActive;
     public bool guiActiveEditor;
     public BasePAWGroup group;
@@ -99,11 +96,10 @@ public class BaseEvent
     {
         name = method.Name;
         guiName = string.IsNullOrEmpty(attribute.guiName) ? method.Name : attribute.guiName;
-        active = attribute.active;
         guiActive = attribute.guiActive;
         guiActiveEditor = attribute.guiActiveEditor;
         if (!string.IsNullOrEmpty(attribute.groupName))
-            group = new BasePAWGroup(attribute.groupName, attribute.groupDisplayName, attribute.groupStartCollapsed);
+            group = new BasePAWGroup(attribute.groupName, attribute.groupDisplayName, false);
         invoke = (Action)Delegate.CreateDelegate(typeof(Action), host, method);
     }
 
@@ -113,24 +109,8 @@ public class BaseEvent
     }
 }
 
-public enum KSPActionType
-{
-    Activate,
-    Deactivate,
-    Toggle
-}
-
-public class KSPActionParam
-{
-    public KSPActionGroup group;
-    public KSPActionType type;
-
-    public KSPActionParam(KSPActionGroup group, KSPActionType type)
-    {
-        this.group = group;
-        this.type = type;
-    }
-}
+// What fired an action; the project's actions do not read it.
+public class KSPActionParam { }
 
 // A [KSPAction]: something an action group can fire.
 public class BaseAction
@@ -163,8 +143,6 @@ public class BaseList<T> : IEnumerable<T> where T : class
         this.nameOf = nameOf;
     }
 
-    public int Count => items.Count;
-    public T this[int index] => items[index];
     public T this[string name] => items.Find(i => nameOf(i) == name);
 
     public void Add(T item)

@@ -24,8 +24,6 @@ public class ConfigNode
     public readonly List<Value> values = new List<Value>();
     public readonly List<ConfigNode> nodes = new List<ConfigNode>();
 
-    public ConfigNode() : this("root") { }
-
     public ConfigNode(string name)
     {
         this.name = name;
@@ -52,11 +50,6 @@ public class ConfigNode
     public bool HasValue(string valueName)
     {
         return values.Exists(v => v.name == valueName);
-    }
-
-    public bool HasNode(string nodeName)
-    {
-        return nodes.Exists(n => n.name == nodeName);
     }
 
     // The first value of that name, or null.
@@ -191,14 +184,6 @@ public class ConfigNode
         int eq = line.IndexOf('=');
         if (eq < 0) return;
         node.values.Add(new Value(line.Substring(0, eq).Trim(), line.Substring(eq + 1).Trim()));
-    }
-
-    // Writes this node's values and nodes as a file's top level.
-    public void Save(string path)
-    {
-        StringBuilder text = new StringBuilder();
-        WriteBody(text, 0);
-        File.WriteAllText(path, text.ToString());
     }
 
     public override string ToString()

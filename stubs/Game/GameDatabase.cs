@@ -5,10 +5,9 @@ using UnityEngine;
 
 public class GameDatabase
 {
-    // One top-level node of a loaded cfg file, with the file's url (folder path under GameData, no extension).
+    // One top-level node of a loaded cfg file.
     public class UrlConfig
     {
-        public string url;
         public ConfigNode config;
     }
 
@@ -19,7 +18,7 @@ public class GameDatabase
     private readonly Dictionary<string, AudioClip> clips = new Dictionary<string, AudioClip>();
     private readonly Dictionary<string, Texture2D> textures = new Dictionary<string, Texture2D>();
 
-    // Loads every *.cfg under each folder; each folder is a GameData folder, so urls start below it.
+    // Loads every *.cfg under each folder, in file name order.
     public void LoadGameData(params string[] folders)
     {
         foreach (string folder in folders)
@@ -27,12 +26,8 @@ public class GameDatabase
             string[] files = Directory.GetFiles(folder, "*.cfg", SearchOption.AllDirectories);
             System.Array.Sort(files, System.StringComparer.Ordinal);
             foreach (string file in files)
-            {
-                string relative = file.Substring(folder.Length).TrimStart('/', '\\').Replace('\\', '/');
-                string url = relative.Substring(0, relative.Length - ".cfg".Length);
                 foreach (ConfigNode node in ConfigNode.Load(file).nodes)
-                    configs.Add(new UrlConfig { url = url, config = node });
-            }
+                    configs.Add(new UrlConfig { config = node });
         }
     }
 

@@ -12,27 +12,22 @@ public class KSPField : Attribute
     public string guiFormat = "";
     public string groupName = "";
     public string groupDisplayName = "";
-    public bool groupStartCollapsed;
 }
 
 [AttributeUsage(AttributeTargets.Method)]
 public class KSPEvent : Attribute
 {
-    public bool active = true;
     public bool guiActive;
     public bool guiActiveEditor;
     public string guiName = "";
     public string groupName = "";
     public string groupDisplayName = "";
-    public bool groupStartCollapsed;
 }
 
 [AttributeUsage(AttributeTargets.Method)]
 public class KSPAction : Attribute
 {
     public string guiName;
-
-    public KSPAction() : this("") { }
 
     public KSPAction(string guiName)
     {
@@ -43,7 +38,6 @@ public class KSPAction : Attribute
 [Flags]
 public enum UI_Scene
 {
-    None = 0,
     Flight = 1,
     Editor = 2,
     All = Flight | Editor

@@ -50,7 +50,6 @@ public class FlightCamera : MonoBehaviour
     public TargetMode targetMode = TargetMode.None;
     public Vessel vesselTarget;
     public Part partTarget;
-    public Transform transformTarget;
 
     void Awake()
     {
@@ -69,23 +68,6 @@ public class FlightCamera : MonoBehaviour
     {
         targetMode = TargetMode.Vessel;
         vesselTarget = vessel;
-        partTarget = null;
-        transformTarget = null;
-    }
-
-    public void SetTarget(Part part)
-    {
-        targetMode = TargetMode.Part;
-        partTarget = part;
-        vesselTarget = null;
-        transformTarget = null;
-    }
-
-    public void SetTarget(Transform target)
-    {
-        targetMode = TargetMode.Transform;
-        transformTarget = target;
-        vesselTarget = null;
         partTarget = null;
     }
 
@@ -113,8 +95,6 @@ public class FlightCamera : MonoBehaviour
                 return vesselTarget != null && vesselTarget.state != Vessel.State.DEAD ? vesselTarget.transform : null;
             case TargetMode.Part:
                 return partTarget != null && partTarget.State != PartStates.DEAD ? partTarget.transform : null;
-            case TargetMode.Transform:
-                return transformTarget;
             default:
                 return null;
         }

@@ -222,8 +222,7 @@ public static class Planetarium
 
 public static class TimeWarp
 {
-    // The warp rate the host runs at; the physics step is Unity's fixed step.
-    public static float CurrentRate = 1f;
+    // The physics step is Unity's fixed step.
     public static float fixedDeltaTime { get { return Time.fixedDeltaTime; } }
 }
 

@@ -28,8 +28,6 @@ public class UIPartActionController
     {
         if (GetItem(part, false) == null) Windows.Add(new UIPartActionWindow(part));
     }
-
-    public void Close(UIPartActionWindow window) { Windows.Remove(window); }
 }
 
 public class UIPartActionWindow

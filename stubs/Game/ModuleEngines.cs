@@ -58,8 +58,6 @@ public class ModuleEngines : PartModule
         RefreshEvents();
     }
 
-    public override bool IsStageable() { return true; }
-
     // Staging ignites the engine.
     public override void OnActive()
     {

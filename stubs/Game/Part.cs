@@ -9,7 +9,6 @@ public enum PartStates
 {
     IDLE,
     ACTIVE,
-    DEACTIVATED,
     DEAD
 }
 
@@ -117,7 +116,7 @@ public class Part : MonoBehaviour
             double amount = 0, maxAmount = 0;
             resourceNode.TryGetValue("amount", ref amount);
             resourceNode.TryGetValue("maxAmount", ref maxAmount);
-            part.Resources.Add(part, resourceNode.GetValue("name"), amount, maxAmount);
+            part.Resources.Add(resourceNode.GetValue("name"), amount, maxAmount);
         }
         foreach (PartModule module in part.Modules)
         {
@@ -173,13 +172,6 @@ public class Part : MonoBehaviour
     }
 
     // ---- Modules.
-
-    public PartModule AddModule(string moduleName)
-    {
-        ConfigNode node = new ConfigNode("MODULE");
-        node.AddValue("name", moduleName);
-        return AddModule(node);
-    }
 
     // Adds the module the node names, found in the loaded plug-ins or the game, and loads the node into it; null when no such class exists.
     public PartModule AddModule(ConfigNode node, bool forceAwake = false)

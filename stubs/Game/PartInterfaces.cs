@@ -3,16 +3,12 @@ using UnityEngine;
 
 public enum ModifierChangeWhen
 {
-    FIXED,
-    STAGED,
-    CONSTANTLY
+    FIXED
 }
 
 public enum ModifierStagingSituation
 {
-    CURRENT,
-    UNSTAGED,
-    STAGED
+    CURRENT
 }
 
 // A module that changes its part's mass; Part.UpdateMass adds what each returns.

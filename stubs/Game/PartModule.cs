@@ -8,11 +8,9 @@ public class PartModule : MonoBehaviour
     [Flags]
     public enum StartState
     {
-        None = 0,
         Editor = 1,
         PreLaunch = 2,
         Landed = 4,
-        Docked = 8,
         Flying = 16,
         Splashed = 32,
         SubOrbital = 64,
@@ -49,7 +47,7 @@ public class PartModule : MonoBehaviour
         foreach (FieldInfo field in GetType().GetFields(Members))
         {
             KSPField attribute = field.GetCustomAttribute<KSPField>(true);
-            if (attribute != null) Fields.Add(new BaseField(attribute, field, this));
+            if (attribute != null) Fields.Add(new BaseField(attribute, field));
         }
         foreach (MethodInfo method in GetType().GetMethods(Members))
         {

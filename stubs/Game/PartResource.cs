@@ -4,7 +4,6 @@ using System.Collections.Generic;
 
 public class PartResource
 {
-    public Part part;
     public string resourceName;
     public double amount;
     public double maxAmount;
@@ -34,19 +33,12 @@ public class PartResourceList : IEnumerable<PartResource>
 {
     private readonly List<PartResource> resources = new List<PartResource>();
 
-    public int Count => resources.Count;
-    public PartResource this[int index] => resources[index];
     // Null when the part holds no resource of that name.
     public PartResource this[string name] => resources.Find(r => r.resourceName == name);
 
-    public bool Contains(string name)
+    public PartResource Add(string name, double amount, double maxAmount)
     {
-        return this[name] != null;
-    }
-
-    public PartResource Add(Part part, string name, double amount, double maxAmount)
-    {
-        PartResource resource = new PartResource { part = part, resourceName = name, amount = amount, maxAmount = maxAmount };
+        PartResource resource = new PartResource { resourceName = name, amount = amount, maxAmount = maxAmount };
         resources.Add(resource);
         return resource;
     }

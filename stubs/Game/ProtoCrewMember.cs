@@ -5,7 +5,6 @@ public class ProtoCrewMember
 {
     public enum RosterStatus
     {
-        Available,
         Assigned,
         Dead,
         Missing

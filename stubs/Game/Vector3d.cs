@@ -52,6 +52,4 @@ public struct Vector3d
 
     public static implicit operator Vector3(Vector3d v) => new Vector3((float)v.x, (float)v.y, (float)v.z);
     public static implicit operator Vector3d(Vector3 v) => new Vector3d(v.x, v.y, v.z);
-
-    public override string ToString() => string.Format(System.Globalization.CultureInfo.InvariantCulture, "[{0}, {1}, {2}]", x, y, z);
 }

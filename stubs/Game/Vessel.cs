@@ -23,23 +23,16 @@ public class Vessel : MonoBehaviour, ITargetable
         PRELAUNCH = 4,
         FLYING = 8,
         SUB_ORBITAL = 16,
-        ORBITING = 32,
-        ESCAPING = 64,
-        DOCKED = 128
+        ORBITING = 32
     }
 
     public enum State
     {
-        INACTIVE,
         ACTIVE,
         DEAD
     }
 
-    private static uint lastPersistentId;
-
     public string vesselName = "Vessel";
-    public Guid id = Guid.NewGuid();
-    public uint persistentId = ++lastPersistentId;
     public List<Part> parts = new List<Part>();
     public Part rootPart;
     public CelestialBody mainBody;
@@ -118,10 +111,11 @@ public class Vessel : MonoBehaviour, ITargetable
         return v;
     }
 
-    // A vessel out of physics range: no parts, placed by latitude, longitude and altitude.
-    public static Vessel CreateUnloaded(string name, CelestialBody body, double latitude, double longitude, double altitude, bool landed)
+    // A vessel out of physics range: no parts, its crew aboard, placed by latitude, longitude and altitude.
+    public static Vessel CreateUnloaded(string name, CelestialBody body, double latitude, double longitude, double altitude, bool landed, IEnumerable<ProtoCrewMember> crew)
     {
         Vessel v = new GameObject(name).AddComponent<Vessel>();
+        v.unloadedCrew.AddRange(crew);
         v.vesselName = name;
         v.mainBody = body;
         v.loaded = false;
@@ -297,17 +291,5 @@ public class Vessel : MonoBehaviour, ITargetable
         if (Landed) { if (situation != Situations.PRELAUNCH) situation = Situations.LANDED; }
         else if (Splashed) situation = Situations.SPLASHED;
         else situation = mainBody.atmosphere && altitude < mainBody.atmosphereDepth ? Situations.FLYING : Situations.SUB_ORBITAL;
-    }
-}
-
-namespace KSP.UI.Screens
-{
-    // The staging list: stages the active vessel.
-    public static class StageManager
-    {
-        public static void ActivateNextStage()
-        {
-            if (FlightGlobals.ActiveVessel != null) FlightGlobals.ActiveVessel.ActivateNextStage();
-        }
     }
 }

@@ -50,10 +50,9 @@ namespace Host
             { "save", C("save [name]   (quick-save the flight)", w => Save(w.Length > 1 ? w[1] : "quicksave")) },
             { "load", C("load [name]   (load a quick-save)", w => Load(w.Length > 1 ? w[1] : "quicksave")) },
             { "setting", C("setting <name> <value>   (a settings page field, MissingCrewsRespawn, NoCrashDamage, terrain, SHIP_VOLUME)", Setting) },
-            { "terrain", C("terrain <height m>", w => Setting(new[] { "setting", "terrain", Arg(w, 1) })) },
             { "rightclick", C("rightclick <partRef> <seconds> [<dragPixels>]", RightClick) },
             { "run", C("run <seconds>", w => RunSeconds(Number(Arg(w, 1)))) },
-            { "show", C("show parts|pose|windows|vessel|vessels|objects|sounds|info|settings|modlist", Show) },
+            { "show", C("show parts|pose|windows|vessel|vessels|objects|sounds|info|settings", Show) },
         });
 
         static Command C(string usage, Action<string[]> run) => new Command { Usage = usage, Run = run };
@@ -257,7 +256,7 @@ namespace Host
                 {
                     if (!Named(a.name, a.guiName, name)) continue;
                     Out("[host] " + Ref(p) + ": action " + a.guiName);
-                    a.Invoke(new KSPActionParam(KSPActionGroup.None, KSPActionType.Activate));
+                    a.Invoke(new KSPActionParam());
                     return;
                 }
             throw new HostError("no action '" + name + "' on " + Ref(p));
@@ -569,11 +568,7 @@ namespace Host
                     Out(Invariant($"terrain = {Kerbin.terrainHeight} m"));
                     Out(Invariant($"SHIP_VOLUME = {GameSettings.SHIP_VOLUME}"));
                     break;
-                case "modlist":
-                    foreach (string tag in ModList) Out("[modlist] " + tag);
-                    if (ModList.Count == 0) Out("[modlist] none");
-                    break;
-                default: throw new HostError("show parts|pose|windows|vessel|vessels|objects|sounds|info|settings|modlist");
+                default: throw new HostError("show parts|pose|windows|vessel|vessels|objects|sounds|info|settings");
             }
         }
 

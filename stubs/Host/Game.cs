@@ -79,7 +79,6 @@ PART
             FlightGlobals.ForceSetActiveVessel(null);
             AssemblyLoader.loadedAssemblies.Clear();
             GameDatabase.Instance.configs.Clear();
-            FXMonger.Explosions.Clear();
             Planetarium.SetUniversalTime(0d);
             HighLogic.LoadedScene = GameScenes.MAINMENU;
             CheatOptions.NoCrashDamage = false;
@@ -97,7 +96,7 @@ PART
             string root = repoRoot ?? FindRepoRoot();
             GameDatabase.Instance.LoadGameData(Path.Combine(root, "002_ProjectEeloo", "GameData"), Path.Combine(root, "001_ProjectEelooClouds", "GameData"));
             foreach (ConfigNode part in ConfigNode.Parse(StockParts).nodes)
-                GameDatabase.Instance.configs.Add(new GameDatabase.UrlConfig { url = "Squad/Parts/" + part.GetValue("name"), config = part });
+                GameDatabase.Instance.configs.Add(new GameDatabase.UrlConfig { config = part });
             foreach (string url in StockClips)
                 GameDatabase.Instance.AddAudioClip(url, AudioClip.Create(url.Substring(url.LastIndexOf('/') + 1), 4410, 1, 44100, false));
             foreach (string shader in GameShaders) Shader.Register(shader, "_MainTex", "_TintColor", "_Color");
@@ -237,43 +236,20 @@ PART
             return found;
         }
 
-        // A part from its config, with a drag cube measured in each pose of a module that has several.
+        // A part from its config, with a drag cube for each pose of a module that has several.
         static Part MakePart(ConfigNode config)
         {
             Part p = Part.Create(config);
             foreach (IMultipleDragCube m in p.FindModulesImplementing<IMultipleDragCube>())
             {
                 string[] names = m.GetDragCubeNames();
-                foreach (string name in names)
-                {
-                    m.AssumeDragCubePosition(name);
-                    p.DragCubes.Cubes.Add(MeasureCube(p, name));
-                }
+                foreach (string name in names) p.DragCubes.Cubes.Add(new DragCube(name));
                 if (names.Length == 0) continue;
                 m.AssumeDragCubePosition(names[0]);
                 p.DragCubes.SetCubeWeight(names[0], 1f);
                 p.DragCubes.ForceUpdate(true, true, false);
             }
             return p;
-        }
-
-        // The box round the part's shown model (colliders and drawn transforms) in the part's frame, as areas per face.
-        static DragCube MeasureCube(Part p, string name)
-        {
-            var points = new List<Vector3>();
-            foreach (Collider c in p.GetComponentsInChildren<Collider>(false))
-                if (c.enabled) { points.Add(c.bounds.min); points.Add(c.bounds.max); }
-            foreach (Renderer r in p.GetComponentsInChildren<Renderer>(false)) points.Add(r.transform.position);
-            Vector3 size = Vector3.zero;
-            if (points.Count > 0)
-            {
-                Bounds box = new Bounds(p.transform.InverseTransformPoint(points[0]), Vector3.zero);
-                foreach (Vector3 w in points) box.Encapsulate(p.transform.InverseTransformPoint(w));
-                size = box.size;
-            }
-            DragCube cube = new DragCube(name);
-            cube.Area = new[] { size.y * size.z, size.y * size.z, size.x * size.z, size.x * size.z, size.x * size.y, size.x * size.y };
-            return cube;
         }
 
         // An attach node's position in its part ("node_stack_bottom = x, y, z, ..."), zero when the config has none.
@@ -459,8 +435,7 @@ PART
             Vessel v;
             if (unloaded)
             {
-                v = Vessel.CreateUnloaded(name, Kerbin, lat, lon, alt, landed);
-                foreach (string k in crew) v.unloadedCrew.Add(Kerbal(k));
+                v = Vessel.CreateUnloaded(name, Kerbin, lat, lon, alt, landed, crew.Select(Kerbal));
                 v.isEVA = eva;
             }
             else
@@ -552,11 +527,7 @@ PART
                 vn.TryGetValue("lon", ref lon);
                 vn.TryGetValue("alt", ref alt);
                 Vessel v;
-                if (!loaded)
-                {
-                    v = Vessel.CreateUnloaded(vn.GetValue("name"), Kerbin, lat, lon, alt, landed);
-                    foreach (string k in vn.GetValues("crew")) v.unloadedCrew.Add(Kerbal(k));
-                }
+                if (!loaded) v = Vessel.CreateUnloaded(vn.GetValue("name"), Kerbin, lat, lon, alt, landed, vn.GetValues("crew").Select(Kerbal));
                 else v = Vessel.Create(vn.GetValue("name"), LoadParts(vn.GetNodes("PART"), pos => pos, Quaternion.identity)[0]);
                 v.Landed = landed;
                 v.Splashed = splashed;

@@ -46,7 +46,6 @@ namespace UnityEngine
         // One sound started on a source, with the levels it started at.
         public sealed class Played
         {
-            public AudioSource source;
             public string sourceName;
             public AudioClip clip;
             public bool oneShot;
@@ -111,7 +110,6 @@ namespace UnityEngine
             AudioLowPassFilter filter = GetComponent<AudioLowPassFilter>();
             played.Add(new Played
             {
-                source = this,
                 sourceName = name,
                 clip = what,
                 oneShot = oneShot,

@@ -1,4 +1,4 @@
-// Stand-in for Unity's GameObject (UnityEngine): components, activation, layer, tag and primitives.
+// Stand-in for Unity's GameObject (UnityEngine): components, activation, tag and primitives.
 using System;
 using System.Collections.Generic;
 
@@ -10,7 +10,6 @@ namespace UnityEngine
         internal bool m_ActiveSelf = true;
         internal bool m_DontDestroyOnLoad;
 
-        public int layer;
         public string tag = "Untagged";
 
         public GameObject() : this("New Game Object") { }
@@ -25,7 +24,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)m_Components[0];
-        public GameObject gameObject => this;
 
         public bool activeSelf => m_ActiveSelf;
 
@@ -45,8 +43,6 @@ namespace UnityEngine
             m_ActiveSelf = value;
             StandInLoop.RefreshTree(transform);
         }
-
-        public bool CompareTag(string tag) => this.tag == tag;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
@@ -71,25 +67,12 @@ namespace UnityEngine
             return default(T);
         }
 
-        public Component GetComponent(Type type)
-        {
-            foreach (Component c in m_Components)
-                if (type.IsInstanceOfType(c) && !c.m_Destroyed) return c;
-            return null;
-        }
-
         public T[] GetComponents<T>()
         {
             var found = new List<T>();
             foreach (Component c in m_Components)
                 if (c is T t && !c.m_Destroyed) found.Add(t);
             return found.ToArray();
-        }
-
-        public T GetComponentInChildren<T>(bool includeInactive = false)
-        {
-            T[] all = GetComponentsInChildren<T>(includeInactive);
-            return all.Length > 0 ? all[0] : default(T);
         }
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
@@ -134,18 +117,8 @@ namespace UnityEngine
             var filter = go.AddComponent<MeshFilter>();
             filter.sharedMesh = Mesh.Primitive(type);
             go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
-            switch (type)
-            {
-                case PrimitiveType.Sphere:
-                    go.AddComponent<SphereCollider>();
-                    break;
-                case PrimitiveType.Capsule:
-                    go.AddComponent<CapsuleCollider>();
-                    break;
-                default:
-                    go.AddComponent<BoxCollider>();
-                    break;
-            }
+            if (type == PrimitiveType.Sphere) go.AddComponent<SphereCollider>();
+            else go.AddComponent<CapsuleCollider>();
             return go;
         }
     }
@@ -153,7 +126,6 @@ namespace UnityEngine
     public enum PrimitiveType
     {
         Sphere = 0,
-        Capsule = 1,
-        Cube = 3
+        Capsule = 1
     }
 }

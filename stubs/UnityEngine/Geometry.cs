@@ -16,8 +16,6 @@ namespace UnityEngine
         public float yMin => y;
         public float xMax => x + width;
         public float yMax => y + height;
-
-        public override string ToString() => $"(x:{x:F2}, y:{y:F2}, width:{width:F2}, height:{height:F2})";
     }
 
     public partial struct Bounds
@@ -27,7 +25,6 @@ namespace UnityEngine
 
         public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
 
-        public Vector3 size { get { return extents * 2f; } set { extents = value * 0.5f; } }
         public Vector3 min => center - extents;
         public Vector3 max => center + extents;
 
@@ -37,8 +34,6 @@ namespace UnityEngine
             center = (lo + hi) * 0.5f;
             extents = (hi - lo) * 0.5f;
         }
-
-        public override string ToString() => $"Center: {center}, Extents: {extents}";
     }
 
     public partial struct Plane

@@ -5,8 +5,8 @@ namespace UnityEngine
 {
     public static partial class Screen
     {
-        public static int width { get; set; } = 1920;
-        public static int height { get; set; } = 1080;
+        public static int width { get; } = 1920;
+        public static int height { get; } = 1080;
     }
 
     public enum EventType
@@ -27,11 +27,9 @@ namespace UnityEngine
         public static Color color = Color.white;
         public static int depth;
 
-        // One textured rectangle drawn in the last frame's OnGUI.
+        // One textured rectangle drawn in the last frame's OnGUI: its tint and depth.
         public sealed class Drawing
         {
-            public Rect position;
-            public Texture image;
             public Color color;
             public int depth;
         }
@@ -43,7 +41,7 @@ namespace UnityEngine
 
         public static void DrawTexture(Rect position, Texture image)
         {
-            Drawn.Add(new Drawing { position = position, image = image, color = color, depth = depth });
+            Drawn.Add(new Drawing { color = color, depth = depth });
         }
     }
 }

@@ -10,19 +10,14 @@ namespace UnityEngine
         // Screen pixels, origin at the bottom left.
         public static Vector3 mousePosition { get; set; }
 
-        // The host presses or releases a button; the Down/Up edge shows in the next frame.
-        public static void SetMouseButton(int button, bool down)
+        // The host moves the mouse and presses or releases a button; the Down/Up edge shows in the next frame.
+        public static void SetMouse(int button, bool down, Vector3 position)
         {
+            mousePosition = position;
             if (held[button] == down) return;
             held[button] = down;
             if (down) downFrame[button] = Time.frameCount + 1;
             else upFrame[button] = Time.frameCount + 1;
-        }
-
-        public static void SetMouse(int button, bool down, Vector3 position)
-        {
-            mousePosition = position;
-            SetMouseButton(button, down);
         }
 
         public static bool GetMouseButton(int button) => held[button];

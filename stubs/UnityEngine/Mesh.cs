@@ -11,7 +11,6 @@ namespace UnityEngine
         Color32[] m_Colors = new Color32[0];
         int[] m_Triangles = new int[0];
         public Bounds bounds;
-        public bool isDynamic { get; private set; }
 
         public Mesh() { }
 
@@ -25,8 +24,6 @@ namespace UnityEngine
             return copy;
         }
 
-        public int vertexCount => m_Vertices.Length;
-
         public Vector3[] vertices
         {
             get { return (Vector3[])m_Vertices.Clone(); }
@@ -35,19 +32,16 @@ namespace UnityEngine
 
         public Vector2[] uv
         {
-            get { return (Vector2[])m_Uv.Clone(); }
             set { if (Fits(value.Length, "uv")) m_Uv = (Vector2[])value.Clone(); }
         }
 
         public Color32[] colors32
         {
-            get { return (Color32[])m_Colors.Clone(); }
             set { if (Fits(value.Length, "colors32")) m_Colors = (Color32[])value.Clone(); }
         }
 
         public int[] triangles
         {
-            get { return (int[])m_Triangles.Clone(); }
             set { SetTriangles(value, 0, value.Length, 0, true, 0); }
         }
 
@@ -68,7 +62,8 @@ namespace UnityEngine
             bounds = default(Bounds);
         }
 
-        public void MarkDynamic() { isDynamic = true; }
+        // Only a hint for how Unity uploads the mesh; nothing is uploaded here.
+        public void MarkDynamic() { }
 
         public void RecalculateBounds()
         {
@@ -130,18 +125,10 @@ namespace UnityEngine
             if (calculateBounds) RecalculateBounds();
         }
 
-        // A unit sphere (radius 0.5) or capsule (radius 0.5, height 2 along y) as rings of vertices, or a unit cube.
+        // A unit sphere (radius 0.5) or capsule (radius 0.5, height 2 along y) as rings of vertices.
         internal static Mesh Primitive(PrimitiveType type)
         {
             var mesh = new Mesh { name = type.ToString() };
-            if (type != PrimitiveType.Sphere && type != PrimitiveType.Capsule)
-            {
-                var corners = new List<Vector3>();
-                for (int i = 0; i < 8; i++) corners.Add(new Vector3((i & 1) - 0.5f, ((i >> 1) & 1) - 0.5f, ((i >> 2) & 1) - 0.5f));
-                mesh.SetVertices(corners);
-                mesh.triangles = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
-                return mesh;
-            }
             const int Rings = 16, Segments = 24;
             float stretch = type == PrimitiveType.Capsule ? 0.5f : 0f;
             var vertices = new List<Vector3>();
@@ -179,7 +166,6 @@ namespace UnityEngine
 
         public Mesh sharedMesh
         {
-            get { return m_Mesh; }
             set { m_Mesh = value; m_Owned = false; }
         }
 
@@ -195,7 +181,6 @@ namespace UnityEngine
                 }
                 return m_Mesh;
             }
-            set { m_Mesh = value; m_Owned = true; }
         }
     }
 }

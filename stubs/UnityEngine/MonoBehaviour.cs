@@ -1,4 +1,4 @@
-// Stand-in for Unity's MonoBehaviour, Coroutine and yield instructions (UnityEngine): messages by reflection and coroutines.
+// Stand-in for Unity's MonoBehaviour and Coroutine (UnityEngine): messages by reflection and coroutines.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -72,119 +72,51 @@ namespace UnityEngine
             return co;
         }
 
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null) routine.Finish();
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine co in m_Coroutines.ToArray())
-                if (co.Runs(routine)) co.Finish();
-        }
-
         public void StopAllCoroutines()
         {
             foreach (Coroutine co in m_Coroutines.ToArray()) co.Finish();
         }
     }
 
-    public partial class YieldInstruction { }
-
-    public sealed partial class WaitForSeconds : YieldInstruction
+    public sealed partial class Coroutine
     {
-        internal readonly float m_Seconds;
-
-        public WaitForSeconds(float seconds) { m_Seconds = seconds; }
-    }
-
-    public sealed partial class WaitForFixedUpdate : YieldInstruction { }
-
-    public sealed partial class WaitForEndOfFrame : YieldInstruction { }
-
-    public sealed partial class Coroutine : YieldInstruction
-    {
-        internal enum Wait { Frame, Seconds, Fixed, EndOfFrame, Other, Done }
-
         readonly MonoBehaviour owner;
-        readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
-        internal Wait waiting;
-        internal float resumeAt;
-        internal Coroutine waitingFor;
-        // The frame and the step of the loop in which the routine last ran.
+        IEnumerator routine;
+        // The frame in which the routine last ran.
         internal int steppedFrame;
-        internal long steppedStamp;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             this.owner = owner;
-            stack.Push(routine);
+            this.routine = routine;
         }
 
-        internal bool Done => waiting == Wait.Done;
+        internal bool Done => routine == null;
 
-        internal bool Runs(IEnumerator routine) => stack.Contains(routine);
-
-        // Runs the routine up to its next yield and notes what it waits for.
+        // Runs the routine up to its next yield; whatever it yields, it goes on in the next frame.
         internal void Step()
         {
             steppedFrame = Time.frameCount;
-            steppedStamp = ++StandInLoop.stamp;
-            while (stack.Count > 0)
+            bool more;
+            try
             {
-                IEnumerator top = stack.Peek();
-                bool more;
-                try
-                {
-                    more = top.MoveNext();
-                }
-                catch (Exception e)
-                {
-                    StandInLoop.Report(e, owner, "coroutine");
-                    Finish();
-                    return;
-                }
-                // The routine may have stopped itself.
-                if (Done) return;
-                if (!more)
-                {
-                    stack.Pop();
-                    continue;
-                }
-                object current = top.Current;
-                if (current is WaitForSeconds w)
-                {
-                    waiting = Wait.Seconds;
-                    resumeAt = Time.time + w.m_Seconds;
-                }
-                else if (current is WaitForFixedUpdate) waiting = Wait.Fixed;
-                else if (current is WaitForEndOfFrame) waiting = Wait.EndOfFrame;
-                else if (current is Coroutine c)
-                {
-                    if (c.Done) continue;
-                    waiting = Wait.Other;
-                    waitingFor = c;
-                }
-                else if (current is IEnumerator nested)
-                {
-                    stack.Push(nested);
-                    continue;
-                }
-                else waiting = Wait.Frame;
-                return;
+                more = routine.MoveNext();
             }
-            Finish();
+            catch (Exception e)
+            {
+                StandInLoop.Report(e, owner, "coroutine");
+                more = false;
+            }
+            // The routine may have stopped itself.
+            if (!more) Finish();
         }
 
         internal void Finish()
         {
             if (Done) return;
-            waiting = Wait.Done;
-            stack.Clear();
+            routine = null;
             owner.m_Coroutines.Remove(this);
             StandInLoop.coroutines.Remove(this);
-            foreach (Coroutine co in StandInLoop.coroutines.ToArray())
-                if (co.waiting == Wait.Other && co.waitingFor == this) co.Step();
         }
     }
 

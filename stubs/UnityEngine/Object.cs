@@ -34,8 +34,6 @@ namespace UnityEngine
 
         public static bool operator !=(Object a, Object b) => !(a == b);
 
-        public static implicit operator bool(Object exists) => !IsNull(exists);
-
         public override bool Equals(object other)
         {
             if (other == null) return m_Destroyed;
@@ -79,12 +77,6 @@ namespace UnityEngine
                     if (c is T t) found.Add(t);
             }
             return found.ToArray();
-        }
-
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            T[] all = FindObjectsOfType<T>();
-            return all.Length > 0 ? all[0] : null;
         }
 
         internal Object ShallowCopy()

@@ -67,8 +67,6 @@ namespace UnityEngine
     public partial class Rigidbody : Component
     {
         public float mass = 1f;
-        public Vector3 velocity;
-        public bool isKinematic;
 
         // Every force given since the host last cleared the list, with its mode.
         public List<KeyValuePair<Vector3, ForceMode>> forces = new List<KeyValuePair<Vector3, ForceMode>>();
@@ -110,7 +108,6 @@ namespace UnityEngine
     public partial struct RaycastHit
     {
         public float distance;
-        public Vector3 point;
     }
 
     public static partial class Physics
@@ -131,7 +128,6 @@ namespace UnityEngine
             float d = GroundHit(origin, dir, maxDistance);
             if (d < 0f || d > maxDistance) return false;
             hitInfo.distance = d;
-            hitInfo.point = origin + dir * d;
             return true;
         }
 

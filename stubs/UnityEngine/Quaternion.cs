@@ -112,7 +112,5 @@ namespace UnityEngine
             }
             return Normalize(q);
         }
-
-        public override string ToString() => $"({x:F5}, {y:F5}, {z:F5}, {w:F5})";
     }
 }

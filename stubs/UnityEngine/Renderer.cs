@@ -78,8 +78,6 @@ namespace UnityEngine
             int n = System.Math.Min(positions.Length, this.positions.Length);
             System.Array.Copy(positions, this.positions, n);
         }
-
-        public Vector3 GetPosition(int index) => positions[index];
     }
 
     public enum LightType { Spot = 0, Directional = 1, Point = 2 }
@@ -102,20 +100,13 @@ namespace UnityEngine
         public static CameraCallback onPreCull;
         public static CameraCallback onPostRender;
 
-        float? m_Aspect;
-
         public float fieldOfView = 60f;
         public float nearClipPlane = 0.3f;
         public float farClipPlane = 1000f;
-        public int cullingMask = -1;
         public float depth;
 
-        // Width over height of the screen unless set.
-        public float aspect
-        {
-            get { return m_Aspect ?? (float)Screen.width / Screen.height; }
-            set { m_Aspect = value; }
-        }
+        // Width over height of the screen.
+        public float aspect => (float)Screen.width / Screen.height;
 
         // Enabled cameras of active objects, by depth.
         public static Camera[] allCameras

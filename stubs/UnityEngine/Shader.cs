@@ -51,7 +51,6 @@ namespace UnityEngine
     public partial class Material : Object
     {
         static readonly int MainTex = Shader.PropertyToID("_MainTex");
-        static readonly int ColorId = Shader.PropertyToID("_Color");
 
         public Shader shader;
         // Every property set on the material, by property id.
@@ -74,9 +73,8 @@ namespace UnityEngine
 
         internal override Object Duplicate() => new Material(this);
 
-        public Texture mainTexture { get { return GetTexture(MainTex); } set { SetTexture(MainTex, value); } }
-        public Vector2 mainTextureScale { get { return m_MainTextureScale; } set { m_MainTextureScale = value; } }
-        public Color color { get { return GetColor(ColorId); } set { SetColor(ColorId, value); } }
+        public Texture mainTexture { set { SetTexture(MainTex, value); } }
+        public Vector2 mainTextureScale { set { m_MainTextureScale = value; } }
 
         // A property the shader has, or one set on this material.
         public bool HasProperty(int nameID) => values.ContainsKey(nameID) || shader != null && shader.properties.Contains(nameID);
@@ -89,12 +87,8 @@ namespace UnityEngine
 
         public void SetFloat(int nameID, float value) { values[nameID] = value; }
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public float GetFloat(int nameID) => values.TryGetValue(nameID, out object v) && v is float f ? f : 0f;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
 
         public void SetTexture(int nameID, Texture value) { values[nameID] = value; }
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
-        public Texture GetTexture(int nameID) => values.TryGetValue(nameID, out object v) ? v as Texture : null;
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
     }
 }

@@ -14,7 +14,6 @@ namespace UnityEngine
         internal static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         internal static readonly List<Coroutine> coroutines = new List<Coroutine>();
         internal static readonly List<Object> pendingDestroy = new List<Object>();
-        internal static long stamp;
         static float fixedBacklog;
 
         // The live game objects, in creation order.
@@ -31,15 +30,13 @@ namespace UnityEngine
                 Time.BeginFixedStep();
                 RunStarts();
                 SendAll("FixedUpdate");
-                Resume(Coroutine.Wait.Fixed);
                 Time.EndFixedStep();
             }
             if (fixedBacklog < 0f) fixedBacklog = 0f;
 
             RunStarts();
             SendAll("Update");
-            Resume(Coroutine.Wait.Frame);
-            Resume(Coroutine.Wait.Seconds);
+            ResumeCoroutines();
             SendAll("LateUpdate");
             AudioSource.Advance(Time.unscaledDeltaTime);
 
@@ -54,7 +51,6 @@ namespace UnityEngine
             SendAll("OnGUI");
             Event.current = null;
 
-            Resume(Coroutine.Wait.EndOfFrame);
             DestroyPending();
         }
 
@@ -94,8 +90,7 @@ namespace UnityEngine
             {
                 if (!b.m_On || b.m_Started || b.m_Destroyed) continue;
                 b.m_Started = true;
-                object result = Send(b, "Start");
-                if (result is System.Collections.IEnumerator routine && b.m_On) b.StartCoroutine(routine);
+                Send(b, "Start");
             }
         }
 
@@ -105,18 +100,17 @@ namespace UnityEngine
                 if (b.m_On && b.m_Started && !b.m_Destroyed) Send(b, message);
         }
 
-        internal static object Send(MonoBehaviour b, string message)
+        internal static void Send(MonoBehaviour b, string message)
         {
             MethodInfo m = Messages.Find(b.GetType(), message);
-            if (m == null) return null;
+            if (m == null) return;
             try
             {
-                return m.Invoke(b, null);
+                m.Invoke(b, null);
             }
             catch (TargetInvocationException e)
             {
                 Report(e.InnerException ?? e, b, message);
-                return null;
             }
         }
 
@@ -139,16 +133,11 @@ namespace UnityEngine
             }
         }
 
-        static void Resume(Coroutine.Wait kind)
+        // Each coroutine goes on after Update, unless it ran already in this frame.
+        static void ResumeCoroutines()
         {
-            long phase = stamp;
             foreach (Coroutine co in coroutines.ToArray())
-            {
-                if (co.waiting != kind || co.steppedStamp > phase) continue;
-                if ((kind == Coroutine.Wait.Frame || kind == Coroutine.Wait.Seconds) && co.steppedFrame >= Time.frameCount) continue;
-                if (kind == Coroutine.Wait.Seconds && Time.time < co.resumeAt) continue;
-                co.Step();
-            }
+                if (!co.Done && co.steppedFrame < Time.frameCount) co.Step();
         }
 
         // Sends the activation messages to every behaviour under t after its active state changed.

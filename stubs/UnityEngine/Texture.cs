@@ -22,7 +22,6 @@ namespace UnityEngine
 
         public TextureWrapMode wrapMode
         {
-            get { return wrapModeU; }
             set { wrapModeU = value; wrapModeV = value; }
         }
     }
@@ -30,14 +29,12 @@ namespace UnityEngine
     public partial class Texture2D : Texture
     {
         Color32[] pixels;
-        public readonly TextureFormat format;
         public bool isReadable { get; private set; } = true;
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             m_Width = width;
             m_Height = height;
-            format = textureFormat;
             pixels = new Color32[width * height];
         }
 
@@ -104,7 +101,6 @@ namespace UnityEngine
     public partial class RenderTexture : Texture
     {
         Color32[] pixels;
-        public int depth;
 
         public static RenderTexture active { get; set; }
 
@@ -112,7 +108,6 @@ namespace UnityEngine
         {
             m_Width = width;
             m_Height = height;
-            this.depth = depth;
         }
 
         public bool IsCreated() => pixels != null;
@@ -122,8 +117,6 @@ namespace UnityEngine
             if (pixels == null) pixels = new Color32[m_Width * m_Height];
             return true;
         }
-
-        public void Release() { pixels = null; }
 
         // The texture's pixels (row 0 at the bottom), for the stand-ins that paint into it; using it creates it, as in Unity.
         public Color32[] StandInPixels

@@ -12,7 +12,6 @@ namespace UnityEngine
         // Inside FixedUpdate these read the physics clock, as in Unity.
         public static float time => inFixedStep ? fixedTimeNow : frameTime;
         public static float deltaTime => inFixedStep ? fixedDeltaTime : frameDelta;
-        public static float fixedTime => fixedTimeNow;
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         // The host's frames are the clock, so real time advances with them.

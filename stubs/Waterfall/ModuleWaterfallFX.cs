@@ -5,12 +5,10 @@ namespace Waterfall
 {
     // One controller from the module's config:
     //   CONTROLLER { name = throttle  linkedTo = custom }
-    // A "custom" controller holds what SetControllerValue gives it; a
-    // "throttle" one follows the part's engine throttle every frame.
+    // It holds what SetControllerValue gives it, as a "custom" controller does.
     public sealed class WaterfallController
     {
         public string name;
-        public string linkedTo;
         public float value;
     }
 
@@ -29,14 +27,7 @@ namespace Waterfall
             if (found.Length == 0) return;
             controllers.Clear();
             foreach (ConfigNode c in found)
-            {
-                string linkedTo = c.GetValue("linkedTo");
-                controllers.Add(new WaterfallController
-                {
-                    name = c.GetValue("name"),
-                    linkedTo = string.IsNullOrEmpty(linkedTo) ? "custom" : linkedTo,
-                });
-            }
+                controllers.Add(new WaterfallController { name = c.GetValue("name") });
         }
 
         WaterfallController Find(string name)
@@ -55,17 +46,6 @@ namespace Waterfall
         {
             WaterfallController controller = Find(name);
             if (controller != null) controller.value = value;
-        }
-
-        void Update()
-        {
-            ModuleEngines engine = null;
-            foreach (WaterfallController controller in controllers)
-            {
-                if (controller.linkedTo != "throttle") continue;
-                if (engine == null) engine = part.FindModuleImplementing<ModuleEngines>();
-                controller.value = engine != null && engine.EngineIgnited ? engine.currentThrottle : 0f;
-            }
         }
     }
 }
