@@ -113,6 +113,16 @@ public class ConfigNode
         return TryRead(valueName, ref value);
     }
 
+    public bool TryGetValue(string valueName, ref Vector3d value)
+    {
+        return TryRead(valueName, ref value);
+    }
+
+    public bool TryGetValue(string valueName, ref Quaternion value)
+    {
+        return TryRead(valueName, ref value);
+    }
+
     private bool TryRead<T>(string valueName, ref T value)
     {
         object parsed;

@@ -266,18 +266,6 @@ PART
                 .Select(s => double.Parse(s, NumberStyles.Float, CultureInfo.InvariantCulture)).ToArray();
         }
 
-        static Quaternion ReadRotation(string text)
-        {
-            double[] n = Numbers(text);
-            return n.Length == 4 ? new Quaternion((float)n[0], (float)n[1], (float)n[2], (float)n[3]) : Quaternion.identity;
-        }
-
-        static Vector3d ReadVector(string text)
-        {
-            double[] n = Numbers(text);
-            return n.Length == 3 ? new Vector3d(n[0], n[1], n[2]) : Vector3d.zero;
-        }
-
         // A part as the game writes it into a craft or a save: config name, tree, pose, stage, crew, modules, resources.
         static ConfigNode SavePart(Part p, List<Part> all, bool withId)
         {
@@ -309,8 +297,10 @@ PART
                 if (uint.TryParse(n.GetValue("uid"), out uint uid)) p.flightID = uid;
                 int.TryParse(n.GetValue("istg"), out p.inverseStage);
                 Vector3 pos = Vector3.zero;
+                Quaternion rot = Quaternion.identity;
                 n.TryGetValue("pos", ref pos);
-                p.transform.SetPositionAndRotation(where(pos), turn * ReadRotation(n.GetValue("rot")));
+                n.TryGetValue("rot", ref rot);
+                p.transform.SetPositionAndRotation(where(pos), turn * rot);
                 int parent = int.Parse(n.GetValue("parent") ?? "-1", CultureInfo.InvariantCulture);
                 if (parent >= 0 && parent < parts.Count)
                 {
@@ -535,7 +525,7 @@ PART
                 v.isEVA = eva;
                 v.situation = (Vessel.Situations)Enum.Parse(typeof(Vessel.Situations), vn.GetValue("sit"));
                 int.TryParse(vn.GetValue("stage"), out v.currentStage);
-                v.srf_velocity = ReadVector(vn.GetValue("vel"));
+                vn.TryGetValue("vel", ref v.srf_velocity);
                 v.ActionGroups.SetGroup(KSPActionGroup.SAS, sas);
                 vessels.Add(v);
             }
