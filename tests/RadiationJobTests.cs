@@ -65,6 +65,10 @@ namespace ProjectEeloo.Tests
                 Assert.Contains(lines, l => l.StartsWith("[screen] Sam has radiation sickness"));
                 Assert.Empty(Saved().GetNodes("BREACH"));
                 Assert.DoesNotContain(run.Do("run 1000"), l => l.StartsWith("[screen]"));
+
+                // A core in its first second of warm-up, at 30 MW, breaches as well.
+                lines = run.Do(Pad("stage", "run 1", "kill missile", "run 1"));
+                Assert.Single(lines, l => l == "[screen] Eeloo reactor breached: radiation hazard at the crash site.");
             }
         }
 

@@ -502,7 +502,7 @@ namespace ProjectEeloo
             // Set before the power check, so a part that dies unpowered cannot breach later.
             breachHandled = true;
 
-            if (Model.PowerFraction <= RadiationIntervalSeconds)
+            if (Model.PowerFraction <= 0)
             {
                 return;
             }
