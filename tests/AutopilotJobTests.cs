@@ -61,6 +61,9 @@ namespace ProjectEeloo.Tests
             using (var run = new HostRun())
             {
                 run.Do("scene editor", "add projectPlutoSLAM", "launch flying 3000 700", "field missile takeoffAutopilot false", "stage", "run 20");
+                string[] set = run.Do("field missile runHeight 170", "field missile runMach 2.5", "show parts");
+                Assert.Contains(set, l => l.Contains("Run height: 170 m"));
+                Assert.Contains(set, l => l.Contains("Cruise and run speed (Mach): 2.5"));
                 Assert.Contains(run.Do("set altitude=25000", "event missile Commence bombing run"), l => l.Contains("Descend below 20 km"));
                 Assert.Contains(run.Do("set altitude=75000", "action missile Commence bombing run"), l => l.Contains("Bombing run needs air"));
                 run.Do("set altitude=160 pitch=0 sas=on", "field missile releaseOnTarget true", "waypoint 0 3 0 Sun");

@@ -1,6 +1,7 @@
 // Jobs 7-12 and 27: warheads, auto-release, the blast, crash detonation, the detonation display, the camera, the settings.
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -71,6 +72,11 @@ namespace ProjectEeloo.Tests
                 Assert.Equal(1, Released(run.Do("run 1")));
                 Assert.Equal(1, Released(run.Do("run 10")));
                 Assert.Equal(0, Released(run.Do("action missile Toggle auto-release", "run 30")));
+            }
+            using (var run = new HostRun())
+            {
+                // Switched on while packed and saved before any schedule, it still starts at once after the load.
+                Assert.Equal(1, Released(run.Do(Flying("3000 250", "set packed=true", "field missile autoRelease true", "save", "load", "set packed=false", "run 1"))));
             }
         }
 
@@ -164,6 +170,13 @@ namespace ProjectEeloo.Tests
                 Assert.InRange(burst.Altitude, 2990.0, 3010.0);
                 Assert.Contains(GUI.Drawn, d => d.depth == -1000 && d.color.a > 0.01f);
                 Assert.Contains("Project Eeloo detonation [EelooDetonationEffect, Light] +6 children", run.Do("show objects"));
+                // Two seconds in, the shock front is still warm (it cools over 14 s) and at full strength (it fades after 0.3 of its course).
+                run.Do("run 2");
+                object front = typeof(EelooDetonationEffect).GetField("shockFront", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .GetValue(StandInLoop.LiveObjects().First(g => g.name == "Project Eeloo detonation").GetComponent<EelooDetonationEffect>());
+                Color32[] colors = (Color32[])front.GetType().GetField("colors", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(front);
+                Assert.InRange(colors[0].r, 230, 255);
+                Assert.InRange(colors.Max(c => c.a), 200, 255);
                 run.Do("run 100");
                 Assert.Equal(0, Bursts(run));
 

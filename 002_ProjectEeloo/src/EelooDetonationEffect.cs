@@ -898,7 +898,7 @@ namespace ProjectEeloo
                 // 45%.
                 Color tint = Color.Lerp(new Color(1f, 0.97f, 0.88f), new Color(1f, 0.55f, 0.18f), Mathf.Clamp01(hotT * 2f));
                 tint = Color.Lerp(tint, new Color(0.55f, 0.14f, 0.08f), Mathf.Clamp01(hotT * 2f - 1f));
-                tint.a = 0.9f * (1f - Mathf.SmoothStep(0.55f, 1f, hotT)) * Mathf.Clamp01(age / 0.08f);
+                tint.a = 0.9f * (1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((hotT - 0.55f) / 0.45f))) * Mathf.Clamp01(age / 0.08f);
                 burst.Streak(end, head, width * (0.7f + 0.6f * puff.y), eye, tint);
             }
 

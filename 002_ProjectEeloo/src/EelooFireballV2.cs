@@ -419,7 +419,7 @@ namespace ProjectEeloo
                 range * Mathf.Lerp(0.02f, 0.2f, emerge));
             // Fades in over the first half second, and the product stays under 0.82.
             float opacity = Mathf.Clamp01(elapsed * 2f)
-                * (1f - Mathf.SmoothStep(0.3f, 1f, progress)) * 0.82f;
+                * (1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((progress - 0.3f) / 0.7f))) * 0.82f;
             // Grows from 0.07% to 1.8% of the range, following the square root of progress.
             float rise = range * Mathf.Lerp(0.0007f, 0.018f, emerge);
             if (!SeenBy(camera, front, width, rise))
@@ -429,7 +429,7 @@ namespace ProjectEeloo
             }
 
             // The shell and the frost start warm and cool over the first fourteen seconds.
-            float warm = 0.85f * (1f - Mathf.SmoothStep(0f, 14f, elapsed));
+            float warm = 0.85f * (1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(elapsed / 14f)));
             Color shell = Color.Lerp(new Color(0.69f, 0.59f, 0.46f),
                 new Color(0.98f, 0.66f, 0.38f), warm);
             Color frostA = new Color(0.92f, 0.92f, 0.88f);
@@ -499,7 +499,7 @@ namespace ProjectEeloo
         {
             point = Vector3.zero;
             swollen = 0f;
-            strength = Mathf.Clamp01(lastElapsed * 2f) * (1f - Mathf.SmoothStep(0.3f, 1f, lastProgress));
+            strength = Mathf.Clamp01(lastElapsed * 2f) * (1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((lastProgress - 0.3f) / 0.7f)));
             if (lastElapsed <= 0f || lastElapsed >= Duration || lastFront <= 0f || strength <= 0f)
                 return false;
             float emerge = Mathf.Sqrt(lastProgress);

@@ -256,7 +256,8 @@ namespace ProjectEeloo
                 p.GetComponentsInChildren<Collider>(false, colliders);
                 foreach (Collider c in colliders)
                 {
-                    if (!c.enabled || c.isTrigger) continue;
+                    // Colliders of child parts turn up here too; each counts only with its own part.
+                    if (!c.enabled || c.isTrigger || c.GetComponentInParent<Part>() != p) continue;
                     Bounds b = c.bounds;
                     // The bounds are world axis-aligned, but up may not be a world axis, so all
                     // eight corners are projected onto up.

@@ -49,8 +49,9 @@ namespace ProjectEeloo
             base.OnStart(state);
             hatch = part.FindModelTransform(hatchTransform);
             // Starting from the saved value keeps a loaded auto-release setting from counting as a
-            // fresh toggle and releasing immediately.
-            lastAutoRelease = autoRelease;
+            // fresh toggle and releasing immediately. A setting with no schedule yet (switched on
+            // in the editor or while packed) counts as the toggle.
+            lastAutoRelease = autoRelease && nextAutoReleaseUT >= 0;
 
             Fields["autoReleaseSeconds"].uiControlFlight.onFieldChanged = (field, old) =>
             {

@@ -92,7 +92,7 @@ namespace ProjectEeloo
             for (int i = 0; i < vertices.Length; i++)
             {
                 vertices[i] = new Vector3((float)field.X[i], (float)field.Y[i], (float)field.Z[i]);
-                colors[i] = new Color32(blue, green, red, field.Alpha[i]);
+                colors[i] = new Color32(red, green, blue, field.Alpha[i]);
             }
             // Bounds are recalculated because the vertices move on every call. Stale bounds could
             // let the camera cull the cone.
