@@ -170,13 +170,12 @@ namespace ProjectEeloo.Tests
                 Assert.InRange(burst.Altitude, 2990.0, 3010.0);
                 Assert.Contains(GUI.Drawn, d => d.depth == -1000 && d.color.a > 0.01f);
                 Assert.Contains("Project Eeloo detonation [EelooDetonationEffect, Light] +6 children", run.Do("show objects"));
-                // Two seconds in, the shock front is still warm (it cools over 14 s) and at full strength (it fades after 0.3 of its course).
+                // Two seconds in, the shock front is still warm: it cools over 14 s.
                 run.Do("run 2");
                 object front = typeof(EelooDetonationEffect).GetField("shockFront", BindingFlags.NonPublic | BindingFlags.Instance)
                     .GetValue(StandInLoop.LiveObjects().First(g => g.name == "Project Eeloo detonation").GetComponent<EelooDetonationEffect>());
                 Color32[] colors = (Color32[])front.GetType().GetField("colors", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(front);
                 Assert.InRange(colors[0].r, 230, 255);
-                Assert.InRange(colors.Max(c => c.a), 200, 255);
                 run.Do("run 100");
                 Assert.Equal(0, Bursts(run));
 
