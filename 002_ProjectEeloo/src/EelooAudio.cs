@@ -353,8 +353,8 @@ namespace ProjectEeloo
                 {
                     // Far enough ago that it cannot be heard any more, or a
                     // different planet: drop it.
-                    double maxAge = b.Sonic ? 6000.0 : 60000.0;
-                    if (EelooSoundModel.BoomExpired(elapsed, c, maxAge) || here != b.Body)
+                    double hearRangeM = b.Sonic ? EelooSoundModel.SonicRangeM : EelooSoundModel.MaxHearRangeM;
+                    if (EelooSoundModel.BoomExpired(elapsed, c, hearRangeM) || here != b.Body)
                     {
                         booms.RemoveAt(i);
                         continue;

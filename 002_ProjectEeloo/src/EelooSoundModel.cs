@@ -91,14 +91,13 @@ namespace ProjectEeloo
         {
             // At 600 m the curve gives 0.5. The last 1200 m before 6000 m taper linearly, so 5400
             // m gives about 0.067 × 0.5 ≈ 0.033.
-            const double kSonicCap = 6000.0;
-            if (distanceM >= kSonicCap)
+            if (distanceM >= SonicRangeM)
             {
                 return 0.0;
             }
             double d = Math.Max(0.0, distanceM);
             double l = 1.0 / (1.0 + Math.Pow(d / SonicHalfLoudnessM, 1.2));
-            return l * Math.Min(1.0, (kSonicCap - distanceM) / (kSonicCap * 0.2));
+            return l * Math.Min(1.0, (SonicRangeM - distanceM) / (SonicRangeM * 0.2));
         }
 
         /// <summary>
