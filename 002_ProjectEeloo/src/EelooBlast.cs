@@ -71,7 +71,7 @@ namespace ProjectEeloo
             float quality = QualityFor(center)
                 * (float)EelooBlastRule.SmokeShare(EelooDetonationEffect.SmokingBursts);
             // The cloud and sound start before anything is destroyed.
-            EelooDetonationEffect.Spawn(center, body, SizeScale, 3000f, quality);
+            EelooDetonationEffect.Spawn(center, body, SizeScale, (float)EelooConstants.CloudTopM, quality);
             EelooAudio.Blast(center, body);
             foreach (Part part in loadedHits)
             {

@@ -14,7 +14,7 @@ namespace ProjectEeloo
         // Clamped to 500 m .. 5 km.
         public static double Radius(double settingM)
         {
-            return Math.Max(500.0, Math.Min(5000.0, settingM));
+            return Math.Max(EelooConstants.DamageRadiusMinM, Math.Min(EelooConstants.DamageRadiusMaxM, settingM));
         }
 
         public static double SmokeShare(int alreadySmoking)

@@ -66,7 +66,7 @@ namespace ProjectEeloo
             if (double.IsNaN(lowestAboveGround)) return 0f;
             // The shift puts the lowest collider 1 m above ground. For example, 4 m up gives -3 m,
             // and -20 m gives 21 m, clamped to 15 m.
-            double liftedStand = 1.0 - lowestAboveGround;
+            double liftedStand = GroundClearanceM - lowestAboveGround;
             return Math.Max(-MaxGroundFitShiftM, Math.Min(MaxGroundFitShiftM, liftedStand));
         }
 

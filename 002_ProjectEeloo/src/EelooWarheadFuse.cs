@@ -9,8 +9,8 @@ namespace ProjectEeloo
             Age += dt;
             // Fires at 120 s of age whatever the height, or on ground contact once 2 s old. The
             // 1e-6 absorbs rounding in the summed dt.
-            return Age >= 120.0 - 1e-6
-                || (Age >= 2.0 && heightAboveGround <= 0);
+            return Age >= EelooConstants.WarheadSafetySeconds - 1e-6
+                || (Age >= EelooConstants.WarheadArmSeconds && heightAboveGround <= 0);
         }
     }
 }

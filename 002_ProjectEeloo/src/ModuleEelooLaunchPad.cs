@@ -240,7 +240,7 @@ namespace ProjectEeloo
             RaycastHit hit;
             // The ray starts GroundHalf above the pivot and reaches 200 m past it, so ground is
             // found even if the pivot has sunk up to 50 m below it; no hit gives NaN.
-            if (!Physics.Raycast(pivot + up * GroundHalf, -up, out hit, GroundHalf + 200f, GroundMask))
+            if (!Physics.Raycast(pivot + up * GroundHalf, -up, out hit, GroundHalf + GroundRayM, GroundMask))
                 return float.NaN;
             // Ground height relative to the pivot along up. A hit at 52 m gives -2, meaning the
             // ground is 2 m below the pivot.
@@ -529,7 +529,7 @@ namespace ProjectEeloo
 
             // Passes the height of the tower's bottom less 0.4 m; only a positive rise moves the
             // craft.
-            float rise = (float)floorLift.Update(stand.position.y - towerLength - 0.4);
+            float rise = (float)floorLift.Update(stand.position.y - towerLength - EelooLaunchGeometry.FootThicknessM);
             if (rise <= 0f) return;
 
             root.transform.position += Vector3.up * rise;

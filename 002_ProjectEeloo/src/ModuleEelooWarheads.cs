@@ -23,7 +23,7 @@ namespace ProjectEeloo
         public float autoReleaseSeconds = 60f;
 
         [KSPField(isPersistant = true, guiActive = true, guiActiveEditor = true, guiName = "Warheads left", groupName = "plutoWarheads", groupDisplayName = "Warheads")]
-        public int warheadsLeft = 16;
+        public int warheadsLeft = EelooConstants.WarheadCount;
 
         [KSPField(isPersistant = true)]
         public double nextAutoReleaseUT = -1;
@@ -38,9 +38,9 @@ namespace ProjectEeloo
 
         public override string GetInfo()
         {
-            return string.Format("{0} thermonuclear warheads, {1:0.#} t each ", 16, 0.5) +
+            return string.Format("{0} thermonuclear warheads, {1:0.#} t each ", EelooConstants.WarheadCount, EelooConstants.WarheadMassT) +
                 "(historical sources give 14 to 26).\n" +
-                string.Format("Each is tossed from the top hatches and detonates on impact (1 Mt effect, {0:0} m damage radius by default).\n", 1500.0) +
+                string.Format("Each is tossed from the top hatches and detonates on impact (1 Mt effect, {0:0} m damage radius by default).\n", EelooConstants.DamageRadiusM) +
                 "However the missile is destroyed in flight, it goes off as one blast of the same size.";
         }
 
@@ -255,7 +255,7 @@ namespace ProjectEeloo
         /// Each released warhead removes 0.5 t. With 10 of 16 left this returns -3 t. The 16 and
         /// 0.5 match the figures in GetInfo.
         /// </summary>
-        public float GetModuleMass(float defaultMass, ModifierStagingSituation sit) { return -(float)((16 - warheadsLeft) * 0.5); }
+        public float GetModuleMass(float defaultMass, ModifierStagingSituation sit) { return -(float)((EelooConstants.WarheadCount - warheadsLeft) * EelooConstants.WarheadMassT); }
 
         public ModifierChangeWhen GetModuleMassChangeWhen() { return ModifierChangeWhen.FIXED; }
     }
