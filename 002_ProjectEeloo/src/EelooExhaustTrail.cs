@@ -51,9 +51,9 @@ namespace ProjectEeloo
         /// <summary>
         /// One slot more than the model arrays, for the live end drawn after the recorded points.
         /// </summary>
-        readonly Vector3[] linePoints = new Vector3[401];
-        readonly Vector3[] worldPoints = new Vector3[400];
-        readonly double[] strengths = new double[400];
+        readonly Vector3[] linePoints = new Vector3[EelooTrailModel.MaxPoints + 1];
+        readonly Vector3[] worldPoints = new Vector3[EelooTrailModel.MaxPoints];
+        readonly double[] strengths = new double[EelooTrailModel.MaxPoints];
         bool ownerAlive = true;
         /// <summary>
         /// -1 matches no real point count, so any method that sets it forces a full redraw in
@@ -97,7 +97,7 @@ namespace ProjectEeloo
             if (shader != null) {
                 trail.material = new Material (shader) { mainTexture = HazeTexture () };
                 // In Tile mode this gives one repeat of the haze per 220 m of trail.
-                trail.material.mainTextureScale = new Vector2 (1f / 220f, 1f);
+                trail.material.mainTextureScale = new Vector2 (1f / BillowLengthM, 1f);
                 trail.line.material = trail.material;
             } else {
                 // With no usable shader the line is never drawn, but the trail still keeps points
@@ -219,7 +219,7 @@ namespace ProjectEeloo
             // 5000 m, compared squared as 25,000,000.
             Vector3 centre     = (min + max) * 0.5f;
             // Holds the radius here; it is squared on the next line.
-            float   boundSq    = ((max - min).magnitude * 0.5f + (float)DoseRangeM);
+            float   boundSq    = ((max - min).magnitude * 0.5f + DoseRangeM);
             boundSq *= boundSq;
 
             foreach (Part part in crewedParts) {
@@ -291,7 +291,7 @@ namespace ProjectEeloo
         {
             // A Unity Gradient takes at most eight keys, and a curve needs two. The arrays are
             // reused while the count holds.
-            int keys = Mathf.Clamp (total, 2, 8);
+            int keys = Mathf.Clamp (total, 2, LookKeys);
             if (widthKeys == null || widthKeys.Length != keys) {
                 widthKeys  = new Keyframe[keys];
                 colourKeys = new GradientColorKey[keys];
@@ -312,9 +312,9 @@ namespace ProjectEeloo
 
                 widths [k] = new Keyframe (time, (float)EelooTrailLook.WidthM (age));
 
-                double r, gr, b;
-                EelooTrailLook.Colour (age, out r, out gr, out b);
-                colours [k] = new GradientColorKey (new Color ((float)r, (float)gr, (float)b), time);
+                double r, g, b;
+                EelooTrailLook.Colour (age, out r, out g, out b);
+                colours [k] = new GradientColorKey (new Color ((float)r, (float)g, (float)b), time);
                 alphas [k]  = new GradientAlphaKey ((float)EelooTrailLook.Alpha (age), time);
             }
 
@@ -346,7 +346,7 @@ namespace ProjectEeloo
                 for (int t = 0; t < 128; t++) {
                     // One full turn across the 128 columns. The sines use whole multiples of the
                     // angle, so the texture wraps without a seam under Repeat.
-                    float angle = ((float)t / 128f) * Mathf.PI * 2.0f;
+                    float angle = (t / 128f) * Mathf.PI * 2.0f;
                     // Ranges from 0.44 to 1.0.
                     float radial = 0.72f
                                  + 0.16f * Mathf.Sin (angle * 2.0f + 1.3f)
