@@ -63,7 +63,7 @@ namespace ProjectEeloo
         // collider to the floor. NaN means no valid floor reading, so shift nothing.
         public static double GroundFitShiftM(double lowestAboveGround)
         {
-            if (double.IsNaN(lowestAboveGround)) return 0f;
+            if (double.IsNaN(lowestAboveGround)) return 0;
             // The shift puts the lowest collider 1 m above ground. For example, 4 m up gives -3 m,
             // and -20 m gives 21 m, clamped to 15 m.
             double liftedStand = GroundClearanceM - lowestAboveGround;

@@ -318,7 +318,7 @@ namespace ProjectEeloo
         private void SpawnDebris()
         {
             CelestialBody body = vessel.mainBody;
-            Vector3 parentVelocity = (Vector3)vessel.srf_velocity;
+            Vector3 parentVelocity = vessel.srf_velocity;
 
             foreach (var original in boosters)
             {

@@ -173,7 +173,7 @@ namespace ProjectEeloo
         public void TiltCraftEvent() { TiltCraft(); }
 
         /// The turn that brings the missile from where it points now to the launch elevation.
-        UnityEngine.Quaternion ElevationTurn(Part missile, Vector3 up)
+        Quaternion ElevationTurn(Part missile, Vector3 up)
         {
             Vector3 o = missile.transform.up;
             Vector3 side = ToVector3(EelooLaunchGeometry.CradleSide(ToVec(o), ToVec(missile.transform.forward),
@@ -417,8 +417,8 @@ namespace ProjectEeloo
                 return;
             }
 
-            Vector3 support = (Vector3)FlightGlobals.getGeeForceAtPosition(m.transform.position);
-            Vector3 push = ToVector3(EelooRailGuide.Support(ToVec(support), ToVec(railAxis)));
+            Vector3 gravity = FlightGlobals.getGeeForceAtPosition(m.transform.position);
+            Vector3 push = ToVector3(EelooRailGuide.Support(ToVec(gravity), ToVec(railAxis)));
             foreach (Part p in m.vessel.parts)
                 if (p.rb != null) p.rb.AddForce(push, ForceMode.Acceleration);
         }

@@ -208,7 +208,7 @@ namespace ProjectEeloo
             // This is the unit vector from the body centre. The floor of 1 m avoids dividing by a
             // near-zero length.
             EelooVec up = position * (1.0 / Math.Max(position.Length, 1.0));
-            velocity = EelooBallistics.TossVelocity(EelooFallingObject.ToLocalVector(body, (Vector3)vessel.srf_velocity), up);
+            velocity = EelooBallistics.TossVelocity(EelooFallingObject.ToLocalVector(body, vessel.srf_velocity), up);
         }
 
         private bool InsideBlast(CelestialBody body, EelooVec position, EelooVec tossVelocity)
@@ -216,7 +216,7 @@ namespace ProjectEeloo
             // The fall time lets the check compare the blast with where the missile will be when
             // the warhead lands.
             EelooVec impact = Predict(body, position, tossVelocity, out double fallTime);
-            EelooVec missileVelocity = EelooFallingObject.ToLocalVector(body, (Vector3)vessel.srf_velocity);
+            EelooVec missileVelocity = EelooFallingObject.ToLocalVector(body, vessel.srf_velocity);
             return EelooBlastRule.EndangersMissile(EelooSettings.BlastsDestroy,
                 EelooBallistics.MissileInsideBlast(position, missileVelocity, impact, fallTime, EelooSettings.DamageRadius));
         }
