@@ -33,16 +33,16 @@ namespace ProjectEeloo
     	{
     		// `module` must not be null, since GetType on null throws.
     		Type type = module.GetType();
-    		Type[] key = new Type[] { typeof(string) };
+    		Type[] parameterTypes = new Type[] { typeof(string) };
 
     		// Only public instance methods taking exactly one string match.
     		var direct = type.GetMethod(
-    			"GetControllerValues", flags, null, key, null);
+    			"GetControllerValues", flags, null, parameterTypes, null);
     		if (direct != null && direct.ReturnType == typeof(float[]))
     			return (Func<string, float[]>) Delegate.CreateDelegate(
     				typeof(Func<string, float[]>), module, direct);
 
-    		var find = type.GetMethod("FindController", flags, null, key, null);
+    		var find = type.GetMethod("FindController", flags, null, parameterTypes, null);
     		// Get must take no arguments and return exactly float[].
     		var get = find == null ? null : find.ReturnType.GetMethod(
     			"Get", flags, null, Type.EmptyTypes, null);

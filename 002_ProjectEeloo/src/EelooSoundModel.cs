@@ -204,10 +204,10 @@ namespace ProjectEeloo
             }
             // The tone has a 1 ms linear rise into an 18 ms decay. The noise tick rises over 10 ms
             // and decays over 90 ms.
-            double arc = Math.Min(1.0, t / 0.001) * Math.Exp(-t / 0.018)
+            double tone = Math.Min(1.0, t / 0.001) * Math.Exp(-t / 0.018)
                 * (0.75 * Math.Cos(2.0 * Math.PI * 55.0 * t) + 0.25 * noise);
             double tick = 0.25 * Math.Min(1.0, t / 0.01) * Math.Exp(-t / 0.09) * noise;
-            return arc + tick;
+            return tone + tick;
         }
 
         /// <summary>

@@ -70,16 +70,16 @@ namespace ProjectEeloo
         /// <param name="b">Blue component, 0..1.</param>
         public static void Colour(double ageSeconds, out double r, out double g, out double b)
         {
-            const double onsetSeconds = 60.0;
-            const double peakR = 0.86, peakG = 0.82, peakB = 0.72;
+            const double shiftSeconds = 60.0;
+            const double startR = 0.86, startG = 0.82, startB = 0.72;
             // the colour at 60 seconds
             const double endR = 0.62, endG = 0.68, endB = 0.76;
             // Halfway, at 30 s, the colour is 0.74 0.75 0.74. Negative ages give the starting
             // colour.
-            double t = Math.Max(0.0, Math.Min(1.0, ageSeconds / onsetSeconds));
-            r = peakR + (endR - peakR) * t;
-            g = peakG + (endG - peakG) * t;
-            b = peakB + (endB - peakB) * t;
+            double t = Math.Max(0.0, Math.Min(1.0, ageSeconds / shiftSeconds));
+            r = startR + (endR - startR) * t;
+            g = startG + (endG - startG) * t;
+            b = startB + (endB - startB) * t;
         }
     }
 }
