@@ -119,16 +119,15 @@ namespace ProjectEeloo
 
             if (HighLogic.LoadedSceneIsEditor)
             {
-                BaseField ef = Fields["launchElevation"];
-                ef.uiControlEditor.onFieldChanged = delegate(BaseField field, System.Object oldValue) { TiltCraft(); };
+                Fields["launchElevation"].uiControlEditor.onFieldChanged = delegate(BaseField field, System.Object oldValue) { TiltCraft(); };
                 GameEvents.onEditorPartEvent.Add(OnEditorPartEvent);
             }
             else if (HighLogic.LoadedSceneIsFlight)
             {
-                BaseField fld = Fields["launchElevation"];
-                fld.uiControlFlight.onFieldChanged = delegate(BaseField field, System.Object oldValue) { TiltOnPad(); };
+                BaseField elevationField = Fields["launchElevation"];
+                elevationField.uiControlFlight.onFieldChanged = delegate(BaseField field, System.Object oldValue) { TiltOnPad(); };
                 // The elevation can no longer be changed once the missile has been released.
-                fld.guiActive = !released;
+                elevationField.guiActive = !released;
 
                 // The rail's own colliders are off in flight.
                 Transform slot = part.FindModelTransform(railColliderTransform);
@@ -175,18 +174,18 @@ namespace ProjectEeloo
         /// The turn that brings the missile from where it points now to the launch elevation.
         Quaternion ElevationTurn(Part missile, Vector3 up)
         {
-            Vector3 o = missile.transform.up;
-            Vector3 side = ToVector3(EelooLaunchGeometry.CradleSide(ToVec(o), ToVec(missile.transform.forward),
+            Vector3 axis = missile.transform.up;
+            Vector3 side = ToVector3(EelooLaunchGeometry.CradleSide(ToVec(axis), ToVec(missile.transform.forward),
                 ToVec(part.transform.position - missile.transform.position)));
 
-            EelooVec heading = EelooLaunchGeometry.Heading(ToVec(o), ToVec(side), ToVec(up));
+            EelooVec heading = EelooLaunchGeometry.Heading(ToVec(axis), ToVec(side), ToVec(up));
 
             EelooVec d, a;
             EelooLaunchGeometry.TargetAxes(launchElevation, heading, ToVec(up), out d, out a);
 
             // Undoes the missile's current frame (forward side, up axis), then applies the target
             // one, so the axis goes to d and the side to a.
-            return Quaternion.LookRotation(ToVector3(a), ToVector3(d)) * Quaternion.Inverse(Quaternion.LookRotation(side, o));
+            return Quaternion.LookRotation(ToVector3(a), ToVector3(d)) * Quaternion.Inverse(Quaternion.LookRotation(side, axis));
         }
 
         /// Re-aims the landed craft when the elevation is changed on the pad.
@@ -200,9 +199,9 @@ namespace ProjectEeloo
 
             try
             {
-                Vector3 d = Up();
+                Vector3 up = Up();
                 Vector3 pivot = m.transform.position;
-                Quaternion turn = ElevationTurn(m, d);
+                Quaternion turn = ElevationTurn(m, up);
 
                 // The world joint would pin the launcher where it was; FixedUpdate makes a new one
                 // at the new pose.
@@ -215,10 +214,10 @@ namespace ProjectEeloo
                 // Sit the craft back down on the ground after the turn.
                 Physics.SyncTransforms();
                 float shift = (float)EelooLaunchGeometry.GroundFitShiftM(
-                    LowestAboveGround(d, m.transform.position));
+                    LowestAboveGround(up, m.transform.position));
                 if (shift != 0f)
                 {
-                    vessel.SetPosition((Vector3d)vessel.transform.position + (Vector3d)(d * shift));
+                    vessel.SetPosition((Vector3d)vessel.transform.position + (Vector3d)(up * shift));
                     Physics.SyncTransforms();
                 }
             }
@@ -231,20 +230,20 @@ namespace ProjectEeloo
         }
 
         /// How far above the pivot the ground ray starts.
-        const float GroundHalf = 50f;
+        const float RayStartAboveM = 50f;
 
         /// How far the lowest collider point on the craft, launchers and clamps aside, sits
         /// above the ground, measured along `up`.
         float LowestAboveGround(Vector3 up, Vector3 pivot)
         {
             RaycastHit hit;
-            // The ray starts GroundHalf above the pivot and reaches 200 m past it, so ground is
+            // The ray starts RayStartAboveM above the pivot and reaches 200 m past it, so ground is
             // found even if the pivot has sunk up to 50 m below it; no hit gives NaN.
-            if (!Physics.Raycast(pivot + up * GroundHalf, -up, out hit, GroundHalf + GroundRayM, GroundMask))
+            if (!Physics.Raycast(pivot + up * RayStartAboveM, -up, out hit, RayStartAboveM + GroundRayM, GroundMask))
                 return float.NaN;
             // Ground height relative to the pivot along up. A hit at 52 m gives -2, meaning the
             // ground is 2 m below the pivot.
-            float start = GroundHalf - hit.distance;
+            float ground = RayStartAboveM - hit.distance;
 
             float lowest = float.PositiveInfinity;
             foreach (Part p in vessel.parts)
@@ -273,7 +272,7 @@ namespace ProjectEeloo
             }
             // NaN when no collider counted; otherwise height above ground, where a negative value
             // means the craft sits in it.
-            return float.IsInfinity(lowest) ? float.NaN : lowest - start;
+            return float.IsInfinity(lowest) ? float.NaN : lowest - ground;
         }
 
         /// Turns the editor craft about the missile to the launch elevation.
@@ -492,7 +491,7 @@ namespace ProjectEeloo
             ShipConstruct ship = EditorLogic.fetch != null ? EditorLogic.fetch.ship : null;
             if (ship == null || !ship.Contains(part)) return;
 
-            float ground = float.PositiveInfinity;
+            float lowest = float.PositiveInfinity;
 
             foreach (Part p in ship.parts)
             {
@@ -506,13 +505,13 @@ namespace ProjectEeloo
                         && (cp.FindModuleImplementing<ModuleEelooLaunchPad>() != null || cp.FindModuleImplementing<LaunchClamp>() != null);
                     // Colliders from child parts turn up here too, so the gantry check uses each
                     // collider's own part.
-                    ground = (float)EelooLaunchGeometry.LowestPoint(ground, c.bounds.min.y, gantry);
+                    lowest = (float)EelooLaunchGeometry.LowestPoint(lowest, c.bounds.min.y, gantry);
                 }
             }
 
-            if (float.IsInfinity(ground)) return;
+            if (float.IsInfinity(lowest)) return;
 
-            SetTower((float)EelooLaunchGeometry.EditorTowerLength(stand.position.y, ground));
+            SetTower((float)EelooLaunchGeometry.EditorTowerLength(stand.position.y, lowest));
 
             LiftOffFloor();
         }
