@@ -5,7 +5,7 @@ namespace ProjectEeloo
 {
     /// <summary>
     /// The shock and engine sounds as data: the sonic boom, the blast's
-    /// boom, the ramjet roar and the Geiger tick (SPEC.md §17.6). None of
+    /// boom, the ramjet roar and the Geiger tick. None of
     /// it touches Unity, so the arithmetic is testable.
     /// </summary>
     public static class EelooSoundModel
@@ -63,7 +63,7 @@ namespace ProjectEeloo
         /// <summary>A synthesised boom's full length, seconds.</summary>
         public const double SonicBoomSeconds = 0.6;
 
-        /// <summary>The sonic boom's range cap, metres (SPEC.md §17.6).</summary>
+        /// <summary>The sonic boom's range cap, metres.</summary>
         public const double SonicRangeM = 6000.0;
 
         /// <summary>The sonic boom falls to half loudness at this range, metres.</summary>
@@ -71,7 +71,7 @@ namespace ProjectEeloo
 
         /// <summary>
         /// The synthesised sonic boom's value at elapsed time t and noise
-        /// sample: two cracks, the second a little softer (SPEC.md §17.6).
+        /// sample: two cracks, the second a little softer.
         /// </summary>
         public static double SonicBoomSample(double t, double noise)
         {
@@ -101,7 +101,7 @@ namespace ProjectEeloo
         }
 
         /// <summary>
-        /// Boom loudness at a given range, 0..1, SPEC.md §17.6.
+        /// Boom loudness at a given range, 0..1.
         /// </summary>
         public static double BoomLoudness(double distanceM)
         {
@@ -131,7 +131,7 @@ namespace ProjectEeloo
         /// <summary>
         /// True once the blast has had time to reach listeners at distance
         /// distanceM, given how long ago the burst was and the speed of
-        /// sound, metres per second. SPEC.md §17.6.
+        /// sound, metres per second.
         /// </summary>
         public static bool BoomArrived(double distanceM, double secondsSinceBurst, double speedOfSound)
         {
@@ -162,7 +162,7 @@ namespace ProjectEeloo
 
         /// <summary>
         /// Geiger clicks per second at a given exposure rate, capped at
-        /// GeigerMaxClicks; zero at or below the threshold (SPEC.md §17.6).
+        /// GeigerMaxClicks; zero at or below the threshold.
         /// </summary>
         public static double GeigerClicksPerSecond(double doseRateSvPerS)
         {
@@ -179,7 +179,7 @@ namespace ProjectEeloo
 
         /// <summary>
         /// The ramjet roar's target level, 0..1, from the thrust in
-        /// newtons (SPEC.md §17.6).
+        /// newtons.
         /// </summary>
         public static double RamjetLevel(double thrustN, double thrustMultiplier)
         {
@@ -212,7 +212,7 @@ namespace ProjectEeloo
 
         /// <summary>
         /// The index of the oldest sounding voice to cut when maxVoices
-        /// or more are sounding, or -1 when none needs to be (SPEC.md §17.6).
+        /// or more are sounding, or -1 when none needs to be.
         /// </summary>
         public static int VoiceToCut(IList<bool> sounding, int maxVoices)
         {

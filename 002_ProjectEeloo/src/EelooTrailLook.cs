@@ -3,8 +3,7 @@ using System;
 namespace ProjectEeloo
 {
     /// <summary>
-    /// What the exhaust trail looks like; none of it touches Unity
-    /// (SPEC.md §17.1.1, §17.2).
+    /// What the exhaust trail looks like; none of it touches Unity.
     /// </summary>
     public static class EelooTrailLook
     {
@@ -31,7 +30,7 @@ namespace ProjectEeloo
         }
 
         /// <summary>
-        /// The trail's greatest opacity (SPEC.md §17.1.1).
+        /// The trail's greatest opacity.
         /// </summary>
         public const double PeakAlpha = 0.32;
 
@@ -41,14 +40,13 @@ namespace ProjectEeloo
         public const double FadeInSeconds = 0.6;
 
         /// <summary>
-        /// The e-folding time of the trail's visible fade, seconds
-        /// (SPEC.md §17.1.1, §17.2).
+        /// The e-folding time of the trail's visible fade, seconds.
         /// </summary>
         public const double VisualDecaySeconds = 100.0;
 
         /// <summary>
         /// The trail's opacity at an age: a fade-in, an exponential fade,
-        /// and a linear taper to nothing at 300 seconds (SPEC.md §17.1.1).
+        /// and a linear taper to nothing at 300 seconds.
         /// </summary>
         public static double Alpha(double ageSeconds)
         {
@@ -62,7 +60,7 @@ namespace ProjectEeloo
 
         /// <summary>
         /// The trail's colour at an age, from 0.86 0.82 0.72 when laid to
-        /// 0.62 0.68 0.76 at 60 seconds and after (SPEC.md §17.1.1, §17.2).
+        /// 0.62 0.68 0.76 at 60 seconds and after.
         /// </summary>
         /// <param name="ageSeconds">Time since the trail was laid.</param>
         /// <param name="r">Red component, 0..1.</param>

@@ -5,7 +5,7 @@ namespace ProjectEeloo
 {
     /// <summary>
     /// The exhaust trail as data, none of it touching Unity: its own point
-    /// list and the queries the behaviour needs (SPEC.md §17.1.1, §17.2).
+    /// list and the queries the behaviour needs.
     /// </summary>
     public sealed class EelooTrailModel
     {
