@@ -95,8 +95,7 @@ namespace ProjectEeloo
             {
                 return 0.0;
             }
-            double d = Math.Max(0.0, distanceM);
-            double l = 1.0 / (1.0 + Math.Pow(d / SonicHalfLoudnessM, 1.2));
+            double l = 1.0 / (1.0 + Math.Pow(Math.Max(0.0, distanceM) / SonicHalfLoudnessM, 1.2));
             return l * Math.Min(1.0, (SonicRangeM - distanceM) / (SonicRangeM * 0.2));
         }
 
