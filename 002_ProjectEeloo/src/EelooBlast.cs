@@ -83,10 +83,10 @@ namespace ProjectEeloo
                     // The reactor and warheads react before the part explodes.
                     reactor.TriggerBreach();
                 }
-                ModuleEelooWarheads fn = part.FindModuleImplementing<ModuleEelooWarheads>();
-                if (fn != null)
+                ModuleEelooWarheads warheads = part.FindModuleImplementing<ModuleEelooWarheads>();
+                if (warheads != null)
                 {
-                    fn.CaughtInBlast();
+                    warheads.CaughtInBlast();
                 }
                 part.explode();
             }

@@ -66,8 +66,8 @@ namespace ProjectEeloo
             if (double.IsNaN(lowestAboveGround)) return 0;
             // The shift puts the lowest collider 1 m above ground. For example, 4 m up gives -3 m,
             // and -20 m gives 21 m, clamped to 15 m.
-            double liftedStand = GroundClearanceM - lowestAboveGround;
-            return Math.Max(-MaxGroundFitShiftM, Math.Min(MaxGroundFitShiftM, liftedStand));
+            double shift = GroundClearanceM - lowestAboveGround;
+            return Math.Max(-MaxGroundFitShiftM, Math.Min(MaxGroundFitShiftM, shift));
         }
 
         public static double FlightTowerLength(double groundDistance)
