@@ -155,7 +155,7 @@ namespace ProjectEeloo
                 // Keeps the cloud top inside the atmosphere, with a tenth of the remaining depth
                 // to spare. With 70000 m of atmosphere and a burst at 60000 m, the top is capped
                 // at 9000 m instead of the configured value.
-                effect.cloudTopRise = (float)Math.Min((double)effect.KerbinCloudTop, 0.9 * (body.atmosphereDepth - effect.altitude));
+                effect.cloudTopRise = (float)Math.Min(effect.KerbinCloudTop, 0.9 * (body.atmosphereDepth - effect.altitude));
                 effect.MeasureBurst();
             }
             else if (body.atmosphere && effect.altitude < 4.0 * body.atmosphereDepth)
@@ -521,7 +521,7 @@ namespace ProjectEeloo
         float FireballVisualRadius()
         {
             float maximum = inAtmosphere ? fireballRadius : fireballRadius * 0.11f;
-            float expansionTime = inAtmosphere ? 5f : FireballPeakTime * 0.5f;
+            float expansionTime = inAtmosphere ? FireballPeakTime : FireballPeakTime * 0.5f;
             // Ease-out from 1.5% of the maximum. At half the expansion time the radius is already
             // about 81% of the way.
             float expandT = 1f - Mathf.Pow(1f - Mathf.Clamp01(age / expansionTime), 2.4f);
@@ -862,7 +862,7 @@ namespace ProjectEeloo
             Color ring = Color.Lerp(new Color(0.78f, 0.88f, 1f), new Color(0.8f, 0.58f, 1f), Mathf.Clamp01(age / 14f));
             ring.a = 0.95f * (1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((age - 2f) / VacuumDuration))) * Mathf.Clamp01(age / 0.05f);
             if (ringRadius > 1f)
-                burst.Billboard(Vector3.zero, ringRadius / 0.9f, EelooBurstQuads.RingRegion, ring, right, up);
+                burst.Billboard(Vector3.zero, ringRadius / EelooBurstQuads.RingPeak, EelooBurstQuads.RingRegion, ring, right, up);
 
             // A second, fainter and smaller ring, starting slightly later.
             float secondAge = age - 0.4f;
@@ -874,7 +874,7 @@ namespace ProjectEeloo
                 Color fade = new Color(0.82f, 0.62f, 1f);
                 fade.a = 0.45f * (1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((secondAge - 1f) / 26f)));
                 if (secondRadius > 1f)
-                    burst.Billboard(Vector3.zero, secondRadius / 0.9f, EelooBurstQuads.RingRegion, fade, right, up);
+                    burst.Billboard(Vector3.zero, secondRadius / EelooBurstQuads.RingPeak, EelooBurstQuads.RingRegion, fade, right, up);
             }
 
             float width = Mathf.Max(floor * 0.012f, distance * 0.0012f);
