@@ -419,8 +419,8 @@ namespace ProjectEeloo
                 return;
             }
             // A 256-step gradient, looked up per pixel.
-            for (int step2 = 0; step2 < fireballGradient.Length; step2++)
-                fireballGradient[step2] = Color.Lerp(hot, bright, step2 / 255f);
+            for (int i = 0; i < fireballGradient.Length; i++)
+                fireballGradient[i] = Color.Lerp(hot, bright, i / 255f);
             // While young, a mid of 0.88 and low contrast keep the ball near white. Once cooled, a
             // mid of 0.38 and contrast of 1.44 spread it into dark and bright patches. A mottle
             // value of 0.48 always lands exactly on mid.
@@ -473,20 +473,20 @@ namespace ProjectEeloo
                 fireballCore.gameObject.SetActive(false);
                 return;
             }
-            float phys = FireballVisualRadius();
+            float radius = FireballVisualRadius();
             float handoff = FireballToCloudBlend();
             CloudCap cap = GetCloudCap();
-            float centerHeight = FireballCenterHeight(phys, cap.CenterHeight, handoff);
+            float centerHeight = FireballCenterHeight(radius, cap.CenterHeight, handoff);
             // The core fades over the last four seconds of the handoff, from 12 to 16 seconds.
             // After that the check above hides it for good.
             float fadeStart = CloudHandoffEnd - 4f;
             float fade = Mathf.SmoothStep(1f, 0f, Mathf.Clamp01((age - fadeStart) / 4f));
             // The primitive sphere is one unit across, so this starts as a ball 1.8 radii wide. It
             // flattens toward the cap shape: 1.4 cap radii wide by 0.54 high.
-            float radial = Mathf.Lerp(1.8f * phys, 1.4f * cap.Radius, handoff) * fade;
-            float fbH = Mathf.Lerp(1.8f * phys, 0.54f * cap.Radius, handoff) * fade;
+            float radial = Mathf.Lerp(1.8f * radius, 1.4f * cap.Radius, handoff) * fade;
+            float height = Mathf.Lerp(1.8f * radius, 0.54f * cap.Radius, handoff) * fade;
             fireballCore.localPosition = Vector3.up * centerHeight;
-            fireballCore.localScale = new Vector3(radial, fbH, radial);
+            fireballCore.localScale = new Vector3(radial, height, radial);
             AnimateFireballSurface(FireballCooling(), handoff);
         }
 
@@ -706,11 +706,11 @@ namespace ProjectEeloo
         // A brief sky brightening: rises almost at once, then fades over a few seconds.
         float SkyPulse()
         {
-            float spanRisen = inAtmosphere ? 3.6f : 2.2f;
+            float fadeSpan = inAtmosphere ? 3.6f : 2.2f;
             // Reaches full strength within 0.08 seconds, then fades from 0.15 seconds over 3.6 s
             // in air or 2.2 s in vacuum.
             return Mathf.Clamp01(age / 0.08f) *
-                   (1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((age - 0.15f) / spanRisen)));
+                   (1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((age - 0.15f) / fadeSpan)));
         }
 
         // Tints the ambient light while the pulse lasts, only in flat ambient mode.
@@ -758,8 +758,8 @@ namespace ProjectEeloo
             // Set first, so each burst jolts only once.
             shaken = true;
             // Shake strength falls to zero at three scaled radii, about 25500 m with sizeScale 1.
-            float range = 1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(eye.magnitude / (visualRadius * VacuumSizeScale * 3f)));
-            EelooShockShake.Play(0.55f * range, 0.7f, 1.2f);
+            float closeness = 1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(eye.magnitude / (visualRadius * VacuumSizeScale * 3f)));
+            EelooShockShake.Play(0.55f * closeness, 0.7f, 1.2f);
         }
 
         Vector3 LocalSunDirection()
@@ -784,12 +784,12 @@ namespace ProjectEeloo
             }
             // With sizeScale 1 and a 2800 m fireball, the veil fades out 4200 m from the burst.
             float flashRadius = Mathf.Max(1000f * sizeScale, fireballRadius * 1.5f);
-            float distance = 1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(eye.magnitude / flashRadius));
+            float closeness = 1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(eye.magnitude / flashRadius));
             float risen = inAtmosphere ? 0.08f : 0.04f;
             float falling = inAtmosphere ? 1.6f : 0.5f;
             float riseT = Mathf.Clamp01(age / risen);
             float fallT = 1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((age - 0.15f) / falling));
-            float flash = (inAtmosphere ? 0.9f : 0.8f) * distance * riseT * fallT;
+            float flash = (inAtmosphere ? 0.9f : 0.8f) * closeness * riseT * fallT;
             float skyPulse = (inAtmosphere ? 0.22f : 0.1f) * SkyPulse();
             // The larger of the close-range flash and the sky pulse.
             veilAlpha = Mathf.Max(flash, skyPulse);
@@ -871,10 +871,10 @@ namespace ProjectEeloo
                 float secondT = Mathf.Clamp01(secondAge / VacuumSecondRingTime);
                 // Reaches 0.78 of the first ring's radius.
                 float secondRadius = floor * VacuumRingReach * 0.78f * (1f - Mathf.Pow(1f - secondT, 2.4f));
-                Color fade = new Color(0.82f, 0.62f, 1f);
-                fade.a = 0.45f * (1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((secondAge - 1f) / 26f)));
+                Color secondRing = new Color(0.82f, 0.62f, 1f);
+                secondRing.a = 0.45f * (1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((secondAge - 1f) / 26f)));
                 if (secondRadius > 1f)
-                    burst.Billboard(Vector3.zero, secondRadius / EelooBurstQuads.RingPeak, EelooBurstQuads.RingRegion, fade, right, up);
+                    burst.Billboard(Vector3.zero, secondRadius / EelooBurstQuads.RingPeak, EelooBurstQuads.RingRegion, secondRing, right, up);
             }
 
             float width = Mathf.Max(floor * 0.012f, distance * 0.0012f);
@@ -925,7 +925,7 @@ namespace ProjectEeloo
                 return 0;
             float expansionTime = inAtmosphere ? FireballPeakTime : FireballPeakTime * 0.5f;
             float mature = FireballVisualRadius();
-            float rise = Mathf.Clamp01((age - expansionTime * 0.55f) / (end - expansionTime * 0.55f));
+            float cooling = Mathf.Clamp01((age - expansionTime * 0.55f) / (end - expansionTime * 0.55f));
             float fade = 1f - Mathf.Clamp01((age - expansionTime) / (end - expansionTime));
             float axisScale = mature;
             float lateralScale = mature;
@@ -936,17 +936,17 @@ namespace ProjectEeloo
                 CloudCap cap = GetCloudCap();
                 flareCenter = Vector3.up * FireballCenterHeight(mature, cap.CenterHeight, handoff);
                 // In air the colour follows cooling and the alpha follows the handoff.
-                rise = FireballCooling();
+                cooling = FireballCooling();
                 lateralScale = Mathf.Lerp(mature, cap.Radius * 0.93f, handoff);
                 axisScale = Mathf.Lerp(mature, cap.Radius * 0.36f, handoff);
                 fade = 1f - handoff;
             }
-            Color flare = Color.Lerp(new Color(1f, 0.92f, 0.69f), new Color(0.95f, 0.6f, 0.28f), rise);
+            Color flare = Color.Lerp(new Color(1f, 0.92f, 0.69f), new Color(0.95f, 0.6f, 0.28f), cooling);
             flare.a = fade * 0.92f;
             // Slot 0 is the main flare, sized by the geometric mean of the lateral and axial
             // scales. Slots 1 and up are the orbiting fire puffs.
             glow.SetFlare(0, flareCenter, 2f * Mathf.Sqrt(lateralScale * axisScale), flare, 0f);
-            Color fill = Color.Lerp(new Color(1f, 0.99f, 0.91f), new Color(0.95f, 0.66f, 0.34f), rise);
+            Color fill = Color.Lerp(new Color(1f, 0.99f, 0.91f), new Color(0.95f, 0.66f, 0.34f), cooling);
             fill.a = fade;
             for (int i = 1; i < FirePuffs; i++)
             {
