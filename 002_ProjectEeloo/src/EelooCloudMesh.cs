@@ -84,10 +84,10 @@ namespace ProjectEeloo
             for (int index = 0; index < capacity; index++)
             {
                 int first = index * shape.Count;
-                for (int index2 = 0; index2 < faces.Count; index2++)
-                    triangles[index * faces.Count + index2] = first + faces[index2];
-                for (int index2 = 0; index2 < shape.Count; index2++)
-                    uvs[first + index2] = shapeUv[index2];
+                for (int i = 0; i < faces.Count; i++)
+                    triangles[index * faces.Count + i] = first + faces[i];
+                for (int i = 0; i < shape.Count; i++)
+                    uvs[first + i] = shapeUv[i];
             }
         }
 
@@ -126,9 +126,9 @@ namespace ProjectEeloo
                 Array.Sort(depths, order, 0, count);
                 sortedCount = count;
             }
-            int vertex = 0;
+            int slot = 0;
             for (int index = 0; index < count; index++)
-                AppendBillow(vertex++, billows[order[index]], viewer, sun);
+                AppendBillow(slot++, billows[order[index]], viewer, sun);
             if (count != drawnBillows)
             {
                 // Uvs, triangles and bounds are only set when the billow count changes.
@@ -194,8 +194,8 @@ namespace ProjectEeloo
             float centerX = billow.Center.x, centerY = billow.Center.y, centerZ = billow.Center.z;
             float viewX = view.x, viewY = view.y, viewZ = view.z;
             float sunX = sun.x, sunY = sun.y, sunZ = sun.z;
-            float cameraR = billow.Color.r, cameraG = billow.Color.g, cameraB = billow.Color.b;
-            float cameraA = billow.Color.a;
+            float colorR = billow.Color.r, colorG = billow.Color.g, colorB = billow.Color.b;
+            float colorA = billow.Color.a;
             float glow = billow.Glow, underlight = billow.Underlight;
             for (int index = 0; index < shapes.Length; index++)
             {
@@ -232,17 +232,17 @@ namespace ProjectEeloo
                         lift = under;
                 }
                 // The glow adds a warm tint that fades where the surface is already lit.
-                float white = glow * (1f - 0.65f * lift);
+                float ember = glow * (1f - 0.65f * lift);
                 // At full lift the glow keeps 0.35 of its strength. Sums above 1 are clamped by
                 // ToByte.
-                outColors[vertex].r = ToByte(cameraR * (ShadowR + 0.6f * lift) + EmberR * white);
-                outColors[vertex].g = ToByte(cameraG * (ShadowG + 0.53f * lift) + EmberG * white);
-                outColors[vertex].b = ToByte(cameraB * (ShadowB + (LitB - ShadowB) * lift)
-                    + EmberB * white);
+                outColors[vertex].r = ToByte(colorR * (ShadowR + 0.6f * lift) + EmberR * ember);
+                outColors[vertex].g = ToByte(colorG * (ShadowG + 0.53f * lift) + EmberG * ember);
+                outColors[vertex].b = ToByte(colorB * (ShadowB + (LitB - ShadowB) * lift)
+                    + EmberB * ember);
                 // Smoothstep of facingView: alpha is full when facing the viewer and fades to zero
                 // at the silhouette, giving 0.5 at 0.5.
                 float horizon = facingView * facingView * (3f - 2f * facingView);
-                outColors[vertex].a = ToByte(cameraA * horizon);
+                outColors[vertex].a = ToByte(colorA * horizon);
             }
         }
 
