@@ -223,7 +223,7 @@ namespace ProjectEeloo
                     float along = (x + 0.5f) / 256f;
                     float across = (y + 0.5f) / 128f;
                     float cross = (across - 0.5f) / 0.13f;
-                    float cross2 = Mathf.Exp(-cross * cross);
+                    float crossProfile = Mathf.Exp(-cross * cross);
                     // Brightness grows toward the head, with the body about 0.31 at along 0.5. The
                     // core adds a spot centred on along 1.
                     float body = Mathf.Pow(along, 1.7f);
@@ -235,7 +235,7 @@ namespace ProjectEeloo
                     float tailFade = Mathf.Clamp01(along / 0.03f) * Mathf.Clamp01((0.985f - along) / 0.03f);
                     // The final factor zeroes rows with across below 0.025 or above 0.975, so the
                     // streak does not bleed into the cells above.
-                    value = Mathf.Clamp01(cross2 * body + core) * tailFade
+                    value = Mathf.Clamp01(crossProfile * body + core) * tailFade
                         * Mathf.Clamp01((1f - Mathf.Abs(2f * across - 1f)) / 0.05f);
                 }
                 // Texels are white and the shape lives only in alpha, rounded to nearest.
