@@ -86,14 +86,14 @@ namespace ProjectEeloo
         public static double HeightAboveGround (CelestialBody body, EelooVec local)
         {
             Vector3 world = ToWorldPoint (body, local);
-            double altitude    = body.GetAltitude ((Vector3d)world);
-            double groundRadius = body.TerrainAltitude (body.GetLatitude ((Vector3d)world, false),
-                                                        body.GetLongitude ((Vector3d)world, false), true);
+            double altitude       = body.GetAltitude ((Vector3d)world);
+            double groundAltitude = body.TerrainAltitude (body.GetLatitude ((Vector3d)world, false),
+                                                          body.GetLongitude ((Vector3d)world, false), true);
             // On a body with an ocean, the water surface counts as ground. Example: terrain at
             // −200 m becomes 0, so an altitude of 50 m is a height of 50 m.
             if (body.ocean)
-                groundRadius = Math.Max (groundRadius, 0.0);
-            return altitude - groundRadius;
+                groundAltitude = Math.Max (groundAltitude, 0.0);
+            return altitude - groundAltitude;
         }
 
         // Delegates for the ballistic step, built once.

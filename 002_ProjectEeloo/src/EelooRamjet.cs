@@ -49,8 +49,8 @@ namespace ProjectEeloo
             // This is the Mach number squared, which is what the stagnation formula takes. For
             // example, 680 m/s at 288 K gives about 4.0, and a stagnation temperature of about 518
             // K.
-            double mach = speedMs * speedMs / (gamma * gasConstant * ambientTempK);
-            result.StagnationTempK = ambientTempK * (1 + 0.5 * (gamma - 1) * mach);
+            double machSquared = speedMs * speedMs / (gamma * gasConstant * ambientTempK);
+            result.StagnationTempK = ambientTempK * (1 + 0.5 * (gamma - 1) * machSquared);
             result.MassFlowKgS = densityKgM3 * speedMs * intakeAreaM2;
             result.ExitTempK = result.StagnationTempK;
             result.SpeedMs = speedMs;

@@ -495,7 +495,7 @@ namespace ProjectEeloo
         public void TriggerBreach()
         {
             // A breach happens once, and only with the reactor delivering power.
-            if (breachHandled == true || vessel == null)
+            if (breachHandled || vessel == null)
             {
                 return;
             }
