@@ -8,7 +8,6 @@ namespace ProjectEeloo
     /// An instance that Unity's serialiser never filled keeps its
     /// serialised List and one-dimensional array fields null. This fills
     /// each such null field with an empty one, as the serialiser would.
-    /// (SPEC.md §17.3.)
     /// </summary>
     public static class EelooSerializedFields
     {
