@@ -10,7 +10,7 @@ namespace ProjectEeloo
         /// <summary>
         /// An unstarted inlet captures a fifth of the air.
         /// </summary>
-        public double CaptureFactor { get { return Started ? 1.0 : 0.2; } }
+        public double CaptureFactor { get { return Started ? 1.0 : EelooConstants.UnstartCapture; } }
 
         // Restore the persisted state.
         public void Restore(bool started)
@@ -24,16 +24,16 @@ namespace ProjectEeloo
             if (Started)
             {
                 // Exactly Mach 4.5 keeps the inlet started.
-                if (mach <= 4.5) return Change.None;
+                if (mach <= EelooConstants.UnstartMach) return Change.None;
                 Started = false;
                 slowFor = 0;
                 return Change.Unstarted;
             }
 
             // Any frame at Mach 4 or above restarts the 2 s count from zero.
-            slowFor = mach < 4.0 ? slowFor + dt : 0.0;
+            slowFor = mach < EelooConstants.RestartMach ? slowFor + dt : 0.0;
             // The 1e-9 lets frame times that sum to exactly 2 s count as enough.
-            if (slowFor < 2.0 - 1e-9) return Change.None;
+            if (slowFor < EelooConstants.RestartSeconds - 1e-9) return Change.None;
             Started = true;
             return Change.Restarted;
         }

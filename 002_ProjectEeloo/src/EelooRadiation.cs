@@ -11,7 +11,7 @@ namespace ProjectEeloo
         {
             // Inverse square from 13600 at 1 m and 600 MW. For example, 600 MW at 10 m gives 136,
             // and 300 MW at 0.5 m gives 6800.
-            return 13600.0 * (powerMW / 600.0)
+            return EelooConstants.DoseK * (powerMW / EelooConstants.ReactorMaxMW)
                 / Math.Max(distanceM * distanceM, 1.0);
         }
 
@@ -37,9 +37,9 @@ namespace ProjectEeloo
         public static Threshold Crossed(double before, double after)
         {
             // Thresholds are checked highest first, so a jump from 0 to 7 Sv reports only Lethal.
-            if (before < 6.0 && after >= 6.0) return Threshold.Lethal;
-            if (before < 1.0 && after >= 1.0) return Threshold.Warn2;
-            if (before < 0.1 && after >= 0.1) return Threshold.Warn1;
+            if (before < EelooConstants.DoseLethal && after >= EelooConstants.DoseLethal) return Threshold.Lethal;
+            if (before < EelooConstants.DoseWarn2 && after >= EelooConstants.DoseWarn2) return Threshold.Warn2;
+            if (before < EelooConstants.DoseWarn1 && after >= EelooConstants.DoseWarn1) return Threshold.Warn1;
             return Threshold.None;
         }
     }

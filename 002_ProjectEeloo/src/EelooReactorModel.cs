@@ -7,12 +7,12 @@ namespace ProjectEeloo
     // coast-down state in this object.
     public sealed class EelooReactorModel
     {
-        public double CoreTempC { get; private set; } = 20;
+        public double CoreTempC { get; private set; } = EelooConstants.AmbientC;
         public EelooReactorModel() {}
 
         public EelooReactorState State { get; private set; }
         public double PowerFraction { get; private set; }
-        public double PowerMW { get { return PowerFraction * 600.0; } }
+        public double PowerMW { get { return PowerFraction * EelooConstants.ReactorMaxMW; } }
         public bool IsPowered { get { return State == EelooReactorState.Warming
                                            || State == EelooReactorState.Running; } }
 
@@ -33,7 +33,7 @@ namespace ProjectEeloo
         // Only a scrammed core below 800 C restarts.
         public void Restart()
         {
-            if (State == EelooReactorState.Scrammed && CoreTempC < 800)
+            if (State == EelooReactorState.Scrammed && CoreTempC < EelooConstants.RestartTempC)
                 State = EelooReactorState.Warming;
         }
 
@@ -62,9 +62,9 @@ namespace ProjectEeloo
                 // Power ramps up at 1/20 per second, so 0 to 1 takes 20 s. It ramps down at 5 per
                 // second, so 1 to 0 takes 0.2 s.
                 if (PowerFraction < target)
-                    PowerFraction = Math.Min(target, PowerFraction + dt / 20.0);
+                    PowerFraction = Math.Min(target, PowerFraction + dt / EelooConstants.WarmupSeconds);
                 else
-                    PowerFraction = Math.Max(target, PowerFraction - dt * 5.0);
+                    PowerFraction = Math.Max(target, PowerFraction - dt * EelooConstants.PowerDropPerSecond);
 
                 // Warming becomes Running on the frame the power meets demand, even at demand 0.
                 if (State == EelooReactorState.Warming && PowerFraction >= target)
@@ -77,13 +77,13 @@ namespace ProjectEeloo
                 ? Math.Max(clamp01(airflowFraction), 0.05) : 1.0;
             // For example, full power with full air gives 1277 C. Full power with half the air
             // gives 2534 C, which leads to a scram.
-            double targetTemp = 20.0 + 1257.0 * PowerFraction / airflow;
+            double targetTemp = EelooConstants.AmbientC + 1257.0 * PowerFraction / airflow;
             // A first-order lag with a 10 s time constant: about 63% of the gap closes in 10 s.
-            CoreTempC += (targetTemp - CoreTempC) * (1 - Math.Exp(-dt / 10.0));
-            if (double.IsNaN(CoreTempC) || double.IsInfinity(CoreTempC)) CoreTempC = 20.0;
+            CoreTempC += (targetTemp - CoreTempC) * (1 - Math.Exp(-dt / EelooConstants.TempTimeConstant));
+            if (double.IsNaN(CoreTempC) || double.IsInfinity(CoreTempC)) CoreTempC = EelooConstants.AmbientC;
 
             // Only Running scrams on heat; Warming can pass 1500 C.
-            if (State == EelooReactorState.Running && CoreTempC > 1500) Scram();
+            if (State == EelooReactorState.Running && CoreTempC > EelooConstants.ScramTempC) Scram();
         }
 
         public void CoolOnRails(double dt)
@@ -112,8 +112,8 @@ namespace ProjectEeloo
         {
             // 0.2% of the power, plus 50 kW per degree above 1277 C. For example, 600 MW at 1300 C
             // gives 1200 + 1150 = 2350 kW.
-            return Math.Max(0, powerMW) * 1000.0 * 0.002
-                 + Math.Max(0, coreTempC - 1277.0) * 50.0;
+            return Math.Max(0, powerMW) * 1000.0 * EelooConstants.StructureLeakFraction
+                 + Math.Max(0, coreTempC - EelooConstants.CoreTempFullC) * EelooConstants.HotCoreKWPerK;
         }
 
         // State;power;core-temp, numbers in invariant round-trip form.
@@ -143,7 +143,7 @@ namespace ProjectEeloo
                 model.State = stateSet;
                 // Saved power is clamped on load; the state is taken as saved.
                 model.PowerFraction = clamp01(powerSet);
-                model.CoreTempC = double.IsNaN(tempSet) || double.IsInfinity(tempSet) ? 20.0 : tempSet;
+                model.CoreTempC = double.IsNaN(tempSet) || double.IsInfinity(tempSet) ? EelooConstants.AmbientC : tempSet;
             }
             return model;
         }
