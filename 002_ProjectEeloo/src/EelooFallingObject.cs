@@ -519,7 +519,7 @@ namespace ProjectEeloo
                 EelooSettings s = Current;
                 // The setting goes through EelooBlastRule.Radius, with 1500 used when there is no
                 // game.
-                return EelooBlastRule.Radius (s == null ? 1500.0 : s.damageRadiusM);
+                return EelooBlastRule.Radius (s == null ? EelooConstants.DamageRadiusM : s.damageRadiusM);
             }
         }
     }

@@ -23,8 +23,8 @@ namespace ProjectEeloo
 
         public static Result Compute(double reactorPowerW, double densityKgM3,
                                      double speedMs, double ambientTempK,
-                                     double intakeAreaM2 = 1.4,
-                                     double gamma = 1.4, double gasConstant = 287.05)
+                                     double intakeAreaM2 = EelooConstants.IntakeAreaM2,
+                                     double gamma = Gamma, double gasConstant = GasConstant)
         {
             Result result = Intake(densityKgM3, speedMs, ambientTempK,
                                    intakeAreaM2, gamma, gasConstant);
@@ -33,8 +33,8 @@ namespace ProjectEeloo
         }
 
         public static Result Intake(double densityKgM3, double speedMs, double ambientTempK,
-                                    double intakeAreaM2 = 1.4,
-                                    double gamma = 1.4, double gasConstant = 287.05)
+                                    double intakeAreaM2 = EelooConstants.IntakeAreaM2,
+                                    double gamma = Gamma, double gasConstant = GasConstant)
         {
             // The NaN default only fills the reported temperatures; flow and thrust stay zero.
             double ambient = double.IsNaN(ambientTempK) ? 293.15 : ambientTempK;

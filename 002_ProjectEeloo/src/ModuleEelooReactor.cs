@@ -144,12 +144,12 @@ namespace ProjectEeloo
         }
 
         /// <summary>
-        /// These figures are literals; they do not follow the model or the config fields.
+        /// These figures are fixed; they do not follow the model or the config fields.
         /// </summary>
         public override string GetInfo()
         {
-            return String.Format("Unshielded nuclear reactor, {0:0} MW (Tory design power).\n", 600d)
-                + String.Format("Warms up in {0:0} s from booster ignition.\n", 20d)
+            return String.Format("Unshielded nuclear reactor, {0:0} MW (Tory design power).\n", EelooConstants.ReactorMaxMW)
+                + String.Format("Warms up in {0:0} s from booster ignition.\n", EelooConstants.WarmupSeconds)
                 + "Heats rammed air for thrust (ideal ramjet: no fuel, no thrust at rest,\nstops near Mach 4.8 at sea level, where ram heating reaches core temperature).\nNeeds that air for cooling; SCRAMs if it overheats.\nDoses kerbals nearby with radiation.";
         }
 
@@ -275,8 +275,8 @@ namespace ProjectEeloo
             {
                 case EelooInlet.Change.Unstarted:
                     EelooAudio.Play(part, EelooAudio.Cue.InletUnstart);
-                    ScreenMessages.PostScreenMessage(String.Format("Inlet unstart above Mach {0:0.0}: thrust and cooling lost. ", 4.5)
-                        + String.Format("Slow below Mach {0:0.0} to restart.", 4d), 6f, ScreenMessageStyle.UPPER_LEFT);
+                    ScreenMessages.PostScreenMessage(String.Format("Inlet unstart above Mach {0:0.0}: thrust and cooling lost. ", EelooConstants.UnstartMach)
+                        + String.Format("Slow below Mach {0:0.0} to restart.", EelooConstants.RestartMach), 6f, ScreenMessageStyle.UPPER_LEFT);
                     break;
                 case EelooInlet.Change.Restarted:
                     ScreenMessages.PostScreenMessage("Inlet restarted.", 3f, ScreenMessageStyle.UPPER_LEFT);
@@ -285,12 +285,12 @@ namespace ProjectEeloo
             // Persisted so a reload resumes the inlet in the same state.
             inletUnstarted = !inlet.Started;
 
-            double capture = 1.4 * inlet.CaptureFactor;
+            double capture = EelooConstants.IntakeAreaM2 * inlet.CaptureFactor;
             CelestialBody body = vessel.mainBody;
             // Bodies without an adiabatic index above 1 or a positive molar mass get air's values.
             // Kerbin-like air at 0.0289644 kg/mol gives 8.314462618 / 0.0289644 ≈ 287.06 J/(kg·K).
-            double gamma = body.atmosphereAdiabaticIndex > 1d ? body.atmosphereAdiabaticIndex : 1.4;
-            double gasConstant = body.atmosphereMolarMass > 0d ? IdealGasConstant / body.atmosphereMolarMass : 287.05;
+            double gamma = body.atmosphereAdiabaticIndex > 1d ? body.atmosphereAdiabaticIndex : EelooRamjet.Gamma;
+            double gasConstant = body.atmosphereMolarMass > 0d ? IdealGasConstant / body.atmosphereMolarMass : EelooRamjet.GasConstant;
             EelooRamjet.Result intake = EelooRamjet.Intake(vessel.atmDensity, vessel.srfSpeed, vessel.atmosphericTemperature, capture, gamma, gasConstant);
             double cooling = intake.CoolingFraction;
 
@@ -470,9 +470,9 @@ namespace ProjectEeloo
                 return;
             }
             // A restart needs the core below 800 °C; the core stays scrammed otherwise.
-            if (Model.CoreTempC >= 800d)
+            if (Model.CoreTempC >= EelooConstants.RestartTempC)
             {
-                ScreenMessages.PostScreenMessage(String.Format("Core too hot to restart ({0:0} °C; below {1:0} °C needed).", Model.CoreTempC, 800d), 4f, ScreenMessageStyle.UPPER_LEFT);
+                ScreenMessages.PostScreenMessage(String.Format("Core too hot to restart ({0:0} °C; below {1:0} °C needed).", Model.CoreTempC, EelooConstants.RestartTempC), 4f, ScreenMessageStyle.UPPER_LEFT);
                 return;
             }
             Model.Restart();
@@ -515,7 +515,7 @@ namespace ProjectEeloo
             if (scenario != null)
             {
                 // The hazard lasts ten minutes from the breach.
-                scenario.AddBreach(body, where, Planetarium.GetUniversalTime() + 600d);
+                scenario.AddBreach(body, where, Planetarium.GetUniversalTime() + EelooConstants.BreachSeconds);
             }
             ScreenMessages.PostScreenMessage("Eeloo reactor breached: radiation hazard at the crash site.", 5f, ScreenMessageStyle.UPPER_LEFT);
         }
