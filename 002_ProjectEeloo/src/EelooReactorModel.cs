@@ -133,17 +133,17 @@ namespace ProjectEeloo
             EelooReactorModel model = new EelooReactorModel();
             // Null reads as empty. Anything malformed returns a fresh model with its defaults.
             string[] parts = (saved ?? string.Empty).Split(';');
-            EelooReactorState stateSet;
-            double powerSet, tempSet;
+            EelooReactorState savedState;
+            double savedPower, savedTemp;
             if (parts.Length == 3 &&
-                Enum.TryParse(parts[0], out stateSet) &&
-                double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out powerSet) &&
-                double.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out tempSet))
+                Enum.TryParse(parts[0], out savedState) &&
+                double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out savedPower) &&
+                double.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out savedTemp))
             {
-                model.State = stateSet;
+                model.State = savedState;
                 // Saved power is clamped on load; the state is taken as saved.
-                model.PowerFraction = clamp01(powerSet);
-                model.CoreTempC = double.IsNaN(tempSet) || double.IsInfinity(tempSet) ? EelooConstants.AmbientC : tempSet;
+                model.PowerFraction = clamp01(savedPower);
+                model.CoreTempC = double.IsNaN(savedTemp) || double.IsInfinity(savedTemp) ? EelooConstants.AmbientC : savedTemp;
             }
             return model;
         }
