@@ -398,7 +398,7 @@ namespace ProjectEeloo
             }
             double now = Planetarium.GetUniversalTime();
             // A new trail after a change of body or a pause of more than three seconds.
-            if (trail == null || trail.Body != vessel.mainBody || now - trail.LastRecord > 3d)
+            if (trail == null || trail.Body != vessel.mainBody || now - trail.LastRecord > EelooExhaustTrail.GapSeconds)
             {
                 if (trail != null) trail.Release();
                 trail = EelooExhaustTrail.Create(vessel.mainBody, vessel);
