@@ -85,11 +85,11 @@ namespace ProjectEeloo
         /// </summary>
         public static EelooVec TossVelocity(EelooVec missileVelocity, EelooVec up)
         {
-            EelooVec toss = missileVelocity + up * 30.0;
+            EelooVec toss = missileVelocity + up * EelooConstants.TossUpMs;
             double speed = missileVelocity.Length;
             // At 1 m/s or less the brake is skipped, so there is no divide by a near-zero speed.
             if (speed > 1.0)
-                toss -= missileVelocity * (10.0 / speed);
+                toss -= missileVelocity * (EelooConstants.TossBackMs / speed);
             return toss;
         }
 

@@ -56,7 +56,7 @@ namespace ProjectEeloo
         readonly double runHeight;
 
         /// <summary>Steepest dive the target flight path commands, in degrees below level.</summary>
-        public const double MinOffVerticalDeg = 10.0;
+        public const double MinOffVerticalDeg = EelooConstants.MaxDiveDeg;
 
         /// <summary>The message the body should show the player (the narration).</summary>
         public string Message { get; private set; } = string.Empty;
@@ -66,7 +66,7 @@ namespace ProjectEeloo
         {
             // A requested height under 100 m is raised to 100 m, so a run never flies lower than
             // that. A request of 40 gives 100.
-            this.runHeight = Math.Max(runHeight, 100f);
+            this.runHeight = Math.Max(runHeight, EelooConstants.RunHeightMinM);
         }
 
         /// <summary>Where the bombing run is, from the player's point of view.</summary>
@@ -110,9 +110,9 @@ namespace ProjectEeloo
                     + "atmosphere first.");
             }
             // Exactly 20000 m is still allowed. The message reads "Descend below 20 km".
-            if (altitudeAsl > 20000.0)
+            if (altitudeAsl > EelooConstants.RunMaxEngageAltM)
             {
-                return Refuse("Descend below " + (20000.0 / 1000.0).ToString("0")
+                return Refuse("Descend below " + (EelooConstants.RunMaxEngageAltM / 1000.0).ToString("0")
                     + " km to start the bombing run.");
             }
             Phase = EelooRunPhase.Dive;
@@ -172,8 +172,8 @@ namespace ProjectEeloo
             // The dive ends on either criterion: close to run height above
             // the ground, or close to the desired altitude.
             if (Phase == EelooRunPhase.Dive
-                && (Math.Abs(agl - runHeight) < 30.0
-                    || Math.Abs(altitudeAsl - desiredAsl) < 30.0))
+                && (Math.Abs(agl - runHeight) < EelooConstants.RunCaptureBandM
+                    || Math.Abs(altitudeAsl - desiredAsl) < EelooConstants.RunCaptureBandM))
             {
                 // The switch comes before the flight path is worked out, so this frame still gets
                 // a target.
@@ -220,7 +220,7 @@ namespace ProjectEeloo
             double magnitude = Math.Asin(s) * 180.0 / Math.PI;
             // Down is capped harder than up. A 1000 m descent wants about 126 m/s, which is 24.8
             // degrees at 300 m/s, but the result is held at -10.
-            return Math.Max(-MinOffVerticalDeg, Math.Min(30.0, magnitude));
+            return Math.Max(-MinOffVerticalDeg, Math.Min(EelooConstants.MaxClimbDeg, magnitude));
         }
 
         /// <summary>

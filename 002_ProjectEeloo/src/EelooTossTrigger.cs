@@ -30,7 +30,7 @@ namespace ProjectEeloo
             // first call after a reset only records.
             bool cross = hasPrevious && previousAlong > 0 && along <= 0;
             hasPrevious = true; previousAlong = along;
-            if (cross && lateral < 400) { fired = true; return true; }
+            if (cross && lateral < EelooConstants.TossMaxCrossTrackM) { fired = true; return true; }
             return false;
         }
 

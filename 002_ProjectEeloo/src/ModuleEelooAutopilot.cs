@@ -275,11 +275,11 @@ namespace ProjectEeloo
             if (frame++ % LookaheadEveryFrames == 0)
             {
                 for (int i = 0; i < samples.Length; i++)
-                    samples[i] = TerrainAsl(body, center + track * (i * 250.0));
+                    samples[i] = TerrainAsl(body, center + track * (i * EelooConstants.LookaheadStepM));
                 desiredAsl = EelooTerrainLookahead.DesiredAltitudeAsl(
                     samples, takeoff.CruiseHeight,
-                    250.0,
-                    8.0);
+                    EelooConstants.LookaheadStepM,
+                    EelooConstants.LookaheadClimbDeg);
             }
             bool boostersSpent = boosters == null || boosters.boostersJettisoned;
             bool fuelOn = reactor != null && reactor.Model.IsPowered;
@@ -360,8 +360,8 @@ namespace ProjectEeloo
             if (frame++ % LookaheadEveryFrames == 0)
             {
                 for (int i = 0; i < samples.Length; i++)
-                    samples[i] = TerrainAsl(body, center + track * (i * 250.0));
-                desiredAsl = EelooTerrainLookahead.DesiredAltitudeAsl(samples, runHeight, 250.0, 8.0);
+                    samples[i] = TerrainAsl(body, center + track * (i * EelooConstants.LookaheadStepM));
+                desiredAsl = EelooTerrainLookahead.DesiredAltitudeAsl(samples, runHeight, EelooConstants.LookaheadStepM, EelooConstants.LookaheadClimbDeg);
                 // The first sample is at zero distance, so it is the ground under the missile. It
                 // is held between refreshes like the rest.
                 groundAsl = samples[0];
@@ -421,8 +421,8 @@ namespace ProjectEeloo
             double pitchCmd = pitchPid.Update(flightPathDeg - measuredDeg, dt);
 
             // Above 6 g the pitch command scales back.
-            if (vessel.geeForce > 6.0)
-                pitchCmd *= 6.0 / vessel.geeForce;
+            if (vessel.geeForce > EelooConstants.MaxG)
+                pitchCmd *= EelooConstants.MaxG / vessel.geeForce;
 
             // Roll: toward the target's bearing when there is one, else wings level.
             double desiredRollDeg = headingErrorDeg.HasValue ? EelooRunController.WantedBankDeg(headingErrorDeg.Value) : 0.0;
