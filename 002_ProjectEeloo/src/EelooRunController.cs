@@ -56,7 +56,7 @@ namespace ProjectEeloo
         readonly double runHeight;
 
         /// <summary>Steepest dive the target flight path commands, in degrees below level.</summary>
-        public const double MinOffVerticalDeg = EelooConstants.MaxDiveDeg;
+        public const double MaxDiveDeg = EelooConstants.MaxDiveDeg;
 
         /// <summary>The message the body should show the player (the narration).</summary>
         public string Message { get; private set; } = string.Empty;
@@ -189,7 +189,7 @@ namespace ProjectEeloo
         /// §17.7): the vertical speed is the lesser of a level-off profile
         /// that allows for the response lag and the error over
         /// SmallErrorSeconds, turned into an angle at the given speed and
-        /// held between MinOffVerticalDeg down and 30 degrees up.
+        /// held between MaxDiveDeg down and 30 degrees up.
         /// </summary>
         /// <param name="heightErrorM">desiredAsl - altitudeAsl, in metres.</param>
         /// <param name="speedMs">True airspeed, in m/s.</param>
@@ -217,10 +217,10 @@ namespace ProjectEeloo
             // The speed is floored at 1 m/s and the ratio held to ±1, so Asin always gets a valid
             // argument, even at a standstill.
             double s = Math.Max(-1.0, Math.Min(1.0, verticalSpeed / Math.Max(speedMs, 1.0)));
-            double magnitude = Math.Asin(s) * 180.0 / Math.PI;
+            double angleDeg = Math.Asin(s) * 180.0 / Math.PI;
             // Down is capped harder than up. A 1000 m descent wants about 126 m/s, which is 24.8
             // degrees at 300 m/s, but the result is held at -10.
-            return Math.Max(-MinOffVerticalDeg, Math.Min(EelooConstants.MaxClimbDeg, magnitude));
+            return Math.Max(-MaxDiveDeg, Math.Min(EelooConstants.MaxClimbDeg, angleDeg));
         }
 
         /// <summary>

@@ -189,12 +189,12 @@ namespace ProjectEeloo
                 // worked out.
                 Phase = EelooTakeoffPhase.Climb;
             }
-            // Despite the name, this is the height error: desiredAsl minus altitudeAsl.
-            double cruise = desiredAsl - altitudeAsl;
+            // The height error: desiredAsl minus altitudeAsl.
+            double heightError = desiredAsl - altitudeAsl;
             // The target flight path for the height error. Below the
             // slow-aircraft speed it is capped so the machine climbs
             // nearly level until it has the speed to climb.
-            double target = EelooRunController.FlightPathFor(cruise, speedMs);
+            double target = EelooRunController.FlightPathFor(heightError, speedMs);
             if (boostersGone && speedMs < SlowSpeedMs)
             {
                 // Only the climb is capped; a descent target passes unchanged. With the boosters
@@ -206,7 +206,7 @@ namespace ProjectEeloo
             // done; the autopilot keeps holding the height until the
             // player takes over.
             if (Phase == EelooTakeoffPhase.Climb && boostersGone
-                && Math.Abs(cruise) < CruiseCaptureM)
+                && Math.Abs(heightError) < CruiseCaptureM)
             {
                 // Capture also waits for the boosters to be gone; until then the phase stays Climb
                 // even at the height. An error within 50 m on either side counts. Cruise never
