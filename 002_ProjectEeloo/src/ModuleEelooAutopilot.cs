@@ -267,10 +267,10 @@ namespace ProjectEeloo
             Vector3d surfaceVel = vessel.srf_velocity;
             // The horizontal track the lookahead is laid along: the direction of travel,
             // or the nose projected onto the surface while the missile is still too slow.
-            Vector3d excluded = Vector3d.Exclude(up, surfaceVel);
+            Vector3d horizontalVel = Vector3d.Exclude(up, surfaceVel);
             // Above 1 m/s of horizontal speed the track follows the velocity. Below that, the nose
             // is projected onto the horizontal plane.
-            Vector3d track = excluded.sqrMagnitude > 1.0 ? excluded.normalized
+            Vector3d track = horizontalVel.sqrMagnitude > 1.0 ? horizontalVel.normalized
                 : (Vector3d)Vector3.ProjectOnPlane(vessel.transform.up, (Vector3)up).normalized;
             if (frame++ % LookaheadEveryFrames == 0)
             {
@@ -282,9 +282,9 @@ namespace ProjectEeloo
                     EelooConstants.LookaheadClimbDeg);
             }
             bool boostersSpent = boosters == null || boosters.boostersJettisoned;
-            bool fuelOn = reactor != null && reactor.Model.IsPowered;
+            bool reactorPowered = reactor != null && reactor.Model.IsPowered;
             bool inAir = vessel.altitude < body.atmosphereDepth;
-            takeoff.Update(dt, vessel.altitude, desiredAsl, vessel.srfSpeed, IsManual(s), boostersSpent, fuelOn, inAir);
+            takeoff.Update(dt, vessel.altitude, desiredAsl, vessel.srfSpeed, IsManual(s), boostersSpent, reactorPowered, inAir);
 
             if (!takeoff.Flying)
             {
@@ -336,8 +336,8 @@ namespace ProjectEeloo
             Vector3d center = v.CoMD;
             Vector3d up = (center - body.position).normalized;
             Vector3d surfaceVel = v.srf_velocity;
-            Vector3d excluded = Vector3d.Exclude(up, surfaceVel);
-            Vector3d track = excluded.sqrMagnitude > 1.0 ? excluded.normalized : (Vector3d)Vector3.ProjectOnPlane(v.transform.up, (Vector3)up).normalized;
+            Vector3d horizontalVel = Vector3d.Exclude(up, surfaceVel);
+            Vector3d track = horizontalVel.sqrMagnitude > 1.0 ? horizontalVel.normalized : (Vector3d)Vector3.ProjectOnPlane(v.transform.up, (Vector3)up).normalized;
 
             // The level-off owns the controls: it holds the missile level at the last
             // throttle until it runs out.
@@ -460,13 +460,13 @@ namespace ProjectEeloo
                 // The impact prediction runs only every fifth frame, and only once the target is
                 // no more than 20 km ahead along the track.
                 if (frame % PredictEveryFrames != 0 || along > PredictRangeM) return;
-                EelooVec tp = warheads.PredictImpactBodyRelative();
+                EelooVec impact = warheads.PredictImpactBodyRelative();
                 EelooVec tgt = EelooFallingObject.ToLocalPoint(body, target.Position);
                 EelooVec trk = EelooFallingObject.ToLocalVector(body, track);
                 // tup is the unit direction from the body centre to the target. The max(…, 1)
                 // guard avoids dividing by a zero length.
                 EelooVec tup = tgt * (1.0 / Math.Max(tgt.Length, 1.0));
-                if (!toss.ShouldRelease(tp, tgt, trk, tup)) return;
+                if (!toss.ShouldRelease(impact, tgt, trk, tup)) return;
                 // A refused release means the missile would be inside the blast: the run aborts.
                 if (warheads.ReleaseWarhead(true)) run.NotifyReleasedOnTarget();
                 else
@@ -501,10 +501,10 @@ namespace ProjectEeloo
                 if (t.GetVessel() == null || t.GetVessel().mainBody == body)
                 {
                     Vector3d pos = t.GetTransform().position;
-                    Vessel seen = t.GetVessel();
+                    Vessel targetVessel = t.GetVessel();
                     // A target with no vessel is always treated as reachable. A vessel target
                     // depends on whether it is landed and on its height above the terrain.
-                    bool reachable = seen == null || EelooTossTrigger.CanBeHit(seen.LandedOrSplashed, body.GetAltitude(pos) - TerrainAsl(body, pos));
+                    bool reachable = targetVessel == null || EelooTossTrigger.CanBeHit(targetVessel.LandedOrSplashed, body.GetAltitude(pos) - TerrainAsl(body, pos));
                     return new RunTarget { Has = true, Position = pos, Key = t, Reachable = reachable };
                 }
             }
