@@ -20,11 +20,11 @@ namespace ProjectEeloo
             // Non-finite input returns the clamped integral term alone, with no P or D.
             if (double.IsNaN(error) || double.IsInfinity(error) ||
                 double.IsNaN(dt) || double.IsInfinity(dt))
-                return clamp(ki * integral);   // leave the state unchanged
+                return Clamp(ki * integral);   // leave the state unchanged
 
             // Zero or negative dt skips the derivative and integration, and the state is kept.
             if (dt <= 0)
-                return clamp(kp * error + ki * integral);
+                return Clamp(kp * error + ki * integral);
 
             // The first sample has no derivative, so there is no kick against the initial
             // lastError of 0.
@@ -40,12 +40,12 @@ namespace ProjectEeloo
                 integral = trial;
             // else: anti-windup - HOLD the integral
 
-            return clamp(kp * error + ki * integral + kd * derivative);
+            return Clamp(kp * error + ki * integral + kd * derivative);
         }
 
         /// <summary>
         /// Assumes min &lt;= max.
         /// </summary>
-        double clamp(double v) { return v < min ? min : (v > max ? max : v); }
+        double Clamp(double v) { return v < min ? min : (v > max ? max : v); }
     }
 }
