@@ -111,7 +111,6 @@ namespace ProjectEeloo
                                              double dt = 0.05, double maxT = 120)
         {
             // The discard only drops the fall time.
-            double _;
             return PredictImpact(pos, vel, gravity, dragPerM, heightAboveGround, out _, dt, maxT);
         }
 

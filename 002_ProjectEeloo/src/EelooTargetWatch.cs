@@ -5,7 +5,6 @@ namespace ProjectEeloo
     // Detects a change of target lock.
     public sealed class EelooTargetWatch
     {
-        public EelooTargetWatch() {}
         object current;
 
         public EelooTargetChange Update(object key)

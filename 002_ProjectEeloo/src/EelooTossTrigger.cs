@@ -4,7 +4,6 @@ namespace ProjectEeloo
     // track and lies within 400 m of it sideways.
     public sealed class EelooTossTrigger
     {
-        public EelooTossTrigger() {}
         bool hasPrevious, fired;
         double previousAlong;
 

@@ -48,7 +48,7 @@ namespace ProjectEeloo
         EelooRunController run;
         readonly EelooTossTrigger toss = new EelooTossTrigger();
         readonly EelooTargetWatch targetWatch = new EelooTargetWatch();
-        System.Tuple<double, double> waypointKey;
+        Tuple<double, double> waypointKey;
         EelooPid pitchPid, rollPid, throttlePid;
         ModuleEelooWarheads warheads;
         ModuleEelooReactor reactor;
@@ -312,7 +312,7 @@ namespace ProjectEeloo
             Detach();
         }
 
-        // AUTOPILOT: the hook that replaces the flight input: flight path tracking plus
+        // The hook that replaces the flight input: flight path tracking plus
         // roll toward the target. Any manual input, a stopped reactor, or leaving the
         // atmosphere is an abort.
         void Fly(FlightCtrlState s)

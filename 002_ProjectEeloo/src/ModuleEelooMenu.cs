@@ -7,10 +7,6 @@ namespace ProjectEeloo
         [KSPField]
         public string ramjetEngineID = "Ramjet";
 
-        public ModuleEelooMenu()
-        {
-        }
-
         public override void OnStart(StartState state)
         {
             base.OnStart(state);
