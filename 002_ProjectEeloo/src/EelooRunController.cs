@@ -26,7 +26,7 @@ namespace ProjectEeloo
     }
 
     /// <summary>
-    /// The state behind EelooBehaviour's bombing run (SPEC.md §17.7), with
+    /// The state behind ModuleEelooAutopilot's bombing run, with
     /// none of the body code in it.
     ///
     /// It holds the phase, the abort rules, the hand back to the player,
@@ -80,7 +80,6 @@ namespace ProjectEeloo
 
         /// <summary>
         /// Starts the bombing run, if it can be flown.
-        /// (SPEC.md §17.7.)
         /// </summary>
         /// <param name="altitudeAsl">Where the aircraft is now, metres above sea level.</param>
         /// <param name="atmosphereTop">Where the air ends, metres above sea level.</param>
@@ -134,7 +133,6 @@ namespace ProjectEeloo
         /// <summary>
         /// One frame of the run, called before the flight computer with
         /// where the aircraft is and whether the player moved the controls.
-        /// (SPEC.md §17.7.)
         /// </summary>
         public void Update(double dt, double agl, double desiredAsl,
             double altitudeAsl, double speedMs, bool manualInput,
@@ -185,8 +183,8 @@ namespace ProjectEeloo
         }
 
         /// <summary>
-        /// The target flight path for a height error, in degrees (SPEC.md
-        /// §17.7): the vertical speed is the lesser of a level-off profile
+        /// The target flight path for a height error, in degrees:
+        /// the vertical speed is the lesser of a level-off profile
         /// that allows for the response lag and the error over
         /// SmallErrorSeconds, turned into an angle at the given speed and
         /// held between MaxDiveDeg down and 30 degrees up.
@@ -225,7 +223,6 @@ namespace ProjectEeloo
 
         /// <summary>
         /// The warhead was released on target: hand the controls back.
-        /// (SPEC.md §17.7.)
         /// </summary>
         public void NotifyReleasedOnTarget()
         {
@@ -253,8 +250,7 @@ namespace ProjectEeloo
 
         /// <summary>
         /// True once the bank can be read against the gravity axis: the
-        /// squared value is at least that of sin(10 degrees)
-        /// (SPEC.md §17.7).
+        /// squared value is at least that of sin(10 degrees).
         /// </summary>
         /// <param name="levelTopSqr">
         /// The squared dot product of the gravity axis and the reference
@@ -269,7 +265,7 @@ namespace ProjectEeloo
         /// <summary>
         /// How much of a pitch command still acts as pitch at a bank: the
         /// cosine of the wrapped bank, never below zero, so the nose stops
-        /// answering as the aircraft goes over (SPEC.md §17.7).
+        /// answering as the aircraft goes over.
         /// </summary>
         public static double PitchScaleForBank(double bankDeg)
         {
@@ -292,7 +288,7 @@ namespace ProjectEeloo
 
         /// <summary>
         /// The bearing of a run target from the aircraft, in degrees
-        /// 0..360, when there is one; null with no target (SPEC.md §17.7).
+        /// 0..360, when there is one; null with no target.
         /// </summary>
         /// <param name="hasTarget">True if there is a target at all.</param>
         /// <param name="bearing">The bearing, degrees 0..360.</param>

@@ -3,7 +3,7 @@ using System;
 namespace ProjectEeloo
 {
     /// <summary>
-    /// Where the take-off autopilot is (SPEC.md §17.7).
+    /// Where the take-off autopilot is.
     /// </summary>
     public enum EelooTakeoffPhase
     {
@@ -23,8 +23,8 @@ namespace ProjectEeloo
     }
 
     /// <summary>
-    /// The state behind EelooBehaviour's take-off autopilot (SPEC.md
-    /// §17.7), with none of the body code in it.
+    /// The state behind ModuleEelooAutopilot's take-off autopilot,
+    /// with none of the body code in it.
     ///
     /// It holds the phase, the rail-clearing timer, the slow-aircraft
     /// climb limit, and the rules for handing the controls back.
@@ -33,8 +33,7 @@ namespace ProjectEeloo
     public sealed class EelooTakeoffController
     {
         /// <summary>
-        /// How long on the rail before the nose is let go, seconds
-        /// (SPEC.md §17.7).
+        /// How long on the rail before the nose is let go, seconds.
         /// </summary>
         public const double ClearRailSeconds = 1.5;
 
@@ -47,7 +46,7 @@ namespace ProjectEeloo
 
         /// <summary>
         /// Below this airspeed, once the boosters are gone, the climb is
-        /// held to SlowClimbDeg (SPEC.md §17.7).
+        /// held to SlowClimbDeg.
         /// </summary>
         public const double SlowSpeedMs = 400.0;
 
@@ -109,7 +108,7 @@ namespace ProjectEeloo
         public double CruiseHeight => cruiseHeight;
 
         /// <summary>
-        /// Starts the take-off autopilot (SPEC.md §17.7), if it is idle.
+        /// Starts the take-off autopilot, if it is idle.
         /// </summary>
         public void Start()
         {
@@ -127,7 +126,7 @@ namespace ProjectEeloo
 
         /// <summary>
         /// Gives up flying and hands the controls back, for the given
-        /// reason. (SPEC.md §17.7.)
+        /// reason.
         /// </summary>
         public void End(string reason)
         {
@@ -140,7 +139,7 @@ namespace ProjectEeloo
         }
 
         /// <summary>
-        /// One frame of the autopilot's own state (SPEC.md §17.7) — the
+        /// One frame of the autopilot's own state — the
         /// decisions, not the body writes. Called before the flight
         /// computer, with where the aircraft is and whether the player
         /// moved the controls.
