@@ -287,14 +287,14 @@ namespace ProjectEeloo
         }
 
         /// <summary>
-        /// The bearing of a run target from the aircraft, in degrees
-        /// 0..360, when there is one; null with no target.
+        /// The heading error toward a run target, in degrees
+        /// -180..180, when there is one; null with no target.
         /// </summary>
         /// <param name="hasTarget">True if there is a target at all.</param>
-        /// <param name="bearing">The bearing, degrees 0..360.</param>
-        public static double? HeadingToTarget(bool hasTarget, double bearing)
+        /// <param name="headingErrorDeg">Target heading minus heading, degrees -180..180.</param>
+        public static double? HeadingToTarget(bool hasTarget, double headingErrorDeg)
         {
-            return hasTarget ? bearing : (double?)null;
+            return hasTarget ? headingErrorDeg : (double?)null;
         }
 
         /// <summary>Set when the bombing run could not start; the reason is in Message.</summary>
