@@ -125,8 +125,8 @@ namespace ProjectEelooClouds {
       if (blast.Body.name != BodyName ||
         !EelooCloudScale.Fits (blast.CloudTop, blast.GroundAltitude, blast.Airburst)) {
         Debug.Log (string.Format ("[ProjectPlutoClouds] Using the usual cloud for this burst: it needs {0} (this is ", BodyName) +
-          string.Format ("{0}), ground up to {1:0} m (here {2:0} m), ", blast.Body.name, 600d, blast.GroundAltitude) +
-          string.Format ("a burst near the ground (airburst {0:0.00}, limit {1:0.00}) ", blast.Airburst, 0.25) +
+          string.Format ("{0}), ground up to {1:0} m (here {2:0} m), ", blast.Body.name, EelooCloudScale.HighestGroundM, blast.GroundAltitude) +
+          string.Format ("a burst near the ground (airburst {0:0.00}, limit {1:0.00}) ", blast.Airburst, EelooCloudScale.MaxAirburst) +
           string.Format ("and a tall enough cloud (top {0:0} m).", blast.CloudTop));
         return;
       }
@@ -232,7 +232,7 @@ namespace ProjectEelooClouds {
         // Those get 6 s of repaints with their type forced back.
         foreach (Mushroom other in mushrooms) {
           if (other == mushroom) continue;
-          other.RepaintUntil = other.Age + 6f;
+          other.RepaintUntil = other.Age + Repair;
           other.ForceType = true;
         }
       }
@@ -260,10 +260,10 @@ namespace ProjectEelooClouds {
           out capBottom, out capHeight, out stemTop);
         // The cloud types, from the mushroom's own sizes and heights at this instant.
         var capType = (float)EelooCloudScale.TypeFor (
-          blast.Altitude + capBottom, 982d, 3136d);
+          blast.Altitude + capBottom, EelooCloudScale.CapLowTopM, EelooCloudScale.CapHighTopM);
         var stemType = (float)EelooCloudScale.TypeFor (
           blast.Altitude + capBottom - 0.88 * stemTop,
-          764d, 2864d);
+          EelooCloudScale.StemShortTopM, EelooCloudScale.StemTallTopM);
         var force = mushroom.ForceType;
         PaintType (stem, stemPoint, stemRadius * 1.3f, stemType, force);
         PaintType (cap, capPoint, capRadius * 1.5f, capType, force);
