@@ -253,16 +253,16 @@ namespace ProjectEelooClouds {
         // The paint density ramps from 0 to 1 over the 6 s after Appear.
         var caught = Mathf.SmoothStep (0f, 1f, Mathf.Clamp01 (
           (age - mushroom.Appear) / 6f));
-        double capBottom, capHeight, stemTop;
+        double capTop, capRadiusNow, capDepth;
         EelooCloudScale.Cap (
           growth, blast.CloudTopStart, blast.CapRadiusStart,
           blast.CloudTop, blast.CapRadiusEnd,
-          out capBottom, out capHeight, out stemTop);
+          out capTop, out capRadiusNow, out capDepth);
         // The cloud types, from the mushroom's own sizes and heights at this instant.
         var capType = (float)EelooCloudScale.TypeFor (
-          blast.Altitude + capBottom, EelooCloudScale.CapLowTopM, EelooCloudScale.CapHighTopM);
+          blast.Altitude + capTop, EelooCloudScale.CapLowTopM, EelooCloudScale.CapHighTopM);
         var stemType = (float)EelooCloudScale.TypeFor (
-          blast.Altitude + capBottom - 0.88 * stemTop,
+          blast.Altitude + capTop - 0.88 * capDepth,
           EelooCloudScale.StemShortTopM, EelooCloudScale.StemTallTopM);
         var force = mushroom.ForceType;
         PaintType (stem, stemPoint, stemRadius * 1.3f, stemType, force);
