@@ -8,7 +8,7 @@ namespace ProjectEelooClouds {
   [KSPAddon (KSPAddon.Startup.AllGameScenes, false)]
   public sealed class EelooVolumetricMushroom : MonoBehaviour {
     sealed class Mushroom {
-      internal ProjectEeloo.EelooBlastInfo Blast;
+      internal EelooBlastInfo Blast;
       internal float Appear;
       internal int Checks;
       internal float Age, NextPaint, SincePaint, RepaintUntil;
@@ -87,7 +87,7 @@ namespace ProjectEelooClouds {
       // Outside flight, or when switched off, the object stays alive but never subscribes to
       // blasts. LateUpdate still hides the layers.
       if (bridge == null || !enabled || !HighLogic.LoadedSceneIsFlight) return;
-      ProjectEeloo.EelooBlastEvents.Detonated += OnDetonated;
+      EelooBlastEvents.Detonated += OnDetonated;
       GameEvents.onGameSceneLoadRequested.Add (OnSceneChange);
     }
 
@@ -121,7 +121,7 @@ namespace ProjectEelooClouds {
       return true;
     }
 
-    void OnDetonated (ProjectEeloo.EelooBlastInfo blast) {
+    void OnDetonated (EelooBlastInfo blast) {
       if (blast.Body.name != BodyName ||
         !EelooCloudScale.Fits (blast.CloudTop, blast.GroundAltitude, blast.Airburst)) {
         Debug.Log (string.Format ("[ProjectPlutoClouds] Using the usual cloud for this burst: it needs {0} (this is ", BodyName) +
@@ -364,7 +364,7 @@ namespace ProjectEelooClouds {
     }
 
     void OnDestroy () {
-      ProjectEeloo.EelooBlastEvents.Detonated -= OnDetonated;
+      EelooBlastEvents.Detonated -= OnDetonated;
       GameEvents.onGameSceneLoadRequested.Remove (OnSceneChange);
       Restore ();
     }
@@ -390,7 +390,7 @@ namespace ProjectEelooClouds {
     const int Window = 24;
 
     internal static string Describe (CloudPainterBridge bridge, object layer, object painter,
-      ProjectEeloo.EelooBlastInfo blast, Vector3d aimedAt, float viewSpeed) {
+      EelooBlastInfo blast, Vector3d aimedAt, float viewSpeed) {
       try {
         var speed = string.Format ("view moving {0:0} m/s over the ground, ", viewSpeed) +
           string.Format ("game frame moving {0:0} m/s", Krakensbane.GetFrameVelocity ().magnitude);
@@ -499,7 +499,7 @@ namespace ProjectEelooClouds {
         ": its layers cannot draw the mushroom cloud, so it is disabled.")));
     }
 
-    public static System.Collections.Generic.IEnumerable<string> ModuleManagerAddToModList () {
+    public static IEnumerable<string> ModuleManagerAddToModList () {
       // Module Manager gets exactly one tag, telling V5 apart from older mods, or none when the
       // mushroom cannot be grown.
       return CanGrowMushroom ? new[] { v5 ? Tag : OlderTag } : new string[0];
