@@ -6,19 +6,18 @@ namespace ProjectEeloo
     /// The shock bell as data: eight thin shells stacked one just behind
     /// the next along the cone, each with its own wobble, lit by how the
     /// viewer sees it, with its UVs scrolling along its depth so the
-    /// vapour's texture moves along its length (SPEC.md §17.1.3, §17.5).
+    /// vapour's texture moves along its length.
     /// </summary>
     public sealed class EelooVapourField
     {
         /// <summary>
         /// How far each shell's rim swells back, as a fraction of the
-        /// outer radius (SPEC.md §17.1.3, §17.5).
+        /// outer radius.
         /// </summary>
         const double BellDepth = 0.75;
 
         /// <summary>
-        /// How fast the texture scrolls along the shells, per second
-        /// (SPEC.md §17.1.4).
+        /// How fast the texture scrolls along the shells, per second.
         /// </summary>
         public const double FlowPerSecond = 0.6;
 
@@ -138,7 +137,7 @@ namespace ProjectEeloo
                     ? outerRadius * BellDepth * (1.0 - 0.06 * halves)
                     : 0.0;
                 // each shell takes one of three fine wave tables, so no two
-                // neighbouring shells look alike (SPEC.md §17.1.3)
+                // neighbouring shells look alike
                 double[] along = sinFine[shell % 3];
                 double[] downAt = cosFine[shell % 3];
                 // the texture scroll, kept in 0..1

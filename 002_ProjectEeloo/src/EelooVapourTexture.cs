@@ -5,7 +5,7 @@ namespace ProjectEeloo
     /// <summary>
     /// The vapour's greyscale texture, none of it touching Unity: a square
     /// of tiling value noise summed over four lattice sizes and sharpened
-    /// about its middle (SPEC.md §17.1.3, §17.5).
+    /// about its middle.
     /// </summary>
     public static class EelooVapourTexture
     {
@@ -16,8 +16,7 @@ namespace ProjectEeloo
         const double Middle = 0.64;
 
         /// <summary>
-        /// Lattice sizes in the density's weighted sum, coarsest to finest
-        /// (SPEC.md §17.5).
+        /// Lattice sizes in the density's weighted sum, coarsest to finest.
         /// </summary>
         static readonly int[] Cells = { 3, 6, 12, 24 };
 
@@ -27,7 +26,7 @@ namespace ProjectEeloo
         static readonly double[] Weights = { 1.0, 0.55, 0.30, 0.16 };
 
         /// <summary>
-        /// The vapour's density texture (SPEC.md §17.1.3).
+        /// The vapour's density texture.
         /// </summary>
         /// <param name="size">Texture width and height in texels.</param>
         /// <param name="seed">The noise's lattice seed.</param>
@@ -49,7 +48,7 @@ namespace ProjectEeloo
             {
                 for (int x = 0; x < size; x++)
                 {
-                    // the four octaves' weighted sum (SPEC.md §17.5)
+                    // the four octaves' weighted sum
                     double sum = 0.0;
                     for (int octave = 0; octave < Cells.Length; octave++)
                     {
@@ -63,7 +62,6 @@ namespace ProjectEeloo
                     // 0..1 range.
                     double density = sum / totalWeight;
                     // sharpened about its middle and clamped to 0..1
-                    // (SPEC.md §17.5)
                     double shaped = Middle + (density - 0.5) * Contrast;
                     // A density of 0.5 lands at 0.64. Below about 0.222 the value is clamped to 0,
                     // and above about 0.657 it is clamped to 1.
@@ -77,7 +75,7 @@ namespace ProjectEeloo
         /// <summary>
         /// Value noise on a cells-by-cells lattice, smoothed across with
         /// a cubic Hermite step and wrapped at the lattice edge so the
-        /// texture tiles. (SPEC.md §17.1.3.)
+        /// texture tiles.
         /// </summary>
         static double Noise(double u, double v, int cells, int seed)
         {
