@@ -160,7 +160,7 @@ namespace ProjectEeloo
                     // rows must be at least 2; with 1 this divides zero by zero. Rows go from 0 at
                     // the body to 1 at the rim. intact rises to 1 by 0.2, holds to 0.4 and falls
                     // to 0 at the rim; at 0.1 and at 0.7 it is 0.5.
-                    double dshell = (double)bin / (double)(rows - 1);
+                    double dshell = (double)bin / (rows - 1);
                     // the vapour fades in near the body and back out
                     // further along
                     double intact = Smooth(dshell / 0.2) * (1.0 - Smooth((dshell - 0.4) / 0.6));
