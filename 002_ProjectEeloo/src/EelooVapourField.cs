@@ -126,11 +126,11 @@ namespace ProjectEeloo
                 // the shell's place in the stack, out from its middle
                 double halves = shell - 3.5;
                 // the shell's cone angle
-                double world = (halfAngleDeg - 3.2 * halves) * Math.PI / 180.0;
+                double coneAngle = (halfAngleDeg - 3.2 * halves) * Math.PI / 180.0;
                 // halves runs from -3.5 to 3.5, so shell 0's angle is 11.2 degrees wider than
                 // halfAngleDeg and shell 7's is 11.2 narrower. cone is the cotangent, and the sine
                 // floor keeps a zero angle from dividing by zero.
-                double cone = Math.Cos(world) / Math.Max(Math.Sin(world), 1e-6);
+                double cone = Math.Cos(coneAngle) / Math.Max(Math.Sin(coneAngle), 1e-6);
                 // At 90 degrees or wider there is no swell. Otherwise shell 0 swells by 1.21 of
                 // BellDepth and shell 7 by 0.79.
                 double swelling = halfAngleDeg < 90.0
@@ -138,8 +138,8 @@ namespace ProjectEeloo
                     : 0.0;
                 // each shell takes one of three fine wave tables, so no two
                 // neighbouring shells look alike
-                double[] along = sinFine[shell % 3];
-                double[] downAt = cosFine[shell % 3];
+                double[] shellSin = sinFine[shell % 3];
+                double[] shellCos = cosFine[shell % 3];
                 // the texture scroll, kept in 0..1
                 double roll = shell * 0.43 - time * FlowPerSecond;
                 // Floor keeps roll in [0, 1) for negative values too. Neighbouring shells are 0.43
@@ -155,12 +155,12 @@ namespace ProjectEeloo
                     // outerRadius and shell 7 at 0.9125.
                     rims[i] = outerRadius * (1.0 - 0.025 * halves) * wave;
                 }
-                for (int bin = 0; bin < rows; bin++)
+                for (int row = 0; row < rows; row++)
                 {
                     // rows must be at least 2; with 1 this divides zero by zero. Rows go from 0 at
                     // the body to 1 at the rim. intact rises to 1 by 0.2, holds to 0.4 and falls
                     // to 0 at the rim; at 0.1 and at 0.7 it is 0.5.
-                    double dshell = (double)bin / (rows - 1);
+                    double dshell = (double)row / (rows - 1);
                     // the vapour fades in near the body and back out
                     // further along
                     double intact = Smooth(dshell / 0.2) * (1.0 - Smooth((dshell - 0.4) / 0.6));
@@ -168,19 +168,19 @@ namespace ProjectEeloo
                     double twist = 13.0 * dshell - 7.0 * time + 1.7 * shell;
                     double forces = -5.0 * dshell + 3.0 * time + 2.9 * shell;
                     double down = 19.0 * dshell - 11.0 * time + shell;
-                    double sin4 = Math.Sin(twist);
-                    double cos4 = Math.Cos(twist);
-                    double sin5 = Math.Sin(forces);
-                    double cos5 = Math.Cos(forces);
-                    double sin6 = Math.Sin(down);
-                    double cos6 = Math.Cos(down);
-                    int shellStart = (shell * rows + bin) * segments;
+                    double sinTwist = Math.Sin(twist);
+                    double cosTwist = Math.Cos(twist);
+                    double sinForces = Math.Sin(forces);
+                    double cosForces = Math.Cos(forces);
+                    double sinDown = Math.Sin(down);
+                    double cosDown = Math.Cos(down);
+                    int rowStart = (shell * rows + row) * segments;
                     double downwind = shell * 0.31;
                     double y = dshell * TilesAlong + roll;
                     for (int i = 0; i < segments; i++)
                     {
-                        U[shellStart + i] = (float)(mirror[i] * TilesAround + downwind);
-                        V[shellStart + i] = (float)y;
+                        U[rowStart + i] = (float)(mirror[i] * TilesAround + downwind);
+                        V[rowStart + i] = (float)y;
                         double edge = rims[i];
                         double perRing = innerRadius
                             + (edge - innerRadius) * dshell;
@@ -193,7 +193,7 @@ namespace ProjectEeloo
                             + halves * outerRadius * 0.012
                             - swelling * dshell * dshell;
                         double z = sin1[i] * perRing;
-                        int index = shellStart + i;
+                        int index = rowStart + i;
                         X[index] = (float)x;
                         Y[index] = (float)zAbout;
                         Z[index] = (float)z;
@@ -206,9 +206,9 @@ namespace ProjectEeloo
                         {
                             // the shell's streaks: waves around and along
                             // the shell, so no two meridians read alike
-                            double mark = 0.8 + 0.38 * (sin2[i] * cos4 + cos2[i] * sin4)
-                                * (sin3[i] * cos5 + cos3[i] * sin5)
-                                + 0.18 * (along[i] * cos6 + downAt[i] * sin6);
+                            double mark = 0.8 + 0.38 * (sin2[i] * cosTwist + cos2[i] * sinTwist)
+                                * (sin3[i] * cosForces + cos3[i] * sinForces)
+                                + 0.18 * (shellSin[i] * cosDown + shellCos[i] * sinDown);
                             // The products above are angle-sum forms: sin(2a + twist) × sin(3a +
                             // forces) + sin(ka + down). The tables stand in for per-vertex sines.
                             // slope is the surface's drop per metre of radius: cone plus the
