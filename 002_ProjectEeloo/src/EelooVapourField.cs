@@ -176,11 +176,11 @@ namespace ProjectEeloo
                     double cosDown = Math.Cos(down);
                     int rowStart = (shell * rows + row) * segments;
                     double downwind = shell * 0.31;
-                    double y = dshell * TilesAlong + roll;
+                    double v = dshell * TilesAlong + roll;
                     for (int i = 0; i < segments; i++)
                     {
                         U[rowStart + i] = (float)(mirror[i] * TilesAround + downwind);
-                        V[rowStart + i] = (float)y;
+                        V[rowStart + i] = (float)v;
                         double edge = rims[i];
                         double perRing = innerRadius
                             + (edge - innerRadius) * dshell;
@@ -189,13 +189,13 @@ namespace ProjectEeloo
                         // radius, and each shell sits 1.2 percent of outerRadius further along
                         // than the one before. The swell adds a drop that grows with the square of
                         // the row.
-                        double zAbout = -(perRing - innerRadius) * cone
+                        double y = -(perRing - innerRadius) * cone
                             + halves * outerRadius * 0.012
                             - swelling * dshell * dshell;
                         double z = sin1[i] * perRing;
                         int index = rowStart + i;
                         X[index] = (float)x;
-                        Y[index] = (float)zAbout;
+                        Y[index] = (float)y;
                         Z[index] = (float)z;
                         double alpha;
                         if (intact <= 0.0)
@@ -215,15 +215,15 @@ namespace ProjectEeloo
                             // swell's derivative, 2 × swelling × dshell / (edge - innerRadius).
                             double slope = cone + 2.0 * swelling * dshell / Math.Max(edge - innerRadius, 1e-6);
                             double towardX = viewer.X - x;
-                            double towardZ = viewer.Y - zAbout;
-                            double towardY = viewer.Z - z;
-                            // The viewer's Y is compared with zAbout because Y holds the axis.
+                            double towardY = viewer.Y - y;
+                            double towardZ = viewer.Z - z;
+                            // The viewer's Y is compared with y because Y holds the axis.
                             // (cos·slope, 1, sin·slope) is the surface normal, so facing is the
                             // cosine between it and the line to the viewer.
                             double facing = (cos1[i] * slope * towardX
-                                + towardZ + sin1[i] * slope * towardY)
+                                + towardY + sin1[i] * slope * towardZ)
                                 / (Math.Sqrt(1.0 + slope * slope)
-                                   * Math.Max(Math.Sqrt(towardX * towardX + towardZ * towardZ + towardY * towardY), 1e-6));
+                                   * Math.Max(Math.Sqrt(towardX * towardX + towardY * towardY + towardZ * towardZ), 1e-6));
                             // Each shell takes an eighth of the depth, scaled by intact and by the
                             // streaks.
                             double through = depth / 8.0 * intact * Math.Max(0.0, mark);
