@@ -79,23 +79,23 @@ namespace ProjectEeloo
         /// </summary>
         static double Noise(double u, double v, int cells, int seed)
         {
-            double u2 = u * cells;
-            double v2 = v * cells;
-            int cellU = (int)Math.Floor(u2);
-            int cellV = (int)Math.Floor(v2);
-            double blendU = Smooth(u2 - cellU);
-            double blendV = Smooth(v2 - cellV);
+            double gridU = u * cells;
+            double gridV = v * cells;
+            int cellU = (int)Math.Floor(gridU);
+            int cellV = (int)Math.Floor(gridV);
+            double blendU = Smooth(gridU - cellU);
+            double blendV = Smooth(gridV - cellV);
             // u is below 1, so cellU is at most cells - 1 and its neighbour wraps to 0. The corner
             // at u = 1 therefore matches the one at u = 0, and the texture tiles. The %= below
             // changes nothing for u in [0, 1).
-            int cellU1 = (cellU + 1) % cells;
-            int cellV1 = (cellV + 1) % cells;
+            int nextCellU = (cellU + 1) % cells;
+            int nextCellV = (cellV + 1) % cells;
             cellU %= cells;
             cellV %= cells;
             // the lattice corners, hashed per octave; the wrap above keeps
             // every corner on the one period, so the texture tiles
-            double near = Lerp(Lattice(cellU, cellV, seed), Lattice(cellU1, cellV, seed), blendU);
-            double far = Lerp(Lattice(cellU, cellV1, seed), Lattice(cellU1, cellV1, seed), blendU);
+            double near = Lerp(Lattice(cellU, cellV, seed), Lattice(nextCellU, cellV, seed), blendU);
+            double far = Lerp(Lattice(cellU, nextCellV, seed), Lattice(nextCellU, nextCellV, seed), blendU);
             return Lerp(near, far, blendV);
         }
 
