@@ -3,8 +3,7 @@ using System;
 namespace ProjectEeloo
 {
     /// <summary>
-    /// What the shock vapour looks like; none of it touches Unity
-    /// (SPEC.md §17.1.3, §17.4, §17.5).
+    /// What the shock vapour looks like; none of it touches Unity.
     /// </summary>
     public static class EelooShockLook
     {
@@ -55,7 +54,7 @@ namespace ProjectEeloo
         }
 
         /// <summary>
-        /// Opacity of the fog around the airframe (SPEC.md §17.1.3): it
+        /// Opacity of the fog around the airframe: it
         /// builds up between ConeStartMach and ConeFullMach, fades between
         /// ConeFadeMach and ConeEndMach, and scales with the air's density.
         /// </summary>
@@ -74,7 +73,7 @@ namespace ProjectEeloo
         }
 
         /// <summary>
-        /// Half of the Mach cone angle (SPEC.md §17.4), being asin(1/M).
+        /// Half of the Mach cone angle, being asin(1/M).
         /// </summary>
         public static double ConeHalfAngleDeg(double mach)
         {

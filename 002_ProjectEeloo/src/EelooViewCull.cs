@@ -2,8 +2,7 @@ namespace ProjectEeloo
 {
     /// <summary>
     /// The pure half of the vapour field's view cull: whether a bounding
-    /// sphere stands wholly behind any of the camera's planes
-    /// (SPEC.md §17.5).
+    /// sphere stands wholly behind any of the camera's planes.
     /// </summary>
     public static class EelooViewCull
     {
