@@ -95,14 +95,14 @@ namespace ProjectEeloo
                 waveMaterial.SetTexture("_DistortionTex", noise);
             }
 
-            foreach (var flat in new[]
+            foreach (var property in new[]
             {
                 "_ExpandOffset", "_ExpandLinear", "_ExpandSquare",
                 "_ExpandBounded", "_Falloff", "_FadeIn", "_FadeOut",
                 "_Highlight", "_FresnelInvert",
             })
             {
-                waveMaterial.SetFloat(flat, 0f);
+                waveMaterial.SetFloat(property, 0f);
             }
 
             waveMaterial.SetFloat("_Fresnel", 1f);
@@ -475,18 +475,17 @@ namespace ProjectEeloo
             field.Fill(innerRadius, outerRadius, halfAngleDeg,
                        textured ? depth * TextureDepthBoost : depth, time,
                        new EelooVec(local.x, local.y, local.z));
-            var scale = brightness;
             // Brightness is expected to be between 0 and 1 so each channel fits in a byte; 1 gives
             // (245, 250, 255).
-            var red = (byte)(245 * scale);
-            var warm = (byte)(250 * scale);
-            var violet = (byte)(255 * scale);
+            var red = (byte)(245 * brightness);
+            var green = (byte)(250 * brightness);
+            var blue = (byte)(255 * brightness);
 
             for (var i = 0; i < vertices.Length; i++)
             {
                 vertices[i] = new Vector3(
                     (float)field.X[i], (float)field.Y[i], (float)field.Z[i]);
-                colors[i] = new Color32(red, warm, violet, field.Alpha[i]);
+                colors[i] = new Color32(red, green, blue, field.Alpha[i]);
             }
 
             mesh.vertices = vertices;
@@ -544,9 +543,9 @@ namespace ProjectEeloo
 
             // The outward direction from the body's centre, dotted with the direction to the star,
             // is the cosine of the sun's elevation at that point.
-            var into = (((Vector3d)world) - body.position).normalized;
+            var outward = (((Vector3d)world) - body.position).normalized;
             return EelooShockLook.Daylight(Vector3d.Dot(
-                into, (star.position - (Vector3d)world).normalized));
+                outward, (star.position - (Vector3d)world).normalized));
         }
     }
 
