@@ -20,7 +20,7 @@ namespace ProjectEeloo
         /// <summary>
         /// The ripple lasts longer than the ring, so this value sets the object's lifetime.
         /// </summary>
-        private const double WaveSeconds = 1.5;
+        private const double WaveSeconds = EelooShockLook.WaveSeconds;
         /// <summary>
         /// Inner edge as a share of the outer radius: an outer radius of 100 m gives an inner
         /// radius of 55 m.
