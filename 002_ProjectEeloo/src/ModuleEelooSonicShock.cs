@@ -129,7 +129,7 @@ namespace ProjectEeloo
 
         private Vector3 FlightDirection()
         {
-            Vector3 velocity = (Vector3)vessel.srf_velocity;
+            Vector3 velocity = vessel.srf_velocity;
             // At 1 m/s or less the velocity direction is unreliable, so the part's up axis is
             // used.
             return velocity.sqrMagnitude > 1f ? velocity.normalized : part.transform.up;
