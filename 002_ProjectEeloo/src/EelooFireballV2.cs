@@ -326,7 +326,7 @@ namespace ProjectEeloo
         private readonly Color32[] colors = new Color32[Segments * Across.Length];
         private bool observedCamera;
         private bool passedCamera;
-        private float previousOffset;
+        private float previousGap;
 
         // The front reached at the previous Draw, and the last Draw's inputs.
         private float previousFront;
@@ -432,9 +432,8 @@ namespace ProjectEeloo
             float warm = 0.85f * (1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(elapsed / 14f)));
             Color shell = Color.Lerp(new Color(0.69f, 0.59f, 0.46f),
                 new Color(0.98f, 0.66f, 0.38f), warm);
-            Color frostA = new Color(0.92f, 0.92f, 0.88f);
-            Color frostB = new Color(1f, 0.9f, 0.74f);
-            Color frost = Color.Lerp(frostA, frostB, warm * 0.7f);
+            Color frost = Color.Lerp(new Color(0.92f, 0.92f, 0.88f),
+                new Color(1f, 0.9f, 0.74f), warm * 0.7f);
 
             // The ragged coherence term's cross section at this phase is per across
             // row; compute it once per Draw, not once per vertex.
@@ -505,9 +504,9 @@ namespace ProjectEeloo
             float emerge = Mathf.Sqrt(lastProgress);
             swollen = Mathf.Min(lastFront * 0.78f, range * Mathf.Lerp(0.02f, 0.2f, emerge));
             // Toward the eye across the surface; straight along x when the eye is overhead.
-            float across = Mathf.Sqrt(eye.x * eye.x + eye.z * eye.z);
-            float dx = across > 1e-3f ? eye.x / across : 1f;
-            float dz = across > 1e-3f ? eye.z / across : 0f;
+            float horizontal = Mathf.Sqrt(eye.x * eye.x + eye.z * eye.z);
+            float dx = horizontal > 1e-3f ? eye.x / horizontal : 1f;
+            float dz = horizontal > 1e-3f ? eye.z / horizontal : 0f;
             EelooShockLook.OnCurve(lastFront, surfaceRadius, out double radius, out double height);
             float rise = range * Mathf.Lerp(0.0007f, 0.018f, emerge);
             point = new Vector3(dx * (float)radius, (float)height + rise, dz * (float)radius);
@@ -525,14 +524,14 @@ namespace ProjectEeloo
             // 500.
             float chordDrop = (float)((1d - Math.Cos(Math.Min(Math.PI, reach / surfaceRadius)))
                 * surfaceRadius);
-            float rhoCenter = rise * 1.3f;
+            float top = rise * 1.3f;
             // The sphere spans from 1.3 × rise above the origin down to the drop. With rise 180
             // and drop 500, its centre sits at y = −133 and its radius is √(10000² + 367²) ≈
             // 10007.
-            float halfMeasure = (rhoCenter + chordDrop) * 0.5f;
+            float halfSpan = (top + chordDrop) * 0.5f;
             Vector3 centerOffset = new Vector3(0f,
-                rhoCenter - halfMeasure, 0f);
-            float radius = Mathf.Sqrt(reach * reach + halfMeasure * halfMeasure);
+                top - halfSpan, 0f);
+            float radius = Mathf.Sqrt(reach * reach + halfSpan * halfSpan);
             // The test sphere is built in the front's local frame and moved to world space here.
             Vector3 center = renderer.transform.TransformPoint(centerOffset);
             return EelooViewTest.Sees(camera, center, radius);
@@ -565,23 +564,23 @@ namespace ProjectEeloo
             float behind = offset - front;
             // After a stretch with observeCamera off, the old gap is rebuilt from the current
             // position against the last front, not from a stale stored gap.
-            float wasBehind = observedCamera ? previousOffset : offset - previousFront;
+            float wasBehind = observedCamera ? previousGap : offset - previousFront;
             // The front passes under the camera when the gap ahead of it changes sign from ≥ 0 to
             // ≤ 0 between two calls.
             if (behind <= 0f && wasBehind >= 0f)
             {
                 passedCamera = true;
                 // Strongest for a camera near the surface, gone at 40% of the range above it.
-                float alignment = Mathf.SmoothStep(1f, 0f,
+                float nearSurface = Mathf.SmoothStep(1f, 0f,
                     Mathf.Clamp01(Mathf.Abs((float)(Math.Sqrt(distance * distance
                         + altitude * altitude) - surfaceRadius)) / (range * 0.4f)));
                 // Lerp clamps its factor, so a crossing at offset 0 gives 0.92, at half the range
                 // 0.65, and at or past the range 0.38. Play ignores a zero product.
-                EelooShockShake.Play(alignment * Mathf.Lerp(0.92f, 0.38f, offset / range));
+                EelooShockShake.Play(nearSurface * Mathf.Lerp(0.92f, 0.38f, offset / range));
             }
             observedCamera = true;
             // Stored as the gap, not the offset, since the gap is what the next call compares.
-            previousOffset = behind;
+            previousGap = behind;
         }
 
         internal void Release()
