@@ -41,13 +41,13 @@ namespace ProjectEeloo
         /// </summary>
         internal EelooFireballGlow(Transform parent, Material material, int capacity)
         {
-            GameObject part = new GameObject("Eeloo textured fireball halo");
-            part.transform.SetParent(parent, false);
+            GameObject holder = new GameObject("Eeloo textured fireball halo");
+            holder.transform.SetParent(parent, false);
             mesh = new Mesh();
             mesh.name = "Eeloo fireball quads";
             mesh.MarkDynamic();
-            part.AddComponent<MeshFilter>().sharedMesh = mesh;
-            renderer = part.AddComponent<MeshRenderer>();
+            holder.AddComponent<MeshFilter>().sharedMesh = mesh;
+            renderer = holder.AddComponent<MeshRenderer>();
             renderer.sharedMaterial = material;
             renderer.sortingOrder = 1;
             renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
@@ -198,8 +198,8 @@ namespace ProjectEeloo
                 }
             }
 
-            GameObject part = new GameObject("Eeloo heat haze");
-            part.transform.SetParent(parent, false);
+            GameObject holder = new GameObject("Eeloo heat haze");
+            holder.transform.SetParent(parent, false);
             mesh = new Mesh();
             mesh.name = "Eeloo heat haze";
             mesh.MarkDynamic();
@@ -208,8 +208,8 @@ namespace ProjectEeloo
             mesh.uv = uvs;
             mesh.colors32 = colors;
             mesh.triangles = triangles;
-            part.AddComponent<MeshFilter>().sharedMesh = mesh;
-            renderer = part.AddComponent<MeshRenderer>();
+            holder.AddComponent<MeshFilter>().sharedMesh = mesh;
+            renderer = holder.AddComponent<MeshRenderer>();
             renderer.sharedMaterial = material;
             renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             renderer.receiveShadows = false;
@@ -340,15 +340,15 @@ namespace ProjectEeloo
             // Floored at 1 so the arc angles here and in SeenBy never divide by zero.
             this.surfaceRadius = Math.Max(1d, surfaceRadius);
             this.range = range;
-            GameObject part = new GameObject("Eeloo curved shock front");
-            part.transform.SetParent(parent, false);
+            GameObject holder = new GameObject("Eeloo curved shock front");
+            holder.transform.SetParent(parent, false);
             mesh = new Mesh();
             mesh.name = "Eeloo condensation crest and dust wake";
             // Draw sets the bounds every frame; this only gives the mesh its vertex count.
             mesh.vertices = vertices;
             mesh.MarkDynamic();
-            part.AddComponent<MeshFilter>().sharedMesh = mesh;
-            renderer = part.AddComponent<MeshRenderer>();
+            holder.AddComponent<MeshFilter>().sharedMesh = mesh;
+            renderer = holder.AddComponent<MeshRenderer>();
             renderer.sharedMaterial = material;
             renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             renderer.receiveShadows = false;
@@ -612,8 +612,8 @@ namespace ProjectEeloo
         {
             // A call with no strength, or one made while a tremble plays, does nothing.
             if (strength <= 0f || active != null) return;
-            GameObject part = new GameObject("Eeloo camera tremor");
-            active = part.AddComponent<EelooShockShake>();
+            GameObject holder = new GameObject("Eeloo camera tremor");
+            active = holder.AddComponent<EelooShockShake>();
             // Unscaled time keeps the tremble's length independent of the game's time scale.
             active.start = Time.unscaledTime;
             active.strength = Mathf.Clamp01(strength);
