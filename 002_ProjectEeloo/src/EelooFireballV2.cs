@@ -665,10 +665,10 @@ namespace ProjectEeloo
             float yaw = Mathf.Sin(age * 47.0f) * angle * 0.69f;
             float roll = Mathf.Sin(age * 27.0f) * angle * 0.36f;
 
-            Transform transform = camera.transform;
-            rotations.Add(camera, transform.localRotation);
+            Transform cameraTransform = camera.transform;
+            rotations.Add(camera, cameraTransform.localRotation);
             // Multiplying on the right turns the camera about its own axes.
-            transform.localRotation = transform.localRotation
+            cameraTransform.localRotation = cameraTransform.localRotation
                 * Quaternion.Euler(pitch, yaw, roll);
         }
 
